@@ -228,12 +228,12 @@ namespace SyvaZo.Extensions
             OnStatus?.Invoke("Initializing FPGA download...");
             try
             {
-                TrySend(new AACommMessage("ADownloadFPGA"), "Initialize FPGA download");
+                TrySend(new SyvaZoMessage("ADownloadFPGA"), "Initialize FPGA download");
                 // Sent directly rather than through TrySend, because an error reply containing the
                 // fatal marker is accepted and the run continues; any other error aborts.
-                var res = _API.SendReceive(new AACommMessage(_Password, MessageType.Firmware, 1000));
+                var res = _API.SendReceive(new SyvaZoMessage(_Password, MessageType.Firmware, 1000));
                 if(res.IsError && !res.MsgReceived.Contains("!@#FATAL: "))
-                    throw new Exception(ControllerErrorInterpreter.Instance.GetErrorDescriptionByAACommEventArgs(res));
+                    throw new Exception(ControllerErrorInterpreter.Instance.GetErrorDescriptionBySyvaZoEventArgs(res));
 
                 // After the start command on Ethernet, the link is rebuilt at a fixed address and
                 // port: disconnect, short pause, three pings, then a silent connect; a failed
@@ -263,8 +263,8 @@ namespace SyvaZo.Extensions
                 OnStatus?.Invoke("Downloading FPGA data...");
 
                 // Sizes go out as eight hex digits, e.g. 400 becomes "00000190".
-                TrySend(new AACommMessage(_AlgoSize.ToString("X8"), MessageType.Firmware, 1000), "Algo size");
-                TrySend(new AACommMessage(_DataSize.ToString("X8"), MessageType.Firmware, 1000), "Data size");
+                TrySend(new SyvaZoMessage(_AlgoSize.ToString("X8"), MessageType.Firmware, 1000), "Algo size");
+                TrySend(new SyvaZoMessage(_DataSize.ToString("X8"), MessageType.Firmware, 1000), "Data size");
 
                 // When the algo size is odd, one "00" byte is inserted into the stream right after
                 // the algo section; clearing the flag makes it happen only once.
@@ -304,7 +304,7 @@ namespace SyvaZo.Extensions
                     }
                     builder.Append(crc.ToString("X4"));
                     
-                    TrySend(new AACommMessage(builder.ToString(), MessageType.Firmware, 1000), "FPGA data packet");
+                    TrySend(new SyvaZoMessage(builder.ToString(), MessageType.Firmware, 1000), "FPGA data packet");
                     // For example, 200 of 800 bytes sent reports 250.
                     OnProgress?.Invoke((int)Math.Round(sentBytes * 1000.0 / _DataBytes.Count));
                 }
@@ -314,7 +314,7 @@ namespace SyvaZo.Extensions
                 var p = Task.Run(new Action(RollPBar));
                 OnStatus?.Invoke("Finalizing download (about 15 seconds)...");
                 // Gets a 60-second timeout because finalizing takes far longer than a data packet.
-                TrySend(new AACommMessage("1", MessageType.Firmware, 60000), "End of file command");
+                TrySend(new SyvaZoMessage("1", MessageType.Firmware, 60000), "End of file command");
 
                 OnStatus?.Invoke("Waiting for controller to reset (6 seconds)...");
                 Thread.Sleep(6000);
@@ -343,12 +343,12 @@ namespace SyvaZo.Extensions
         /// Turns any error reply into an exception whose message starts with the step name, e.g.
         /// "Algo size: ...".
         /// </summary>
-        private void TrySend(AACommMessage msg, string what)
+        private void TrySend(SyvaZoMessage msg, string what)
         {
             var res = _API.SendReceive(msg);
             if (res.IsError)
             {
-                throw new Exception(what + ": " + ControllerErrorInterpreter.Instance.GetErrorDescriptionByAACommEventArgs(res));
+                throw new Exception(what + ": " + ControllerErrorInterpreter.Instance.GetErrorDescriptionBySyvaZoEventArgs(res));
             }
         }
 

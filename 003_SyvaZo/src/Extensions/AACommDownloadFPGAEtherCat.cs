@@ -78,7 +78,7 @@ namespace SyvaZo.Extensions
         {
             // A reset request with a 10-second timeout is sent before disconnecting, on success
             // and failure alike; its reply is not checked.
-            _API.SendReceive(new AACommMessage("AReset", MessageType.ResetRequest, 10000));
+            _API.SendReceive(new SyvaZoMessage("AReset", MessageType.ResetRequest, 10000));
             _API.Disconnect();
             _InProcess = false;
             OnProcessEnded?.Invoke(status);

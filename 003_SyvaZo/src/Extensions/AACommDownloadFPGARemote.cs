@@ -100,10 +100,10 @@ namespace SyvaZo.Extensions
                 // mnemonic.
                 var query = string.Format("{0}{1}", axis, "CiDeviceType");
 
-                var devReply = _API.SendReceive(new AACommMessage(query));
+                var devReply = _API.SendReceive(new SyvaZoMessage(query));
                 if (devReply.IsError)
                 {
-                    throw new Exception(ControllerErrorInterpreter.Instance.GetErrorDescriptionByAACommEventArgs(devReply));
+                    throw new Exception(ControllerErrorInterpreter.Instance.GetErrorDescriptionBySyvaZoEventArgs(devReply));
                 }
                 var deviceType = 0;
                 // If the reply does not parse, deviceType stays 0 and both the id and the sub-type
@@ -156,10 +156,10 @@ namespace SyvaZo.Extensions
         /// </summary>
         private void CheckRevision(string query, int expInt, string who, bool allowForce, string expStr = null)
         {
-            var devReply = _API.SendReceive(new AACommMessage(query));
+            var devReply = _API.SendReceive(new SyvaZoMessage(query));
             if (devReply.IsError)
             {
-                throw new Exception(ControllerErrorInterpreter.Instance.GetErrorDescriptionByAACommEventArgs(devReply));
+                throw new Exception(ControllerErrorInterpreter.Instance.GetErrorDescriptionBySyvaZoEventArgs(devReply));
             }
             // A non-numeric reply throws here; StartDownload catches it and reports it through
             // EndProcess.

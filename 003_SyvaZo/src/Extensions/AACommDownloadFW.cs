@@ -146,7 +146,7 @@ namespace SyvaZo.Extensions
                 return;
             }
 
-            if (connData.CommChannelType == ChannelType.Serial || connData.CommChannelType == ChannelType.SerialBluetooth)
+            if (connData.CommChannelType == ChannelType.RS_232)
                 _Password = "@#" + password; // When serial port, send the password with two extra bytes
             else
                 _Password = password;
@@ -193,7 +193,7 @@ namespace SyvaZo.Extensions
             // "1" stops the download.
             if (_API.MessagesContainer.Contains("DontDownload"))
             {
-                e = _API.SendReceive(new AACommMessage("ADontDownload"));
+                e = _API.SendReceive(new SyvaZoMessage("ADontDownload"));
                 if (!e.IsError && e.MsgReceived == "1")
                 {
                     DisconnectAndEndProcess("Please move DIP Switch 2 to 'off' position and power cycle the controller before downloading FW");
@@ -202,7 +202,7 @@ namespace SyvaZo.Extensions
             }
 
             // The IsBoot flag of this reply decides whether the controller type check is skipped.
-            e = _API.SendReceive(new AACommMessage("AIdentity[4]"));
+            e = _API.SendReceive(new SyvaZoMessage("AIdentity[4]"));
             if (e.IsError)
             {
                 DisconnectAndEndProcess("Failed reading controller BOOT version: " + e.MsgReceived);
@@ -263,7 +263,7 @@ namespace SyvaZo.Extensions
                 }
 
                 // Each packet waits up to 6000 ms, and the reply must contain "OK" in any case.
-                AACommEventArgs resp = _API.SendReceive(new AACommMessage(sb.ToString(), MessageType.Firmware, 6000));
+                AACommEventArgs resp = _API.SendReceive(new SyvaZoMessage(sb.ToString(), MessageType.Firmware, 6000));
                 if (resp.MsgReceived.IndexOf("OK", StringComparison.OrdinalIgnoreCase) < 0)
                 {
                     DisconnectAndEndProcess("Failed downloading FW packet. Reply: " + resp.MsgReceived);
@@ -294,7 +294,7 @@ namespace SyvaZo.Extensions
 
             // IsBoot comes from this reply, and on Ethernet its text is parsed again below to get
             // the product id.
-            AACommEventArgs e = _API.SendReceive(new AACommMessage("AIdentity[17]"));
+            AACommEventArgs e = _API.SendReceive(new SyvaZoMessage("AIdentity[17]"));
             if (e.IsError)
             {
                 DisconnectAndEndProcess("Failed reading controller BOOT version: " + e.MsgReceived);
@@ -304,7 +304,7 @@ namespace SyvaZo.Extensions
             if (e.IsBoot)
             {
                 // Verify this is the target controller type
-                AACommEventArgs typeReply = _API.SendReceive(new AACommMessage("AIdentity[1]"));
+                AACommEventArgs typeReply = _API.SendReceive(new SyvaZoMessage("AIdentity[1]"));
                 // "BOOT" is removed before parsing; if parsing fails, productId is 0, which
                 // doesn't match 1005.
                 int.TryParse(typeReply.MsgReceived.Replace("BOOT", ""), out var productId);
@@ -350,7 +350,7 @@ namespace SyvaZo.Extensions
                 if (!ReconnectEthernetInBoot())
                     return;
 
-                e = _API.SendReceive(new AACommMessage(DlFwCommand));
+                e = _API.SendReceive(new SyvaZoMessage(DlFwCommand));
                 if (e.MsgReceived.IndexOf("PASSWORD:", StringComparison.OrdinalIgnoreCase) < 0)
                 {
                     DisconnectAndEndProcess("Failed sending " + e.MsgSent + ". Reply: " + e.MsgReceived);
@@ -358,7 +358,7 @@ namespace SyvaZo.Extensions
                 }
                 else
                 {
-                    e = _API.SendReceive(new AACommMessage(_Password, MessageType.Firmware, EraseFlashSec * 1000));
+                    e = _API.SendReceive(new SyvaZoMessage(_Password, MessageType.Firmware, EraseFlashSec * 1000));
                     if (e.MsgReceived.IndexOf("OK", StringComparison.OrdinalIgnoreCase) < 0)
                     {
                         DisconnectAndEndProcess("Failed sending Password. Reply: " + e.MsgReceived);
@@ -387,7 +387,7 @@ namespace SyvaZo.Extensions
         private bool SendPassword(bool isEthernet)
         {
             // Send the Password command
-            AACommEventArgs e = _API.SendReceive(new AACommMessage(DlFwCommand));
+            AACommEventArgs e = _API.SendReceive(new SyvaZoMessage(DlFwCommand));
             if (e.MsgReceived.IndexOf("PASSWORD:", StringComparison.OrdinalIgnoreCase) < 0)
             {
                 DisconnectAndEndProcess("Failed sending " + e.MsgSent + ". Reply: " + e.MsgReceived);
@@ -403,7 +403,7 @@ namespace SyvaZo.Extensions
             // With no reply required, the reply after 1000 ms is ignored; otherwise it is awaited
             // for up to 22000 ms.
             int responseTimeout = noReplyRequired ? 1000 : EraseFlashSec * 1000; // Wait up to EraseFlashSec sec before getting reply
-            e = _API.SendReceive(new AACommMessage(_Password, MessageType.Firmware, responseTimeout));
+            e = _API.SendReceive(new SyvaZoMessage(_Password, MessageType.Firmware, responseTimeout));
             if (!noReplyRequired)
             {
                 if (e.MsgReceived.IndexOf("OK", StringComparison.OrdinalIgnoreCase) < 0)
@@ -526,7 +526,7 @@ namespace SyvaZo.Extensions
                 }
             }
 
-            return _API.SendReceive(new AACommMessage(sb.ToString(), MessageType.Firmware, 6000));
+            return _API.SendReceive(new SyvaZoMessage(sb.ToString(), MessageType.Firmware, 6000));
         }
 
         /// <summary>
@@ -641,9 +641,9 @@ namespace SyvaZo.Extensions
                 return;
 
             // Make sure there is an adequate FPGA version for the new FW
-            AACommEventArgs vMajor = _API.SendReceive(new AACommMessage("AIdentity[31]"));
-            AACommEventArgs vRev = _API.SendReceive(new AACommMessage("AIdentity[32]"));
-            AACommEventArgs vSub = _API.SendReceive(new AACommMessage("AIdentity[33]"));
+            AACommEventArgs vMajor = _API.SendReceive(new SyvaZoMessage("AIdentity[31]"));
+            AACommEventArgs vRev = _API.SendReceive(new SyvaZoMessage("AIdentity[32]"));
+            AACommEventArgs vSub = _API.SendReceive(new SyvaZoMessage("AIdentity[33]"));
             if (Version.TryParse(vMajor.MsgReceived + "." + vRev.MsgReceived + "." + vSub.MsgReceived, out var fpgaVer))
             {
                 FwFpgaMatchDB.Instance.VerifyExistingFpgaSupportsNewFw(
@@ -658,7 +658,7 @@ namespace SyvaZo.Extensions
         private bool ValidateControllerType()
         {
             // Verify this is the target controller type
-            AACommEventArgs e = _API.SendReceive(new AACommMessage("AIdentity[1]"));
+            AACommEventArgs e = _API.SendReceive(new SyvaZoMessage("AIdentity[1]"));
             if (e.IsError)
             {
                 DisconnectAndEndProcess("Failed reading controller type: " + e.MsgReceived);

@@ -118,19 +118,19 @@ namespace SyvaZo.Extensions
 
             _API.UserProgAdapter.Clear();
 
-            AACommEventArgs e = _API.SendReceive(new AACommMessage(isBinaryDownload ? "ADownloadUPBin" : "ADownloadUProg"));
+            AACommEventArgs e = _API.SendReceive(new SyvaZoMessage(isBinaryDownload ? "ADownloadUPBin" : "ADownloadUProg"));
             if (e.IsError)
             {
                 EndProcess("Failed downloading:\nSent: " + e.MsgSent + ", Received: " + e.MsgReceived);
                 return;
             }
 
-            MessageType msgType = isBinaryDownload ? MessageType.UserProgram : MessageType.UserProg_DL;
+            MessageType msgType = isBinaryDownload ? MessageType.UserProgramBin : MessageType.UserProgram;
             int timeout = isBinaryDownload ? 10000 : 2000;
 
             for (int i = 0; i < fileLines.Count; i++)
             {
-                e = _API.SendReceive(new AACommMessage(fileLines[i], msgType, timeout));
+                e = _API.SendReceive(new SyvaZoMessage(fileLines[i], msgType, timeout));
                 if (e.IsError)
                 {
                     EndProcess("Failed downloading:\nSent: " + e.MsgSent + ", Received: " + e.MsgReceived);

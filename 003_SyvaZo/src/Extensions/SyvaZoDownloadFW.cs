@@ -46,7 +46,7 @@ public class SyvaZoDownloadFW {
     private bool _ForceCAN_BootOver64;
     private SyvaZoFwInfo _FwInfo;
     private SyvaZoFwInfo.Targets _Target;
-    private readonly SyvaZoVerifySingleClient _VerifySingleSyvaZoClient = new();
+    private readonly AACommVerifySingleClient _VerifySingleSyvaZoClient = new();
 
     public Action<string> OnStatus {get;set;}
     public Action<int> OnProgress {get;set;}
@@ -118,7 +118,7 @@ public class SyvaZoDownloadFW {
 
         switch (connData.CommChannelType) {
             case ChannelType.Ethernet:
-            case ChannelType.RS232:
+            case ChannelType.RS_232:
                 // Ethernet and RS232 links send the password with an "@#" prefix; other channels
                 // send it as given.
                 _Password = "@#" + password;
@@ -391,7 +391,7 @@ public class SyvaZoDownloadFW {
         return ret == ConnectResult.Success;
     }
 
-    private SyvaZoEventArgs SendFileLine() {
+    private AACommEventArgs SendFileLine() {
         var sb = new StringBuilder(); 
         // Post-increment: the line at the current index is taken and the index moves past it.
         sb.Append(_FileLines[_FileCurrentLineIndex++]);

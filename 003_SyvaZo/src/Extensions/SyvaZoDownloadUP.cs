@@ -20,7 +20,7 @@ namespace SyvaZo.Extensions;
 
 public class SyvaZoDownloadUP {
 
-    private readonly SyvaZoExclusiveCommsManager _ExComms = new();
+    private readonly AACommExclusiveCommsManager _ExComms = new();
     /// <summary>
     /// Lowest binary file-format version accepted; the version on the header's first line is
     /// compared with it.
@@ -94,7 +94,7 @@ public class SyvaZoDownloadUP {
             return;
         }
 
-        var type    = isBinaryDownload ? MessageType.UserProgram_Bin : MessageType.UserProgram;
+        var type    = isBinaryDownload ? MessageType.UserProgramBin : MessageType.UserProgram;
         var timeout = isBinaryDownload ? 10000 : 2000;
 
         for (var i = 0; i < data.Count; i++) {

@@ -151,7 +151,7 @@ namespace SyvaZo.InternalServices
                     if (!con.BeginConnect(CommCommons.SocketIP, CommCommons.GetOS_SpecificSocketPort(), null, null).AsyncWaitHandle.WaitOne(timeoutMs, true)) {
                         return ConnectResult.AACS_SocketConnectTimeout;
                     }
-                    return con.Connected ? ConnectResult.Success : ConnectResult.SocketConnectionLost;
+                    return con.Connected ? ConnectResult.Success : ConnectResult.AACS_SocketConnectFail;
                 }
             }
             catch {

@@ -63,7 +63,7 @@ namespace SyvaZo.InternalServices
 
                 
                 // Read AAbout data
-                AACommMessage cmd = new AACommMessage("AAbout");
+                SyvaZoMessage cmd = new SyvaZoMessage("AAbout");
                 AACommEventArgs args = api.SendReceive(cmd);
                 
                 if (args.IsError) {

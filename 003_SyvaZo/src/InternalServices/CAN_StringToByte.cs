@@ -10,7 +10,7 @@
 using System;
 using System.Linq;
 using System.Text;
-using static SyvaZo.Services.SyvaZoAxisHelper;
+using static SyvaZo.Services.AACommAxisHelper;
 
 namespace SyvaZo.InternalServices
 {
@@ -111,7 +111,7 @@ namespace SyvaZo.InternalServices
 
             // The first character is always the axis and never becomes part of the mnemonic.
             char axisChar = message[0];
-            axisIdx = ToAxisIdx(axisChar);
+            axisIdx = axisChar.ToAxisIdx();
 
             // Axis character 'P' is exempt from the axis-count limit.
             if (axisIdx < 0 || (axisIdx > numOfAxes && axisChar != 'P'))

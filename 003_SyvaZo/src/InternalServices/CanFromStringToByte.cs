@@ -75,7 +75,7 @@ namespace SyvaZo.InternalServices
             MessageToTokens(message.ToUpper(), out axisCode, out mnemonic, ref arrayIndex, ref assignmentValue, ref isArray, ref isAssignment);
 
             // A null container is reported the same way as an unknown mnemonic.
-            if (dataContainer == null || !dataContainer.MnemonicToData.ContainsKey(mnemonic))
+            if (dataContainer == null || !dataContainer.MnemonicUpToData.ContainsKey(mnemonic))
             {
                 throw new CanMessageHandler_UnknownMnemonic_Exception("PC Suite: ERR 13");
             }
@@ -86,7 +86,7 @@ namespace SyvaZo.InternalServices
                 throw new CanMessageHandler_InvalidMessage_Exception("PC Suite: ERR 184");
             }
 
-            var msgData = dataContainer.MnemonicToData[mnemonic];
+            var msgData = dataContainer.MnemonicUpToData[mnemonic];
             BuildCanMessage(axisCode, msgData.CANCode, arrayIndex, assignmentValue, isArray, isAssignment, out canMessageBytes, out messageLength);
         
 
@@ -137,18 +137,18 @@ namespace SyvaZo.InternalServices
 
             // Error codes are read by name from the interpreter, so this code holds no numeric
             // values for them.
-            short NO_ERROR = (short)ControllerErrorInterpreter.Instance.GetErrorCodeByName("NO_ERROR");
-            short MESSAGE_TOO_LONG = (short)ControllerErrorInterpreter.Instance.GetErrorCodeByName("MESSAGE_TOO_LONG");
-            short ILLEGAL_AXIS = (short)ControllerErrorInterpreter.Instance.GetErrorCodeByName("ILLEGAL_AXIS");
-            short MNEMONIC_TOO_LONG = (short)ControllerErrorInterpreter.Instance.GetErrorCodeByName("MNEMONIC_TOO_LONG");
-            short NON_LEGIT_CHAR = (short)ControllerErrorInterpreter.Instance.GetErrorCodeByName("NON_LEGIT_CHAR");
-            short MNEMONIC_TOO_SHORT = (short)ControllerErrorInterpreter.Instance.GetErrorCodeByName("MNEMONIC_TOO_SHORT");
-            short CLOSING_BRACKET_EXPECTED = (short)ControllerErrorInterpreter.Instance.GetErrorCodeByName("CLOSING_BRACKET_EXPECTED");
-            short INDEX_INVALID = (short)ControllerErrorInterpreter.Instance.GetErrorCodeByName("INDEX_INVALID");
-            short INDEX_VALUE_OUT_OF_RANGE = (short)ControllerErrorInterpreter.Instance.GetErrorCodeByName("INDEX_VALUE_OUT_OF_RANGE");
-            short INVALID_CHARACTER_AFTER_CLOSING_BRACKET = (short)ControllerErrorInterpreter.Instance.GetErrorCodeByName("INVALID_CHARACTER_AFTER_CLOSING_BRACKET");
-            short ASSIGNED_VALUE_INVALID = (short)ControllerErrorInterpreter.Instance.GetErrorCodeByName("ASSIGNED_VALUE_INVALID");
-            short ASSIGNED_VALUE_OUT_OF_32BIT = (short)ControllerErrorInterpreter.Instance.GetErrorCodeByName("ASSIGNED_VALUE_OUT_OF_32BIT");
+            short NO_ERROR = (short)ControllerErrorInterpreter.Instance.GetErrorCodeFromErrorString("NO_ERROR");
+            short MESSAGE_TOO_LONG = (short)ControllerErrorInterpreter.Instance.GetErrorCodeFromErrorString("MESSAGE_TOO_LONG");
+            short ILLEGAL_AXIS = (short)ControllerErrorInterpreter.Instance.GetErrorCodeFromErrorString("ILLEGAL_AXIS");
+            short MNEMONIC_TOO_LONG = (short)ControllerErrorInterpreter.Instance.GetErrorCodeFromErrorString("MNEMONIC_TOO_LONG");
+            short NON_LEGIT_CHAR = (short)ControllerErrorInterpreter.Instance.GetErrorCodeFromErrorString("NON_LEGIT_CHAR");
+            short MNEMONIC_TOO_SHORT = (short)ControllerErrorInterpreter.Instance.GetErrorCodeFromErrorString("MNEMONIC_TOO_SHORT");
+            short CLOSING_BRACKET_EXPECTED = (short)ControllerErrorInterpreter.Instance.GetErrorCodeFromErrorString("CLOSING_BRACKET_EXPECTED");
+            short INDEX_INVALID = (short)ControllerErrorInterpreter.Instance.GetErrorCodeFromErrorString("INDEX_INVALID");
+            short INDEX_VALUE_OUT_OF_RANGE = (short)ControllerErrorInterpreter.Instance.GetErrorCodeFromErrorString("INDEX_VALUE_OUT_OF_RANGE");
+            short INVALID_CHARACTER_AFTER_CLOSING_BRACKET = (short)ControllerErrorInterpreter.Instance.GetErrorCodeFromErrorString("INVALID_CHARACTER_AFTER_CLOSING_BRACKET");
+            short ASSIGNED_VALUE_INVALID = (short)ControllerErrorInterpreter.Instance.GetErrorCodeFromErrorString("ASSIGNED_VALUE_INVALID");
+            short ASSIGNED_VALUE_OUT_OF_32BIT = (short)ControllerErrorInterpreter.Instance.GetErrorCodeFromErrorString("ASSIGNED_VALUE_OUT_OF_32BIT");
 
             axesNum = numberOfAxes;
 

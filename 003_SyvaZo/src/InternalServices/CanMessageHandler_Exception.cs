@@ -10,5 +10,6 @@ namespace SyvaZo.InternalServices
     internal class CanMessageHandler_Exception : Exception
     {
         public CanMessageHandler_Exception(int error) : base($"PC Suite: ERR {error}") { }
+        public CanMessageHandler_Exception(string message) : base(message) { }
     }
 }

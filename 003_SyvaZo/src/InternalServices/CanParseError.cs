@@ -35,5 +35,23 @@ namespace SyvaZo.InternalServices
         EmptyMessage = 4000,                    
 
         AssignedValueOutOf64Bit = 4006, 
+
+        // The names CanMessageParser uses, with the values of the matching names above.
+        MessageIsEmpty = EmptyMessage,
+        MessageTooShort = MnemonicTooShort,
+        WrongAxisCode = IllegalAxis,
+        IndexParseError = IndexInvalid,
+        AssignmentParseError = AssignedValueInvalid,
+        IndexMissingCloseBracket = ClosingBracketExpected,
+        UnresolvedMnemonic = MnemonicNotFound,
+        MessageIsNotArray = MnemonicNotArray,
+        IndexOutOfRange = IndexValueOutOfRange,
+        MessageIsWithIndex = MnemonicIsArray,
+        MessageIsReadOnly = MnemonicIsReadOnly,
+        MessageIsNotParameter = MnemonicNotRequireParameter,
+        AssignedValueOutOfI64Range = AssignedValueOutOf64Bit,
+        MessageIsCommand = MnemonicRequiresParameter,
+        BulkNotAllowed = NotSupportedInBulk,
+        OutboundCANv2OnlyMessage = Bit64NotSupportedCan,
     }
 }

@@ -243,7 +243,7 @@ namespace SyvaZo.InternalServices
         /// Each call resets the bulk state first, so a reply to this message is never rewritten
         /// with errors from an earlier bulk.
         /// </summary>
-        public void SendMessage(AACommMessage msgArgs, CommAPI api)
+        public void SendMessage(SyvaZoMessage msgArgs, CommAPI api)
         {
             _BulkError = null;
             _BulkIgnoreErrors.Clear();
@@ -263,7 +263,7 @@ namespace SyvaZo.InternalServices
             // outMsg = an ASCII command string (with fields separated by commas), to be terminated with '>'
             //          for CAN data channel, it also includes a binary suffix (encoded with '-' as delimiter) of equivalent CAN messages, separated by a comma.
             //          This is what the AACS engine actually receives.
-            // for OL channels, the AACS engine receives: new AACommMessage(outString, AACommMessage.MessageTypes requested, timeout, command);
+            // for OL channels, the AACS engine receives: new SyvaZoMessage(outString, SyvaZoMessage.MessageTypes requested, timeout, command);
 
             if (msgArgs.MessageType == MessageType.InternalAACS)
             {
@@ -271,9 +271,9 @@ namespace SyvaZo.InternalServices
                 // prefix, whatever the channel.
                 outString = String.Format("{0}{1}{2}", "@#IA:", msgArgs.Message, '\r');
             }
-            else if (ConnectionData.CommChannelType == ChannelType.OL || ConnectionData.CommChannelType == ChannelType.Simulator)
+            else if (ConnectionData.CommChannelType == ChannelType.RS_232 || ConnectionData.CommChannelType == ChannelType.Simulator)
             {
-                // On OL and Simulator every remaining type, including bulk and continuous, is sent
+                // On RS_232 and Simulator every remaining type, including bulk and continuous, is sent
                 // as raw text plus "\r" and never CAN-encoded.
                 outString = String.Format("{0}{1}", msgArgs.Message, '\r');
             }
@@ -334,7 +334,7 @@ namespace SyvaZo.InternalServices
         /// commands are joined by ',' behind the prefix. More than 100 commands are refused before
         /// any encoding.
         /// </summary>
-        private string PrepareBulkPacket(AACommMessage msgArgs, string prefix, CommAPI api)
+        private string PrepareBulkPacket(SyvaZoMessage msgArgs, string prefix, CommAPI api)
         {
             string[] subMsgs = msgArgs.Message.Split(_CanBulkSplitter, StringSplitOptions.RemoveEmptyEntries);
             if (subMsgs.Length > 100)

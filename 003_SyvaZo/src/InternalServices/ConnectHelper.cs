@@ -25,7 +25,7 @@ namespace SyvaZo.InternalServices
         internal static ConnectResult ReadControllerType(CommAPI api, out int type)
         {
             type = -1;
-            AACommEventArgs args = api.SendReceive(new AACommMessage("AIdentity[1]", MessageType.Regular, Timeout));
+            AACommEventArgs args = api.SendReceive(new SyvaZoMessage("AIdentity[1]", MessageType.Regular, Timeout));
             if (args.IsError)
             {
                 // An error reply is mapped to ChannelInExclusiveCommsMode only when its code
@@ -47,7 +47,7 @@ namespace SyvaZo.InternalServices
         internal static ConnectResult ReadCableType(CommAPI api, out int type)
         {
             type = -1;
-            AACommEventArgs args = api.SendReceive(new AACommMessage("AIdentity[22]", MessageType.Regular, Timeout));
+            AACommEventArgs args = api.SendReceive(new SyvaZoMessage("AIdentity[22]", MessageType.Regular, Timeout));
             if (args.IsError)
                 return ConnectResult.Success; // this query may fail legitimately in ~legacy controllers, or if there's some unexpected problem. The most important thing for us is that the controller is not in boot mode
             if (args.IsBoot)
@@ -69,12 +69,12 @@ namespace SyvaZo.InternalServices
 
             // The first empty command gets a longer 1000 ms timeout to drain the link. A sync
             // error on it returns false without sending the second probe.
-            if (wasSynced(api.SendReceive(new AACommMessage("", MessageType.Regular, 1000)).MsgReceived))
+            if (wasSynced(api.SendReceive(new SyvaZoMessage("", MessageType.Regular, 1000)).MsgReceived))
                 return false;
 
             // The second probe uses the 100 ms timeout, and the link counts as clean only if it
             // also avoids a sync error.
-            return !wasSynced(api.SendReceive(new AACommMessage("", MessageType.Regular, Timeout)).MsgReceived);
+            return !wasSynced(api.SendReceive(new SyvaZoMessage("", MessageType.Regular, Timeout)).MsgReceived);
         }
 
         /// <summary>
@@ -83,7 +83,7 @@ namespace SyvaZo.InternalServices
         /// </summary>
         private static int GetValueAndCheck(CommAPI api, string query)
         {
-            if (int.TryParse(api.SendReceive(new AACommMessage(query)).MsgReceived, out int value))
+            if (int.TryParse(api.SendReceive(new SyvaZoMessage(query)).MsgReceived, out int value))
                 return value;
 
             throw new Exception();
@@ -157,7 +157,7 @@ namespace SyvaZo.InternalServices
             int minor = GetValueAndCheck(api, "AIdentity[28]");
             int phase = GetValueAndCheck(api, "AIdentity[29]");
             int revision = GetValueAndCheck(api, "AIdentity[30]");
-            return ControllerIdentityVersions.BuildVersionString(custom, major, minor, phase, revision);
+            return ControllerIdentityVersions.BuildVersionString(new[] { custom, major, minor, phase, revision });
         }
 
         /// <summary>
@@ -167,7 +167,7 @@ namespace SyvaZo.InternalServices
         private static ConnectResult InitFromFileAndCheck(CommAPI api, string expectedMessagesFile, string expectedFwInfoFile, bool aboutExists)
         {
             // verify number of cached messages fits to the number reported from controller
-            if (!int.TryParse(api.SendReceive(new AACommMessage("AIdentity[21]")).MsgReceived, out int nMnemonic))
+            if (!int.TryParse(api.SendReceive(new SyvaZoMessage("AIdentity[21]")).MsgReceived, out int nMnemonic))
                 return ConnectResult.FailAboutIdentityIndex;
 
             if (!String.IsNullOrEmpty(api.MessagesContainer.InitContainerFromFile(expectedMessagesFile)) ||
@@ -180,7 +180,7 @@ namespace SyvaZo.InternalServices
         private static ConnectResult HandleFwInfo(CommAPI api, string expectedFwInfoFile, bool aboutExists)
         {
             // note Fw Info is a regular but non-existing message (NOT meta-command!) in Legacy FW/protocol, and since about does not get it, this query may fail legitimately on Legacy controllers
-            AACommEventArgs res = api.SendReceive(new AACommMessage("AFwInfo"));
+            AACommEventArgs res = api.SendReceive(new SyvaZoMessage("AFwInfo"));
             // An error reply without the "!@#FATAL: " marker is accepted as success so that reset
             // or firmware download stays possible. A fatal reply fails the connection.
             if (res.IsError)

@@ -39,7 +39,7 @@ namespace SyvaZo.InternalServices
                                             "PCSuite",
                                             AppDataPath,
                                             api.IdentityContainer.ProductType);
-            var firmwareVersionPath = appDataPath + "/" + api.IdentityContainer.FirmwareVersionStr;
+            var firmwareVersionPath = appDataPath + "/" + api.IdentityContainer.Versions.FirmwareVersionStr;
 
             _MessagesFilePath = firmwareVersionPath + "/" + CtrlrMsgList;
             try
@@ -73,7 +73,7 @@ namespace SyvaZo.InternalServices
             api.Send(new SyvaZoMessage(AboutMessageReceived, @"AAbout"));
         }
 
-        void AboutMessageReceived(object sender, SyvaZoEventArgs e)
+        void AboutMessageReceived(object sender, AACommEventArgs e)
         {
             char[] aesAep_delimitersArr = { ';' };
             var messageSegments = e.MsgReceived.Split(aesAep_delimitersArr);

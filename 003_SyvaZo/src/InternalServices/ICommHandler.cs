@@ -16,7 +16,7 @@ namespace SyvaZo.InternalServices
         bool HasCustomSocketFactory { get; }
         ConnectResult OpenCommHandler(ConnectionData connectionData,
                                              Action<string> messageReceivedEvent, Action<string> errorEvent);
-        void SendMessage(AACommMessage msgArgs, CommAPI api);
+        void SendMessage(SyvaZoMessage msgArgs, CommAPI api);
         void SendCloseAndCloseSocket();
         void SendShutDownAndCloseSocket(bool isForce);
     }

@@ -190,7 +190,7 @@ namespace SyvaZo.InternalServices
             // to ErrorEvent.
             if (ex.ErrorCode == 0x2746)
             {
-                CommunicatorClosedEvent?.Invoke("SyvaZoServerNotRunning");
+                CommunicatorClosedEvent?.Invoke("AACommServerNotRunning");
                 return;
             }
             

@@ -1,6 +1,5 @@
 using System;
 using System.Text;
-using AAComm.DiagnosticTools;
 using SyvaZo.Services;
 using SyvaZo.Shared;
 
@@ -26,7 +25,7 @@ namespace SyvaZo.InternalServices
 			buffToWrap[1] = packet_5_scope;
 			buffToWrap[2] = packet_5_tx_category;
 			buffToWrap[3] = _COMCounter;
-			_CanMessageConvert.BuildCAN_Message(message, numOfAxes, messagesContainer, false, false, out userPayload, out lenOfPayload);
+			_CanMessageConvert.BuildCAN_Message(message, numOfAxes, messagesContainer, false, out userPayload, out lenOfPayload);
 
 			if (lenOfPayload > MAX_PAYLOAD)
 				throw new ArgumentException($"ERR 667_0: Invalid message length: {lenOfPayload} bytes ({MAX_PAYLOAD})");

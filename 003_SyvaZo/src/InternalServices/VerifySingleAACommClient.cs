@@ -20,7 +20,7 @@ namespace SyvaZo.InternalServices
 			ClearState();
 			if (api.AACommServerVersion < MinSupportedAACSVersion)
 				return;
-			var eventArgs = api.SendReceive(new AACommMessage("IsSingleChannelUser", MessageType.InternalAACS, 2000));
+			var eventArgs = api.SendReceive(new SyvaZoMessage("IsSingleChannelUser", MessageType.InternalAACS, 2000));
 			SetState(eventArgs);
 			if (IsError)
 				throw new Exception(Error);
@@ -34,7 +34,7 @@ namespace SyvaZo.InternalServices
 			ClearState();
 			if (api.AACommServerVersion >= MinSupportedAACSVersion)
 			{
-				api.Send(new AACommMessage(OnReply, "IsSingleChannelUser", MessageType.InternalAACS, 2000));
+				api.Send(new SyvaZoMessage(OnReply, "IsSingleChannelUser", MessageType.InternalAACS, 2000));
 			}
 			else
 			{

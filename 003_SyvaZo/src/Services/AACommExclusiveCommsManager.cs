@@ -58,7 +58,7 @@ namespace SyvaZo.Services
 
             if (null == onDone)
             {
-                var response = api.SendReceive(new AACommMessage(cmd, Shared.MessageType.InternalAACS, 2000));
+                var response = api.SendReceive(new SyvaZoMessage(cmd, Shared.MessageType.InternalAACS, 2000));
                 if (response.IsError)
                 {
                     throw new Exception($"Failed {what} exclusive comms. access: {response.MsgReceived}");
@@ -69,7 +69,7 @@ namespace SyvaZo.Services
                 // Only one callback is held. A second asynchronous call made before the first
                 // reply arrives replaces the callback that the first reply will invoke.
                 _OnDone = onDone;
-                api.Send(new AACommMessage(GotReply, cmd, Shared.MessageType.InternalAACS, 2000));
+                api.Send(new SyvaZoMessage(GotReply, cmd, Shared.MessageType.InternalAACS, 2000));
             }
         }
 

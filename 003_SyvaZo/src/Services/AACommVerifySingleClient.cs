@@ -33,7 +33,7 @@ namespace SyvaZo.Services
                 return;
             }
 
-            var response = api.SendReceive(new AACommMessage("IsSingleChannelUser", SyvaZo.Shared.MessageType.InternalAACS, 2000));
+            var response = api.SendReceive(new SyvaZoMessage("IsSingleChannelUser", SyvaZo.Shared.MessageType.InternalAACS, 2000));
             SetState(response);
 
             if (IsError)
@@ -55,7 +55,7 @@ namespace SyvaZo.Services
             ClearState();
             if (api.AACommServerVersion >= MinSupportedAACSVersion)
             {
-                api.Send(new AACommMessage(OnReply, "IsSingleChannelUser", SyvaZo.Shared.MessageType.InternalAACS, 2000));
+                api.Send(new SyvaZoMessage(OnReply, "IsSingleChannelUser", SyvaZo.Shared.MessageType.InternalAACS, 2000));
             }
             else
             {

@@ -19,7 +19,7 @@ namespace SyvaZo.Services
         /// </summary>
         public static int GetCanDescription(string axis, int CANCode, bool isArray, int index)
         {
-            byte axisIdx = SyvaZoAxisHelper.ToAxisIdx(axis);
+            byte axisIdx = AACommAxisHelper.ToAxisIdx(axis);
             return CommCommons.BuildCCC(axisIdx, CANCode, isArray ? (ushort?) index : null);
         }
 
@@ -85,9 +85,9 @@ namespace SyvaZo.Services
         public static void ParseCanDescription(int canDescription, out int canCode, out string axis, out int arrayIndex)
         {
             // Splits the packed code with CommCommons.ParseCCC, then turns the axis index back
-            // into its text through SyvaZoAxisHelper.ToAxis.
+            // into its text through AACommAxisHelper.ToAxis.
             CommCommons.ParseCCC(canDescription, out canCode, out int axisIdx, out arrayIndex);
-            axis = SyvaZoAxisHelper.ToAxis(axisIdx).ToString();
+            axis = AACommAxisHelper.ToAxis(axisIdx).ToString();
         }
 
         /// <summary>

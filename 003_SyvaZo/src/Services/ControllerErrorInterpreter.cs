@@ -37,7 +37,7 @@ namespace SyvaZo.Services
         }
         /* ---------------------------------------------------------------------- */
 
-        public string GetFormattedErrorText(SyvaZoEventArgs e, ControllerMessagesContainer messagesContainer)
+        public string GetFormattedErrorText(AACommEventArgs e, ControllerMessagesContainer messagesContainer)
         {
             int errCode = GetErrorCode(e.MsgReceived);
 
@@ -71,7 +71,7 @@ namespace SyvaZo.Services
             return LocaleProvider.Instance.GetError(errorCode);
         }
 
-        public string GetErrorDescriptionBySyvaZoEventArgs(SyvaZoEventArgs e)
+        public string GetErrorDescriptionBySyvaZoEventArgs(AACommEventArgs e)
         {
             int errorCode = GetErrorCode(e.MsgReceived);
             var prefix = e.MsgReceived + ": ";

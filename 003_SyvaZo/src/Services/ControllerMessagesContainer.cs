@@ -11,6 +11,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using SyvaZo.Services.UserUnits;
+using SyvaZo.Shared;
 
 namespace SyvaZo.Services
 {
@@ -97,7 +98,7 @@ namespace SyvaZo.Services
         public Dictionary<int, MessageData> CanCodeToData => _IsDefaults ? _DefaultCanCodeToData : _CanCodeToData;
         public List<string> AllMnemonics => _IsDefaults ? _DefaultAllMnemonicsAsIs : _AllMnemonicsAsIs;
         public List<MessageCategory> CategoriesList => _IsDefaults ? _DefaultCategoriesList : _CategoriesList;
-        private Dictionary<string, MessageData> MnemonicUpToData => _IsDefaults ? _DefaultMnemonicUpToData : _MnemonicUpToData;
+        internal Dictionary<string, MessageData> MnemonicUpToData => _IsDefaults ? _DefaultMnemonicUpToData : _MnemonicUpToData;
 
         #region user units
         private readonly UserUnitsAdapter _UserUnits = new UserUnitsAdapter();
@@ -328,10 +329,10 @@ namespace SyvaZo.Services
             // For example, we can't get to about foolist members: "cDCL" and "DCL".
 
             List<char> allAxis = new List<char>() { 'P' };
-            // The axis letters are 'P' plus the letters SyvaZoAxisHelper.ToAxis gives for 0 to
+            // The axis letters are 'P' plus the letters AACommAxisHelper.ToAxis gives for 0 to
             // 11.
             for (int i = 0; i < 12; i++)
-                allAxis.Add(SyvaZoAxisHelper.ToAxis(i));
+                allAxis.Add(AACommAxisHelper.ToAxis(i));
 
             HashSet<string> dbg_allStrings = new HashSet<string>();
             foreach (var mnem in AllMnemonics)

@@ -293,14 +293,14 @@ namespace SyvaZo.Services
 		#region Public Methods
 
 		/// <summary>
-		/// The axis index (from SyvaZoAxisHelper.ToAxisIdx) is added from bit 10 and the array
+		/// The axis index (from AACommAxisHelper.ToAxisIdx) is added from bit 10 and the array
 		/// index from bit 16, the latter only for arrays: code 300, axis 2, index 5 gives 300 +
 		/// 2048 + 327680 = 330028.
 		/// </summary>
 		public int GetCanMessage(string axis, int arrayIndex)
 		{
 			int canMsg;
-			int axisIdx = SyvaZoAxisHelper.ToAxisIdx(axis);
+			int axisIdx = AACommAxisHelper.ToAxisIdx(axis);
 			canMsg = CANCode;
 
 			canMsg += axisIdx << 10;

@@ -11,7 +11,7 @@ namespace SyvaZo.Services
     /// </summary>
     public class SyvaZoMessage
     {
-        public EventHandler<SyvaZoEventArgs> OnReplyReceived { get; }
+        public EventHandler<AACommEventArgs> OnReplyReceived { get; }
 
         public string Message { get; }
         public MessageType MessageType { get; }
@@ -25,7 +25,7 @@ namespace SyvaZo.Services
         /// plain command instead takes its type and timeout from MsgTypeHelper.MsgToParams when its
         /// mnemonic is listed there.
         /// </summary>
-        public SyvaZoMessage([CanBeNull] EventHandler<SyvaZoEventArgs> onReplyReceived, string message)
+        public SyvaZoMessage([CanBeNull] EventHandler<AACommEventArgs> onReplyReceived, string message)
         {
             OnReplyReceived = onReplyReceived;
             Message = message;
@@ -120,7 +120,7 @@ namespace SyvaZo.Services
         /// Sets the type and timeout exactly as given, without any prefix parsing or table lookup.
         /// Message is stored unchanged.
         /// </summary>
-        public SyvaZoMessage([CanBeNull] EventHandler<SyvaZoEventArgs> onReplyReceived, string message, MessageType messageType,
+        public SyvaZoMessage([CanBeNull] EventHandler<AACommEventArgs> onReplyReceived, string message, MessageType messageType,
              int timeoutMs)
         {
             OnReplyReceived = onReplyReceived;

@@ -5,7 +5,6 @@
  * and is copied whole on assignment. The struct itself applies no scaling, conversion or checking
  * to any value. A default instance has every field zero.
  */
-using Talvolia.AACommError;
 
 namespace SyvaZo.Shared
 {

@@ -2,7 +2,6 @@
  * Holds one status snapshot for all twelve axes A to L, plus IsParsedOK. A default instance has
  * IsParsedOK false and every axis field zero.
  */
-using Talvolia.AACommError;
 
 namespace SyvaZo.Shared
 {

@@ -10,5 +10,7 @@ namespace SyvaZo.Shared
         CAN       = 1, //Connect via CAN (from FTDI device)
         Ethernet  = 2, //Connect via Ethernet
         Simulator = 3, //Connect to simulator running in AAComm (for internal use only)
+        User1UDP = 4,
+        User1RS232 = 5,
     }
 }

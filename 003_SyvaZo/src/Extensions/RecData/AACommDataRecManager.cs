@@ -117,7 +117,7 @@ namespace SyvaZo.Extensions.RecData
                     // Example: commands "a=1" and "b=2" become "a=1;b=2;", with a separator after
                     // the last one as well.
                     var bulk = _RecParams.Aggregate("", (current, recParam) => current + recParam + ";");
-                    _API.Send(new AACommMessage(RecParamsBulkReplyReceived, bulk, MessageType.BulkMessage, 2000));
+                    _API.Send(new SyvaZoMessage(RecParamsBulkReplyReceived, bulk, MessageType.BulkMessage, 2000));
                 }
             }
             catch (Exception exp)
@@ -184,7 +184,7 @@ namespace SyvaZo.Extensions.RecData
             {
                 ValidatePreOperation(api, null);
                 _Resolver = new RecParamsResolver(api);
-                api.Send(new AACommMessage(RecUploadReplyReceived, $"A{_Resolver.RecUpload}"));
+                api.Send(new SyvaZoMessage(RecUploadReplyReceived, $"A{_Resolver.RecUpload}"));
             }
             catch (Exception exp)
             {
@@ -197,7 +197,7 @@ namespace SyvaZo.Extensions.RecData
             try
             {
                 ValidatePreOperation(api, invokeOnDone);
-                api.Send(new AACommMessage(CommandReplyReceived, command));
+                api.Send(new SyvaZoMessage(CommandReplyReceived, command));
             }
             catch (Exception exp)
             {
@@ -208,7 +208,7 @@ namespace SyvaZo.Extensions.RecData
 
         private void SendNextRecParams()
         {
-            _API.Send(new AACommMessage(RecParamsReplyReceived, _RecParams[_CommandsIndex]));
+            _API.Send(new SyvaZoMessage(RecParamsReplyReceived, _RecParams[_CommandsIndex]));
         }
 
         /// <summary>
@@ -219,7 +219,7 @@ namespace SyvaZo.Extensions.RecData
         {
             _CommandsIndex++;
             if (e.IsError)
-                HandleError(ControllerErrorInterpreter.Instance.GetErrorDescriptionByAACommEventArgs(e));
+                HandleError(ControllerErrorInterpreter.Instance.GetErrorDescriptionBySyvaZoEventArgs(e));
             else if (_CommandsIndex >= _RecParams.Count)
                 HandleOperationComplete();
             else
@@ -246,7 +246,7 @@ namespace SyvaZo.Extensions.RecData
         private void CommandReplyReceived(object sender, AACommEventArgs e)
         {
             if (e.IsError)
-                HandleError(ControllerErrorInterpreter.Instance.GetErrorDescriptionByAACommEventArgs(e));
+                HandleError(ControllerErrorInterpreter.Instance.GetErrorDescriptionBySyvaZoEventArgs(e));
             else
                 HandleOperationComplete();
         }
@@ -254,7 +254,7 @@ namespace SyvaZo.Extensions.RecData
         private void RecUploadReplyReceived(object sender, AACommEventArgs e)
         {
             if (e.IsError)
-                HandleError(ControllerErrorInterpreter.Instance.GetErrorDescriptionByAACommEventArgs(e));
+                HandleError(ControllerErrorInterpreter.Instance.GetErrorDescriptionBySyvaZoEventArgs(e));
             else
             {
                 try
@@ -274,7 +274,7 @@ namespace SyvaZo.Extensions.RecData
 
         private void QueryRecStat()
         {
-            _API.Send(new AACommMessage(RecStatReplyReceived, $"A{_Resolver.RecStat}"));
+            _API.Send(new SyvaZoMessage(RecStatReplyReceived, $"A{_Resolver.RecStat}"));
         }
 
         /// <summary>
@@ -291,7 +291,7 @@ namespace SyvaZo.Extensions.RecData
             if (_ElapsedMs >= _TimeoutMs)
                 HandleError($"Timeout waiting for recording to complete ({_TimeoutMs} msec)");
             else if (e.IsError)
-                HandleError(ControllerErrorInterpreter.Instance.GetErrorDescriptionByAACommEventArgs(e));
+                HandleError(ControllerErrorInterpreter.Instance.GetErrorDescriptionBySyvaZoEventArgs(e));
             else if (!int.TryParse(e.MsgReceived, out int stat))
                 HandleError($"Failed reading RecStat, received: '{e.MsgReceived}'");
             else if (stat < 4)

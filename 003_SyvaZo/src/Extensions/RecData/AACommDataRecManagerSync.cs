@@ -18,7 +18,7 @@ namespace SyvaZo.Extensions.RecData
         /// </summary>
         private readonly ManualResetEvent _MRE = new(false);
 
-        private readonly AACommDataRecManager _Manager = new();
+        private readonly SyvaZoDataRecManager _Manager = new();
 
         public AACommDataRecManagerSync()
         {

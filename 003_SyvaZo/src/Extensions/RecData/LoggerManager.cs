@@ -40,7 +40,7 @@ namespace SyvaZo.Extensions.RecData
 
         public int PacketCount => Packets.Count;
 
-        public LoggerDataContainer(SyvaZoEventArgs e, IReadOnlyList<MessageData> paramsData, CommAPI api)
+        public LoggerDataContainer(AACommEventArgs e, IReadOnlyList<MessageData> paramsData, CommAPI api)
         {
             // Double values are supported when the controller supports 64 bit statuses
             bool doubleSupported = api.IdentityContainer.Features_02.AllStat_64bit_Supported;

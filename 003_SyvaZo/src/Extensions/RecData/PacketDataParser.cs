@@ -39,7 +39,7 @@ namespace SyvaZo.Extensions.RecData
         /// packet. Every parameter is resolved through its own metadata, so a packet
         /// can carry parameters of different native types.
         /// </summary>
-        internal static List<ParsedPacket> Parse(SyvaZoEventArgs e, IReadOnlyList<MessageData> paramsData, bool doubleSupported, bool floatSupport)
+        internal static List<ParsedPacket> Parse(AACommEventArgs e, IReadOnlyList<MessageData> paramsData, bool doubleSupported, bool floatSupport)
         {
             string[] tokens = e.MsgReceived.Split(',');
 

@@ -55,7 +55,7 @@ namespace SyvaZo.Extensions.RecData
             // Clears an earlier cancel so the same handler can run again; the counters are reset
             // later, once step 1 succeeds.
             _Cancelled = false;
-            _API.Send(new AACommMessage(N1Received, $"A{_Resolver.GetRecUploadNext(1)}"));
+            _API.Send(new SyvaZoMessage(N1Received, $"A{_Resolver.GetRecUploadNext(1)}"));
         }
 
         internal void Cancel()
@@ -71,7 +71,7 @@ namespace SyvaZo.Extensions.RecData
             if (e.IsError)
             {
                 _OnError?.Invoke(
-                    $"Failed initiating sequential upload: {ControllerErrorInterpreter.Instance.GetErrorDescriptionByAACommEventArgs(e)}");
+                    $"Failed initiating sequential upload: {ControllerErrorInterpreter.Instance.GetErrorDescriptionBySyvaZoEventArgs(e)}");
                 return;
             }
 
@@ -79,7 +79,7 @@ namespace SyvaZo.Extensions.RecData
             _PacketCounter = 0;
             _RecPointsCounter = 0;
             _Data.Clear();
-            _API.Send(new AACommMessage(N2Received, $"A{_Resolver.GetRecUploadNext(2)}"));
+            _API.Send(new SyvaZoMessage(N2Received, $"A{_Resolver.GetRecUploadNext(2)}"));
         }
 
         private void N2Received(object sender, AACommEventArgs e)
@@ -91,7 +91,7 @@ namespace SyvaZo.Extensions.RecData
                 // Controller errors are thrown as FormatException so that the single catch below
                 // reports every failure through _OnError.
                 if (e.IsError)
-                    throw new FormatException(ControllerErrorInterpreter.Instance.GetErrorDescriptionByAACommEventArgs(e));
+                    throw new FormatException(ControllerErrorInterpreter.Instance.GetErrorDescriptionBySyvaZoEventArgs(e));
 
                 var parts = e.MsgReceived.Split(_CommaSplitter, StringSplitOptions.RemoveEmptyEntries);
                 // The first field is the header. BitConverter uses machine byte order,
@@ -135,7 +135,7 @@ namespace SyvaZo.Extensions.RecData
                 switch (identifier)
                 {
                     case 0: // continue
-                        _API.Send(new AACommMessage(N2Received, $"A{_Resolver.GetRecUploadNext(2)}"));
+                        _API.Send(new SyvaZoMessage(N2Received, $"A{_Resolver.GetRecUploadNext(2)}"));
                         break;
 
                     case 1: // complete

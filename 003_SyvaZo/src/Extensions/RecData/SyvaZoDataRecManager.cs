@@ -387,7 +387,7 @@ namespace SyvaZo.Extensions.RecData
         /// </summary>
         /// <param name="sender">Caller object</param>
         /// <param name="e">Event args</param>
-        private void RecParamsReplyReceived(object sender, SyvaZoEventArgs e)
+        private void RecParamsReplyReceived(object sender, AACommEventArgs e)
         {
             // Advanced before the error check, so after a rejection it already points past the
             // failed command.
@@ -418,7 +418,7 @@ namespace SyvaZo.Extensions.RecData
         /// </summary>
         /// <param name="sender">Caller</param>
         /// <param name="e">Reply event args</param>
-        private void RecParamsBulkReplyReceived(object sender, SyvaZoEventArgs e)
+        private void RecParamsBulkReplyReceived(object sender, AACommEventArgs e)
         {
             // A reply with no "ERR" anywhere counts as success for every bulk command. Otherwise
             // the digits between "ERR" and the next '>' are the code: "...ERR21>" gives 21, and
@@ -442,7 +442,7 @@ namespace SyvaZo.Extensions.RecData
         /// </summary>
         /// <param name="sender">Caller object</param>
         /// <param name="e">Event args</param>
-        private void CommandReplyReceived(object sender, SyvaZoEventArgs e)
+        private void CommandReplyReceived(object sender, AACommEventArgs e)
         {
             // In case bad command
             if (e.IsError)
@@ -462,7 +462,7 @@ namespace SyvaZo.Extensions.RecData
         /// </summary>
         /// <param name="sender">Caller object</param>
         /// <param name="e">Event args</param>
-        private void RecUploadReplyReceived(object sender, SyvaZoEventArgs e)
+        private void RecUploadReplyReceived(object sender, AACommEventArgs e)
         {
             // In case bad command
             if (e.IsError)
@@ -502,7 +502,7 @@ namespace SyvaZo.Extensions.RecData
         /// </summary>
         /// <param name="sender">Caller object</param>
         /// <param name="e">Event args</param>
-        private void RecStatReplyReceived(object sender, SyvaZoEventArgs e)
+        private void RecStatReplyReceived(object sender, AACommEventArgs e)
         {
             // Stops the one-shot timer so it cannot fire while this reply is handled.
             _QueryRecStat?.Stop();

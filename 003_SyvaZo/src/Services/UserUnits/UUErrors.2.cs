@@ -4,7 +4,6 @@
  */
 using SyvaZo.Extensions;
 using SyvaZo.Shared;
-using Talvolia.AACommError;
 
 namespace SyvaZo.Services.UserUnits
 {

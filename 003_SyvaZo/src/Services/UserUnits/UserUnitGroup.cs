@@ -173,7 +173,7 @@ namespace SyvaZo.Services.UserUnits
             var numAxes = api.IdentityContainer.NumOfMotorAxes;
             for (int xAxisNumber = 0; xAxisNumber < numAxes; xAxisNumber++)
             {
-                var axisChar = SyvaZoAxisHelper.ToAxis(xAxisNumber);
+                var axisChar = AACommAxisHelper.ToAxis(xAxisNumber);
 
                 // We build a bulk message to request the unit, factor pair in a single roundtrip
 

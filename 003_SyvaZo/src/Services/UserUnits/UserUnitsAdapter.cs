@@ -141,7 +141,7 @@ namespace SyvaZo.Services.UserUnits
             }
 
             // The axis index must lie in 0 to NumOfMotorAxes - 1.
-            var axisNumber = SyvaZoAxisHelper.ToAxisIdx(axis);
+            var axisNumber = AACommAxisHelper.ToAxisIdx(axis);
             if ((axisNumber < 0) || (axisNumber >= api.IdentityContainer.NumOfMotorAxes))
             {
                 return UUErrors.UnsupportedAxis;
