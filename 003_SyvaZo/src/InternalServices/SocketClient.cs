@@ -3,8 +3,8 @@
  * at once and starts a receive loop, and Send writes a string as one byte per character. Each
  * completed receive appends to a shared buffer and raises MessageReceivedEvent when the text ends
  * in a prompt followed by a carriage return. Receive errors go to ErrorEvent or, for one socket
- * error code, to CommunicatorClosedEvent, and a zero-byte read closes the socket and ends the
- * loop. InitializeState tells callers whether the connection was made.
+ * error code, to CommunicatorClosedEvent; a zero-byte read closes the socket, ends the loop and
+ * raises CommunicatorClosedEvent too. InitializeState tells callers whether the connection was made.
  */
 using System;
 using System.Diagnostics.CodeAnalysis;
@@ -147,11 +147,12 @@ namespace SyvaZo.InternalServices
                 return;
             }
 
-            // A zero-byte read means the peer closed the connection; the socket is closed and no
-            // event is raised.
+            // A zero-byte read means the peer closed the connection: the socket is closed and
+            // CommunicatorClosedEvent tells the owner.
             if (rxcount <= 0)
             {
                 Close();
+                CommunicatorClosedEvent?.Invoke("Connection closed by AACommServer");
                 return;
             }
 

@@ -8,6 +8,7 @@
  */
 using System;
 using SyvaZo.Services;
+using SyvaZo.Shared;
 
 namespace SyvaZo.Extensions.RecData
 {
@@ -61,7 +62,7 @@ namespace SyvaZo.Extensions.RecData
         public static bool HeaderV3(ControllerMessagesContainer mc)
         {
             return mc.Contains("RecDataB") &&
-                   mc.Contains(AACommMessagesContainer.RecTrigsLogic);
+                   mc.Contains(DataRecParams.RecTrigsLogicS);
         }
 
         public RecParamsResolver(CommAPI api, int recSysID = 1)
@@ -71,13 +72,13 @@ namespace SyvaZo.Extensions.RecData
             if (HeaderV1(api.IdentityContainer.MaxNumOfRecVectors))
                 Header = new HeaderV1();
             else if (api.MessagesContainer.Contains("RecDataB") &&
-                     api.MessagesContainer.Contains(AACommMessagesContainer.RecTrigsLogic))
+                     api.MessagesContainer.Contains(DataRecParams.RecTrigsLogicS))
                 Header = new HeaderV3();
             else
                 Header = new HeaderV2();
 
             RecSysID = recSysID;
-            RecTrigValMaxSupported = api.MessagesContainer.Contains(AACommMessagesContainer.RecTrigsLogic);
+            RecTrigValMaxSupported = api.MessagesContainer.Contains(DataRecParams.RecTrigsLogicS);
             DoubleSupported = api.IdentityContainer.Features_01.DoublePhase_1_Supported;
 
             if (Header.AdvancedRecSupported)

@@ -8,6 +8,7 @@
 using System;
 using System.Collections.Generic;
 using SyvaZo.Services;
+using SyvaZo.Shared;
 
 namespace SyvaZo.Extensions.RecData
 {
@@ -26,7 +27,7 @@ namespace SyvaZo.Extensions.RecData
         {
             RecParamsResolver.ValidateAPI(api);
 
-            var data = api.MessagesContainer.GetDataFromMnemonic(AACommMessagesContainer.RecTrigTyp);
+            var data = api.MessagesContainer.GetDataFromMnemonic(DataRecParams.RecTrigTypS);
             // Both limits come from the controller's own RecTrigTyp data, so which types are valid
             // depends on the connected controller.
             if (trigType < data.MinValue || trigType > data.MaxValue)
@@ -59,15 +60,15 @@ namespace SyvaZo.Extensions.RecData
             var idxStr = resolver.Header.AdvancedRecSupported ? $"[{trigID}]" : "";
             var returnList = new List<string>
             {
-                $"A{AACommMessagesContainer.RecTrigTyp}{idxStr}={Type}",
-                $"A{AACommMessagesContainer.RecTrigSrc}{idxStr}={SrcCCC}",
-                $"A{AACommMessagesContainer.RecTrigVal}{idxStr}={(resolver.DoubleSupported ? Value : (int)Value)}",
-                $"A{AACommMessagesContainer.RecTrigMask}{idxStr}={Mask}"
+                $"A{DataRecParams.RecTrigTypS}{idxStr}={Type}",
+                $"A{DataRecParams.RecTrigSrcS}{idxStr}={SrcCCC}",
+                $"A{DataRecParams.RecTrigValS}{idxStr}={(resolver.DoubleSupported ? Value : (int)Value)}",
+                $"A{DataRecParams.RecTrigMaskS}{idxStr}={Mask}"
             };
             // The maximum value is sent only when the controller has the trigger-logic mnemonic;
             // otherwise MaxValue is dropped.
             if (resolver.RecTrigValMaxSupported)
-                returnList.Add($"A{AACommMessagesContainer.RecTrigValMax}{idxStr}={(resolver.DoubleSupported ? MaxValue : (int)MaxValue)}");
+                returnList.Add($"A{DataRecParams.RecTrigValMaxS}{idxStr}={(resolver.DoubleSupported ? MaxValue : (int)MaxValue)}");
             return returnList;
         }
     }

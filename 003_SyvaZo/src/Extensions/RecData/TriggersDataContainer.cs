@@ -8,6 +8,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using SyvaZo.Services;
+using SyvaZo.Shared;
 
 namespace SyvaZo.Extensions.RecData
 {
@@ -71,12 +72,12 @@ namespace SyvaZo.Extensions.RecData
                              };
             if (resolver.Header.AdvancedRecSupported)
             {
-                returnList.Add($"A{AACommMessagesContainer.RecTrigsLogic}[1]={(int)TriggersLogicalConnection[0]}");
+                returnList.Add($"A{DataRecParams.RecTrigsLogicS}[1]={(int)TriggersLogicalConnection[0]}");
                 // A one-entry list still writes a second relation, with value 1, which equals And.
                 if (TriggersLogicalConnection.Count > 1)
-                    returnList.Add($"A{AACommMessagesContainer.RecTrigsLogic}[2]={(int)TriggersLogicalConnection[1]}");
-                else returnList.Add("A" + AACommMessagesContainer.RecTrigsLogic + "[2]=1");
-                returnList.Add($"A{AACommMessagesContainer.RecTrigsMode}[1]={(int)TriggersMode}");
+                    returnList.Add($"A{DataRecParams.RecTrigsLogicS}[2]={(int)TriggersLogicalConnection[1]}");
+                else returnList.Add("A" + DataRecParams.RecTrigsLogicS + "[2]=1");
+                returnList.Add($"A{DataRecParams.RecTrigsModeS}[1]={(int)TriggersMode}");
             }
 
             // Always walks all three slots. With two triggers, slots 1 and 2 get full commands,
@@ -86,7 +87,7 @@ namespace SyvaZo.Extensions.RecData
                 if (i < Triggers.Count)
                     returnList.AddRange(Triggers[i].GetDownloadCommands(resolver, i+1));
                 else if (resolver.Header.AdvancedRecSupported) // Reset trigger
-                    returnList.Add($"A{AACommMessagesContainer.RecTrigTyp}[{i+1}]=0");
+                    returnList.Add($"A{DataRecParams.RecTrigTypS}[{i+1}]=0");
             }
             return returnList;
         }
