@@ -26,6 +26,7 @@ namespace Robotics.Tests
             Assert.True(api.IsConnected);
             Assert.Equal(SimController.Type, api.IdentityContainer.ProductType);
             Assert.Equal(2, api.NumberOfAxes);
+            Assert.Equal("1.234", api.IdentityContainer.Versions.FirmwareVersionStr);
             Assert.True(api.MessagesContainer.Contains("Pos"));
 
             Assert.Equal("OK", api.SendReceive(new SyvaZoMessage("APos=5")).MsgReceived);
@@ -77,6 +78,19 @@ namespace Robotics.Tests
             {
                 Server.Model.AllowSim = true;
             }
+        }
+
+        /// <summary>
+        /// Items 26 to 30 are the last five of 30: the version is read from them.
+        /// </summary>
+        [Fact]
+        public void TheFirmwareVersionComesFromTheLastIdentityItems()
+        {
+            SimController.Write(30);
+            var api = new CommAPI();
+            Assert.Equal(ConnectResult.Success, api.Connect(SimData));
+            Assert.Equal("1.2.3", api.IdentityContainer.Versions.FirmwareVersionStr);
+            api.Disconnect();
         }
 
         [Fact]

@@ -5,20 +5,13 @@ using System.Linq;
 namespace Robotics.Tests
 {
     /// <summary>
-    /// A simulated controller for the library's connect: the .par answers the identity items (type
-    /// 10, legacy firmware 1.234, 25 items) and the catalogue lies in the About cache, in the
-    /// format AboutReader writes, since the Simulator answers integers only.
+    /// A simulated controller for the library's connect: the .par answers the identity items
+    /// (type 10, two axes) and the catalogue lies in the About cache, in the format AboutReader
+    /// writes, since the Simulator answers integers only.
     /// </summary>
     internal static class SimController
     {
         public const int Type = 10;
-        public const int IdentityItems = 25;
-
-        public static readonly string[] Catalogue =
-        {
-            "<Message><CANCode>1</CANCode><Mnemonic>Identity</Mnemonic><ReadOnly>1</ReadOnly><IsArray>1</IsArray><MaxArrayIndex>25</MaxArrayIndex><MinValue>-2147483648</MinValue><MaxValue>2147483647</MaxValue></Message>",
-            "<Message><CANCode>10</CANCode><Mnemonic>Pos</Mnemonic><AxisRelated>1</AxisRelated><MinValue>-1000000</MinValue><MaxValue>1000000</MaxValue></Message>",
-        };
 
         static SimController()
         {
@@ -29,27 +22,34 @@ namespace Robotics.Tests
             Environment.SetEnvironmentVariable("HOME", home);
         }
 
-        public static string CacheFolder =>
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "PCSuite", "ApplicationData", $"{Type}", "1.234");
-
         /// <summary>
-        /// Writes the .par and the About cache; extra lines go to the .par.
+        /// Writes the .par and the About cache. Up to 29 identity items the firmware is the legacy
+        /// 1.234; from 30 on it is 1.2.3, read from items 26 to 30. Extra lines go to the .par.
         /// </summary>
-        public static void Write(params string[] extraPar)
+        public static void Write(int identityItems = 25, params string[] extraPar)
         {
-            var identity = Enumerable.Range(1, IdentityItems).Select(i => $"AIdentity[{i}]=" + (i switch
+            bool legacy = identityItems < 30;
+            string[] catalogue =
+            {
+                $"<Message><CANCode>1</CANCode><Mnemonic>Identity</Mnemonic><ReadOnly>1</ReadOnly><IsArray>1</IsArray><MaxArrayIndex>{identityItems}</MaxArrayIndex><MinValue>-2147483648</MinValue><MaxValue>2147483647</MaxValue></Message>",
+                "<Message><CANCode>10</CANCode><Mnemonic>Pos</Mnemonic><AxisRelated>1</AxisRelated><MinValue>-1000000</MinValue><MaxValue>1000000</MaxValue></Message>",
+            };
+            var identity = Enumerable.Range(1, identityItems).Select(i => $"AIdentity[{i}]=" + (i switch
             {
                 1 => Type,
-                4 => 1234,
+                4 => legacy ? 1234 : 4444,
                 16 => 2,
-                21 => Catalogue.Length,
+                21 => catalogue.Length,
+                26 or 27 or 28 => i - 25,
                 _ => 0
             }));
             File.WriteAllLines(Server.ParFile, identity.Concat(new[] { "APos=0" }).Concat(extraPar));
 
-            Directory.CreateDirectory(CacheFolder);
-            File.WriteAllText(Path.Combine(CacheFolder, "ControllerMessagesList.xml"),
-                              "<ControllerCommand><MessagesList>" + string.Concat(Catalogue) + "</MessagesList></ControllerCommand>");
+            var cacheFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "PCSuite", "ApplicationData",
+                                           $"{Type}", legacy ? "1.234" : "1.2.3");
+            Directory.CreateDirectory(cacheFolder);
+            File.WriteAllText(Path.Combine(cacheFolder, "ControllerMessagesList.xml"),
+                              "<ControllerCommand><MessagesList>" + string.Concat(catalogue) + "</MessagesList></ControllerCommand>");
         }
     }
 }

@@ -75,7 +75,7 @@ namespace SyvaZo.InternalServices
             // Frames over 8 bytes, which means any frame with a 64-bit value (10 or 12 bytes), are
             // refused when the channel is CAN.
             if (messageLength > 8 && api.CurrentConnectionData.CommChannelType == Shared.ChannelType.CAN)
-                throw new Exception($"PC Suite: ERR 304)");
+                throw new Exception($"PC Suite: ERR 304");
         }
 
         /// <summary>
@@ -114,7 +114,7 @@ namespace SyvaZo.InternalServices
             axisIdx = axisChar.ToAxisIdx();
 
             // Axis character 'P' is exempt from the axis-count limit.
-            if (axisIdx < 0 || (axisIdx > numOfAxes && axisChar != 'P'))
+            if (axisIdx < 0 || (axisIdx >= numOfAxes && axisChar != 'P'))
                 throw new CanMessageHandler_Exception(ILLEGAL_AXIS);
 
             StringBuilder sbMnemonic = new StringBuilder();

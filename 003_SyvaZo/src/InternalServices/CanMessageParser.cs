@@ -133,7 +133,7 @@ namespace SyvaZo.InternalServices
             byte axisCode = AACommAxisHelper.ToAxisIdx(axisChar);
             
             // Check if first character represents valid axis
-            if (axisCode < 0 || (axisCode > numOfAxes && axisChar != 'P')) {
+            if (axisCode < 0 || (axisCode >= numOfAxes && axisChar != 'P')) {
                 return new TokenResult(CanParseError.WrongAxisCode);
             }
 

@@ -45,15 +45,15 @@ namespace SyvaZo.Services
             if (IsAssignedValOutOfRange(errCode))
             {
                 // The mnemonic lies between the first character of the sent message and the first
-                // '=', or the first ',' when there is no '='; the first character itself is
-                // skipped. StripMnemonic then cleans the text before the table lookup, and no
+                // '=', or the first ',' when there is no '=', or the end when there is neither; the
+                // first character itself is skipped. StripMnemonic then cleans the text before the table lookup, and no
                 // range is added when the lookup returns null.
                 int equalsIdx = e.MsgSent.IndexOf('=');
                 if (equalsIdx < 0)  //check for '=' failed, try ',' in case this is CAN communication!
                 {
                     equalsIdx = e.MsgSent.IndexOf(',');
                 }
-                string mnemonic = e.MsgSent.Substring(1, equalsIdx - 1);
+                string mnemonic = equalsIdx < 0 ? e.MsgSent.Substring(1) : e.MsgSent.Substring(1, equalsIdx - 1);
                 mnemonic = MsgTypeHelper.StripMnemonic(mnemonic, 0);
                 MessageData messageData = messagesContainer.GetDataFromMnemonic(mnemonic);
 

@@ -105,11 +105,11 @@ namespace SyvaZo.Services
 
         /// <summary>
         /// Returns count entries starting at the one-based position, or null when the start is
-        /// below 1 or oneIdx + count exceeds Count.
+        /// below 1 or the entries run past the end of the list.
         /// </summary>
         public static int[] SubArray(this List<int> list, int oneIdx, int count)
         {
-            if (oneIdx < 1 || oneIdx + count > list.Count)
+            if (oneIdx < 1 || oneIdx + count - 1 > list.Count)
             {
                 return null;
             }

@@ -108,7 +108,7 @@ namespace SyvaZo.Services
         {
             // The key is the group's name followed by UnitUnits, upper-cased; the result is that
             // command's MaxArrayIndex, or 0 when no such command is loaded.
-            if(!_MnemonicUpToData.TryGetValue((g.ToString() + "UnitUnits").ToUpper(), out var data))
+            if(!MnemonicUpToData.TryGetValue((g.ToString() + "UnitUnits").ToUpper(), out var data))
                 return 0;
             return data.MaxArrayIndex;
         }
