@@ -87,7 +87,7 @@ namespace ZalmeVan
             // Bound to loopback only, so only processes on this machine can connect. The fixed
             // port means a second instance throws here on Bind.
             var listenSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            listenSocket.Bind(new IPEndPoint(IPAddress.Loopback, 399));
+            listenSocket.Bind(new IPEndPoint(IPAddress.Loopback, SyvaZo.InternalServices.CommCommons.GetOS_SpecificSocketPort()));
             listenSocket.Listen(10);
             listenSocket.BeginAccept(OnAACommConnectRequest, listenSocket);
 
@@ -174,8 +174,8 @@ namespace ZalmeVan
                 case SocketMessageType.ShutDown:
                     if (_CommToChannel.All(d => d.Value.NumOfUsers == 0))
                         OnKillRequest?.Invoke(); //Kill current client that sent ShutDown AND No More Clients
-                    // This is logged even when the kill request was raised just before it.
-                    LogDebug("ProcessAACommRequest()", $"{msgData.MessageType} request received: Ignored due to active clients");
+                    else
+                        LogDebug("ProcessAACommRequest()", $"{msgData.MessageType} request received: Ignored due to active clients");
                     break;
                 case SocketMessageType.Open:
                     LogSentMessageHandler(msgData);
@@ -183,7 +183,7 @@ namespace ZalmeVan
                     // Simulator Open requests are refused unless AllowSim is set, and at most one
                     // simulator channel may exist.
                     if (msgData.Data.CommChannelType == ChannelType.Simulator && !AllowSim)
-                        OnInternalError(msgData, "Simulation is not enabled in AACommServer!");
+                        OnInternalError(msgData, "SimNotEnabled"); //The client reads the text as a ConnectResult name
                     else if (_CommToChannel.ContainsKey(msgData.ChannelKey))
                     {
                         if (msgData.Data.CommChannelType == ChannelType.Simulator)
@@ -288,16 +288,16 @@ namespace ZalmeVan
             var bytes = msgData.Reply.GetBytes();
             msgData.Client.Send(bytes);
 
-            // For an Open that failed before its channel was registered, this returns at once
-            // because the key is missing, and the client socket stays open.
+            // For a refused Open the client never joined the channel, so this returns at once and
+            // the client socket stays open.
             CloseConnection(msgData);
         }
 
         private void CloseConnection(SocketMessageData msgData)
         {
             // This also guards against a double close, for example a Close request followed by a
-            // dropped socket.
-            if (!_CommToChannel.ContainsKey(msgData.ChannelKey)) 
+            // dropped socket, and leaves the channel to its users when this client never joined it.
+            if (!_CommToChannel.ContainsKey(msgData.ChannelKey) || !_UserIdToOpenMsgData.TryGetValue(msgData.UserId, out var openMsg) || openMsg.ChannelKey != msgData.ChannelKey)
                 return;
             
             var channel = _CommToChannel[msgData.ChannelKey];

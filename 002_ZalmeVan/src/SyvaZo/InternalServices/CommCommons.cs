@@ -1,3 +1,4 @@
+using System;
 using SyvaZo.Shared;
 
 namespace SyvaZo.InternalServices
@@ -44,7 +45,15 @@ namespace SyvaZo.InternalServices
         /// Upper limit in bytes for one UDP payload.
         /// </summary>
         internal const int MaxUdpPayloadLen = 120;
-        internal const int SocketPort = 399;
+        /// <summary>
+        /// The port the client library connects to, so the server binds the same one.
+        /// </summary>
+        internal static int GetOS_SpecificSocketPort()
+        {
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                return 1024;
+            return 399;
+        }
         
         /// <summary>
         /// The numbers are fixed explicitly, so the order of the entries can change without

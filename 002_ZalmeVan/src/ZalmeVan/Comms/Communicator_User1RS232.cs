@@ -27,7 +27,7 @@ namespace ZalmeVan.Comms
         }
 
         private readonly SerialPort _Port = new SerialPort();
-        private List<byte> _RxBuffer;
+        private List<byte> _RxBuffer = new List<byte>();
         private readonly Timer _Timer = new Timer() { AutoReset = false };
         
         #region ICommmunicator        
