@@ -41,17 +41,15 @@ namespace Robotics.Tests
             Assert.Equal(("10", "AIdentity[1]"), (handled.MsgReceived, handled.MsgSent));
             Assert.True(api.IsQueueEmpty);
 
-            api.Disconnect();
+            SimController.AwaitChannelClosed(api.Disconnect);
             api.Disconnect();
             Assert.False(api.IsConnected);
             Assert.Equal(-1, api.IdentityContainer.ProductType);
-            // The server closes the Simulator, which writes the .par back, once the Close frame
-            // arrives.
-            Assert.True(SpinWait.SpinUntil(() => System.IO.File.ReadAllText(Server.ParFile).Contains("APos=5"), 5000));
+            Assert.Contains("APos=5", System.IO.File.ReadAllLines(Server.ParFile));
 
             Assert.Equal(ConnectResult.Success, api.Connect(SimData));
             Assert.Equal("5", api.SendReceive(new SyvaZoMessage("APos")).MsgReceived);
-            api.Disconnect();
+            SimController.AwaitChannelClosed(api.Disconnect);
         }
 
         [Fact]
@@ -66,7 +64,7 @@ namespace Robotics.Tests
             var refused = api.SendReceive(new SyvaZoMessage("AFoo"));
             Assert.True(refused.IsError);
             Assert.StartsWith("ERR SIM_5", refused.MsgReceived);
-            api.Disconnect();
+            SimController.AwaitChannelClosed(api.Disconnect);
 
             Server.Model.AllowSim = false;
             try
@@ -90,7 +88,7 @@ namespace Robotics.Tests
             var api = new CommAPI();
             Assert.Equal(ConnectResult.Success, api.Connect(SimData));
             Assert.Equal("1.2.3", api.IdentityContainer.Versions.FirmwareVersionStr);
-            api.Disconnect();
+            SimController.AwaitChannelClosed(api.Disconnect);
         }
 
         [Fact]
@@ -99,7 +97,7 @@ namespace Robotics.Tests
             var api = new CommAPI();
             var data = SimData;
             data.ControllerType = SimController.Type + 1;
-            Assert.Equal(ConnectResult.InvalidControllerType, api.Connect(data));
+            SimController.AwaitChannelClosed(() => Assert.Equal(ConnectResult.InvalidControllerType, api.Connect(data)));
             Assert.False(api.IsConnected);
         }
     }

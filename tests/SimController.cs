@@ -1,6 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using Xunit;
+using ZalmeVan;
 
 namespace Robotics.Tests
 {
@@ -20,6 +23,29 @@ namespace Robotics.Tests
             var home = Path.Combine(Path.GetTempPath(), "robotics-tests-home");
             Directory.CreateDirectory(Path.Combine(home, "Documents"));
             Environment.SetEnvironmentVariable("HOME", home);
+        }
+
+        /// <summary>
+        /// Runs act (a Disconnect, or a Connect that fails after the channel opened) and waits
+        /// until the server has closed the channel, which writes the .par back: the Close frame
+        /// may arrive after the next test's Open and .par otherwise.
+        /// </summary>
+        public static void AwaitChannelClosed(Action act)
+        {
+            using (var closed = new ManualResetEventSlim())
+            {
+                Action<SocketMessageData, int> onRemoved = (msg, users) => { if (users == 0) closed.Set(); };
+                Server.Model.OnClientRemoved += onRemoved;
+                try
+                {
+                    act();
+                    Assert.True(closed.Wait(5000));
+                }
+                finally
+                {
+                    Server.Model.OnClientRemoved -= onRemoved;
+                }
+            }
         }
 
         /// <summary>
