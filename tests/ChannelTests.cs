@@ -52,7 +52,9 @@ namespace Robotics.Tests
             {
                 Assert.StartsWith("OpenEnded_", client.Open());
                 Assert.True(Server.AwaitDebug("Unexpected data received from controller: Bw==>", () => controller.Send(new byte[] { 7 })));
-                Assert.Equal("AQID>\r", client.Send(Convert.ToBase64String("hi"u8)));
+                // 10000 ms gives the reply a 5 s quiet gap to end on (50 ms otherwise), so a busy
+                // machine can't split it.
+                Assert.Equal("AQID>\r", client.Send(Convert.ToBase64String("hi"u8), 10000));
                 Assert.Equal("hi"u8.ToArray(), controller.Requests.Single());
                 client.Close();
             }

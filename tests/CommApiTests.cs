@@ -1,10 +1,18 @@
 extern alias SyvaZoLib;
 using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using SyvaZoLib::SyvaZo;
 using SyvaZoLib::SyvaZo.Services;
 using SyvaZoLib::SyvaZo.Shared;
 using Xunit;
+using ZalmeVan;
 
 namespace Robotics.Tests
 {
@@ -99,6 +107,102 @@ namespace Robotics.Tests
             data.ControllerType = SimController.Type + 1;
             SimController.AwaitChannelClosed(() => Assert.Equal(ConnectResult.InvalidControllerType, api.Connect(data)));
             Assert.False(api.IsConnected);
+        }
+    
+        /// <summary>
+        /// Over RS-232 the controller answers text: here the About reply, which becomes the
+        /// catalogue, and a user program's header, whose names the library then maps.
+        /// </summary>
+        [Fact]
+        public void ConnectReadsTheAboutReplyAndTheUserProgramNames()
+        {
+            var replies = new Dictionary<string, string>
+            {
+                [""] = "OK",
+                ["AIdentity[1]"] = "10",
+                ["AIdentity[4]"] = "1234",
+                ["AIdentity[21]"] = "2",
+                ["AIdentity[25]"] = $"{0x1000}",
+                ["AFwInfo"] = "ERR 13",
+                ["AAbout"] = "About;CANCode,Mnemonic,MaxArrayIndex,MinValue,MaxValue,DefaultValue,ParamType,Attributes;x;" +
+                             "bIsCommand,1,bReadOnly,1,bIsArray,1,bAxisRelated,1,bReserved,2,bOKMotorOn,1;Parameter Table;" +
+                             "1,Identity,80,-2147483648,2147483647,0,0,6;3,Pos,0,-1000000,1000000,0,0,8;Parameter Groups;Identification,1,Motion,3;end",
+                ["AProgStat[1]"] = "1",
+                ["AProgInfo"] = "% 1234\r% 2024-01-01\r% prog.txt\r% 0\r% 56\r% 101\r% 149\r% 0\r" +
+                                "T001@000100N:Main$$\rF002@000200E#003N:OnEvt$\rVSpeed$$@UserVar[1]$\rVArr[2][3]$$@UserVar[10]$\r",
+            };
+            var received = new ConcurrentQueue<string>();
+            using (var controller = new SerialController(request =>
+            {
+                var text = Encoding.Latin1.GetString(request).TrimEnd('\r');
+                received.Enqueue(text);
+                return Encoding.Latin1.GetBytes((replies.TryGetValue(text, out var reply) ? reply : "0") + ">");
+            }))
+            {
+                var api = new CommAPI();
+                var data = new ConnectionData { Name = "Test", CommChannelType = ChannelType.RS_232, Rs232_PortName = controller.PortName };
+                Assert.Equal(ConnectResult.Success, api.Connect(data, true));
+
+                Assert.Equal(new[] { "Identity", "Pos" }, api.MessagesContainer.AllMnemonics);
+                Assert.True(api.MessagesContainer.GetDataFromMnemonic("Pos").IsAxisRelated);
+                Assert.Equal(80, api.MessagesContainer.GetDataFromMnemonic("Identity").MaxArrayIndex);
+                Assert.True(File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal),
+                                                     "PCSuite", "ApplicationData", "10", "1.234", "ControllerMessagesList.xml")));
+
+                Assert.Equal(1, api.UserProgAdapter.TaskNames["Main"]);
+                api.SendReceive(new SyvaZoMessage("Speed=5"));
+                api.SendReceive(new SyvaZoMessage("XProgRun=Main"));
+                Assert.Equal(new[] { "UserVar[1]=5", "XProgRun=1" }, received.TakeLast(2));
+                api.Disconnect();
+            }
+        }
+    
+        /// <summary>
+        /// ShutDownForce makes the window end its process, which closes every client's socket;
+        /// the test, which can't end its process, closes them as the process would.
+        /// </summary>
+        [Fact]
+        public void TheServerGoneReachesTheProgramAndFailsTheMessageInFlight()
+        {
+            using (var controller = new EthernetController(_ => Array.Empty<byte>()))
+            {
+                var api = new CommAPI();
+                var data = new ConnectionData { Name = "Test", ET_Port = int.Parse(controller.Conn.Split("!@!")[2]), ET_IP_1 = 127, ET_IP_2 = 0, ET_IP_3 = 0, ET_IP_4 = 1 };
+                Assert.Equal(ConnectResult.Success, api.ConnectSilent(data));
+                var lost = new TaskCompletionSource<string>();
+                api.OnConnectionLost = reason => lost.TrySetResult(reason);
+
+                var inFlight = Task.Run(() => api.SendReceive(new SyvaZoMessage("AIdentity[1]", MessageType.Regular, 5000)));
+                Assert.True(SpinWait.SpinUntil(() => !controller.Requests.IsEmpty, 5000));
+
+                Action endProcess = CloseEveryClient;
+                Server.Model.OnKillRequest += endProcess;
+                try
+                {
+                    SimController.AwaitChannelClosed(() => new CommAPI().ShutDownAACommServer(true));
+                }
+                finally
+                {
+                    Server.Model.OnKillRequest -= endProcess;
+                }
+
+                Assert.True(inFlight.Wait(5000));
+                Assert.True(inFlight.Result.IsError);
+                Assert.Contains("!@#FATAL: ", inFlight.Result.MsgReceived);
+                Assert.True(lost.Task.Wait(5000));
+                Assert.False(api.IsConnected);
+            }
+        }
+
+        private static void CloseEveryClient()
+        {
+            const BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Instance;
+            var users = (System.Collections.IDictionary)typeof(AACommServerModel).GetField("_UserIdToOpenMsgData", flags).GetValue(Server.Model);
+            foreach (var msg in users.Values.Cast<SocketMessageData>().ToList())
+            {
+                var client = typeof(SocketMessageData).GetProperty("Client", flags).GetValue(msg);
+                client.GetType().GetMethod("Close").Invoke(client, null);
+            }
         }
     }
 }

@@ -126,11 +126,9 @@ namespace SyvaZo.InternalServices
         private void OnReceivedData(IAsyncResult ar)
         {
             var sock = (Socket)ar.AsyncState;
-            if (!sock.Connected)
-            {
-                return;
-            }
 
+            // EndReceive runs even when Connected already reads false, so a connection that the
+            // server reset reaches HandleSocketException.
             int rxcount;
             try
             {
