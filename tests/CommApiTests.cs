@@ -29,6 +29,7 @@ namespace Robotics.Tests
         [Fact]
         public void ConnectSendAndDisconnect()
         {
+            Assert.Equal(ConnectResult.Success, CommAPI.StartAACommServer());
             var api = new CommAPI();
             Assert.Equal(ConnectResult.Success, api.Connect(SimData));
             Assert.True(api.IsConnected);
