@@ -12,6 +12,7 @@ using SyvaZo.Services;
 using SyvaZo.Shared;
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading;
@@ -231,7 +232,8 @@ namespace SyvaZo.Extensions
             OnStatus?.Invoke("Downloading FW data...");
 
             // Example with 1500 bytes: bytes 0–699 and 700–1399 go with header markers; at pos
-            // 1400, 1400+700 > 1500, so bytes 1400–1499 go with the EOF marker.
+            // 1400, 1400+700 >= 1500, so bytes 1400–1499 go with the EOF marker (with 1400 bytes,
+            // bytes 700–1399 do).
             int pos = 0;
             while (pos < _MAS02FileData.Length)
             {
@@ -242,7 +244,7 @@ namespace SyvaZo.Extensions
                 }
 
                 StringBuilder sb = new StringBuilder();
-                if (pos + MAS02PacketSize > _MAS02FileData.Length)
+                if (pos + MAS02PacketSize >= _MAS02FileData.Length)
                 {
                     // Include the EOF mark for the last packet
                     sb.Append(MAS02EOF);
@@ -475,18 +477,18 @@ namespace SyvaZo.Extensions
         }
 
         /// <summary>
-        /// Reconnects to the same address with up to 19 pings, 100 ms apart (i from 2 to 20); it
-        /// connects whether or not a ping answered.
+        /// Reconnects to the BOOT address 172.1.1.101:50000 after up to 19 pings, 100 ms apart (i
+        /// from 2 to 20); it connects whether or not a ping answered.
         /// </summary>
         private bool ReconnectEthernetInBoot()
         {
             _API.Disconnect();
             ConnectionData connectData = _ConnectionData.Clone();
-            connectData.ET_IP_1 = _ConnectionData.ET_IP_1;
-            connectData.ET_IP_2 = _ConnectionData.ET_IP_2;
-            connectData.ET_IP_3 = _ConnectionData.ET_IP_3;
-            connectData.ET_IP_4 = _ConnectionData.ET_IP_4;
-            connectData.ET_Port = _ConnectionData.ET_Port;
+            connectData.ET_IP_1 = 172;
+            connectData.ET_IP_2 = 1;
+            connectData.ET_IP_3 = 1;
+            connectData.ET_IP_4 = 101;
+            connectData.ET_Port = 50000;
 
             int retry = 20;
             OnStatus?.Invoke("Reconnecting TCP/IP...");
@@ -531,10 +533,12 @@ namespace SyvaZo.Extensions
 
         /// <summary>
         /// Checks the channel preconditions, opens the connection, then validates the firmware info
-        /// and reads the file; any exception ends the process through EndProcess and returns false.
+        /// and reads the file; any exception ends the process through EndProcess and returns false,
+        /// after disconnecting if the connection was opened here.
         /// </summary>
         private bool ValidateDataAndConnect()
         {
+            bool connected = false;
             try
             {
                 // The method opens its own connection from _ConnectionData, so an existing
@@ -571,6 +575,7 @@ namespace SyvaZo.Extensions
                 ConnectResult connResult = _API.ConnectSilent(_ConnectionData);
                 if (connResult != ConnectResult.Success)
                     throw new Exception($"Open connection failed: {connResult}");
+                connected = true;
 
                 _VerifySingleAACommClient.SendQuerySync(_API);
 
@@ -583,6 +588,8 @@ namespace SyvaZo.Extensions
             }
             catch (Exception ex)
             {
+                if (connected)
+                    _API.Disconnect();
                 EndProcess(ex.Message);
                 return false;
             }

@@ -44,8 +44,8 @@ public class SyvaZoDownloadFW {
     /// password, and SendPassword skips its reply check.
     /// </summary>
     private bool _ForceCAN_BootOver64;
-    private SyvaZoFwInfo _FwInfo;
-    private SyvaZoFwInfo.Targets _Target;
+    private AACommFwInfo _FwInfo;
+    private AACommFwInfo.Targets _Target;
     private readonly AACommVerifySingleClient _VerifySingleSyvaZoClient = new();
 
     public Action<string> OnStatus {get;set;}
@@ -64,8 +64,8 @@ public class SyvaZoDownloadFW {
     /// </summary>
     private string DlFwCommand {
         get {
-            if (_FwInfo?.Target == SyvaZoFwInfo.Targets.EC_CM)  return "ADownloadCM";
-            if (_FwInfo?.Target == SyvaZoFwInfo.Targets.EC_ESI) return "ADownloadESI";
+            if (_FwInfo?.Target == AACommFwInfo.Targets.EC_CM)  return "ADownloadCM";
+            if (_FwInfo?.Target == AACommFwInfo.Targets.EC_ESI) return "ADownloadESI";
             return "ADownloadFW";
         }
     }
@@ -89,12 +89,12 @@ public class SyvaZoDownloadFW {
     /// StartDownloading. Any exception is reported as "Error: " plus its message through
     /// OnProcessEnded on a separate task, so the callback never runs on the caller's thread.
     /// </summary>
-    public void StartDownloadingSafe(CommAPI api, ConnectionData connData, string fwDataFile, string verFile, string password, bool verifyCurrentRatings, SyvaZoFwInfo.Targets target = SyvaZoFwInfo.Targets.Legacy) {
+    public void StartDownloadingSafe(CommAPI api, ConnectionData connData, string fwDataFile, string verFile, string password, bool verifyCurrentRatings, AACommFwInfo.Targets target = AACommFwInfo.Targets.Legacy) {
         try {
             if (api         == null) throw new ArgumentException("Invalid input argument: CommAPI");
             if (connData    == null) throw new ArgumentException("Invalid input argument: ConnectionData");
             if (password    == null) throw new ArgumentException("Invalid input argument: Password");
-            var fwInfo = new SyvaZoFwInfo(fwDataFile, connData);
+            var fwInfo = new AACommFwInfo(fwDataFile, connData);
             fwInfo.ValidateFwFiles(connData, verFile);
             if (verifyCurrentRatings) fwInfo.VerifyCurrents(api, connData);
             StartDownloading(api, connData, fwDataFile, password, target);
@@ -104,7 +104,7 @@ public class SyvaZoDownloadFW {
         }
     }
 
-    public void StartDownloading(CommAPI api, ConnectionData connData, string fwDataFile, string password, SyvaZoFwInfo.Targets target = SyvaZoFwInfo.Targets.Legacy) {
+    public void StartDownloading(CommAPI api, ConnectionData connData, string fwDataFile, string password, AACommFwInfo.Targets target = AACommFwInfo.Targets.Legacy) {
         if (_InProcess) {
             new Task(() => { OnProcessEnded?.Invoke("FW Download is already in progress!"); }).Start();
             return;
@@ -194,10 +194,10 @@ public class SyvaZoDownloadFW {
 
             //first two bytes determine if it's midle or the last data packet
             var msgText = new StringBuilder();
-            // When fewer than 700 bytes remain, the packet carries two 0xFFFF markers; otherwise
-            // it carries two zero chars. For 1500 bytes, the packets at 0 and 700 get zero
-            // markers, and the one at 1400 carries 100 bytes with EOF markers.
-            if (i + MAS02PacketSize > _MAS02FileData.Length) {
+            // When at most 700 bytes remain, the packet carries two 0xFFFF markers; otherwise it
+            // carries two zero chars. For 1500 bytes, the packets at 0 and 700 get zero markers,
+            // and the one at 1400 carries 100 bytes with EOF markers.
+            if (i + MAS02PacketSize >= _MAS02FileData.Length) {
                 msgText.Append(MAS02EOF);
                 msgText.Append(MAS02EOF);
             }
@@ -365,18 +365,18 @@ public class SyvaZoDownloadFW {
         _API.Disconnect();
 
         var csData = _ConnectionData.Clone();
-        csData.ET_IP_1  = _ConnectionData.ET_IP_1;
-        csData.ET_IP_2  = _ConnectionData.ET_IP_2;
-        csData.ET_IP_3  = _ConnectionData.ET_IP_3;
-        csData.ET_IP_4  = _ConnectionData.ET_IP_4;
-        csData.ET_Port  = _ConnectionData.ET_Port;
+        csData.ET_IP_1  = 172;
+        csData.ET_IP_2  = 1;
+        csData.ET_IP_3  = 1;
+        csData.ET_IP_4  = 101;
+        csData.ET_Port  = 50000;
 
         var statusBase = "Reconnecting TCP/IP...";
         OnStatus?.Invoke(statusBase);
 
         var ip = IPAddress.Parse(csData.ET_IP_Str);
         const int MAX_TRIES = 20;
-        // Pings the saved IP up to 19 times, 100 ms apart, and stops at the first reply. The
+        // Pings the BOOT IP up to 19 times, 100 ms apart, and stops at the first reply. The
         // connect below is tried even when no ping answered, and the attempt numbers shown start
         // at 2.
         for (var i = 2; i <= MAX_TRIES; i++) {
@@ -396,7 +396,7 @@ public class SyvaZoDownloadFW {
         // Post-increment: the line at the current index is taken and the index moves past it.
         sb.Append(_FileLines[_FileCurrentLineIndex++]);
         if (_ConnectionData.CommChannelType == ChannelType.Ethernet && _EthernetBulkSupported) {
-            if (_FwInfo?.Target != SyvaZoFwInfo.Targets.EC_CM && _FwInfo?.Target != SyvaZoFwInfo.Targets.EC_ESI) {
+            if (_FwInfo?.Target != AACommFwInfo.Targets.EC_CM && _FwInfo?.Target != AACommFwInfo.Targets.EC_ESI) {
                 var maxBulkLines = Math.Min(_FileCurrentLineIndex + 9, _FileLines.Length);
                 while (_FileCurrentLineIndex < maxBulkLines) {
                     sb.Append(_FileLines[_FileCurrentLineIndex]);
@@ -409,9 +409,11 @@ public class SyvaZoDownloadFW {
 
     /// <summary>
     /// Runs the pre-download checks, then connects and loads _FwInfo and the file data. Any
-    /// exception ends the process with its message and returns false, without disconnecting.
+    /// exception ends the process with its message and returns false, after disconnecting if the
+    /// connection was opened here.
     /// </summary>
     private bool ValidateDataAndConnect() {
+        var connected = false;
         try {
             if (_API.IsConnected) throw new Exception("SyvaZo is connected. Disconnect, and try again.");
 
@@ -439,6 +441,7 @@ public class SyvaZoDownloadFW {
 
             var ret = _API.ConnectSilent(_ConnectionData);
             if (ret != ConnectResult.Success) throw new Exception($"Open connection failed: {ret}");
+            connected = true;
 
             _VerifySingleSyvaZoClient.SendQuerySync(_API);
             ValidateFwInfo();
@@ -446,6 +449,7 @@ public class SyvaZoDownloadFW {
             return true;
         }
         catch (Exception ex) {
+            if (connected) _API.Disconnect();
             EndProcess(ex.Message);
             return false;
         }
@@ -461,7 +465,7 @@ public class SyvaZoDownloadFW {
             if (_ConnectionData.IsAGM800) {
                 _MAS02FileData = System.IO.File.ReadAllBytes(_FilePath);
             }
-            else if (_FwInfo.Target == SyvaZoFwInfo.Targets.EC_ESI) {
+            else if (_FwInfo?.Target == AACommFwInfo.Targets.EC_ESI) {
                 _FileLines = _FwInfo.Convert_ESI_BinToHex(_FilePath).ToArray();
             }
             else {
@@ -479,7 +483,7 @@ public class SyvaZoDownloadFW {
     /// </summary>
     private void ValidateFwInfo() {
         try {
-            _FwInfo = new SyvaZoFwInfo(_FilePath, _ConnectionData);
+            _FwInfo = new AACommFwInfo(_FilePath, _ConnectionData);
         }
         catch(Exception ex) {
             if (IsEC)
