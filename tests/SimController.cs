@@ -50,9 +50,10 @@ namespace Robotics.Tests
 
         /// <summary>
         /// Writes the .par and the About cache. Up to 29 identity items the firmware is the legacy
-        /// 1.234; from 30 on it is 1.2.3, read from items 26 to 30. Extra lines go to the .par.
+        /// 1.234; from 30 on it is 1.2.3, read from items 26 to 30. Extra catalogue entries go to
+        /// the cache, extra lines to the .par.
         /// </summary>
-        public static void Write(int identityItems = 25, params string[] extraPar)
+        public static void Write(int identityItems = 25, string[] extraCatalogue = null, params string[] extraPar)
         {
             bool legacy = identityItems < 30;
             string[] catalogue =
@@ -60,6 +61,7 @@ namespace Robotics.Tests
                 $"<Message><CANCode>1</CANCode><Mnemonic>Identity</Mnemonic><ReadOnly>1</ReadOnly><IsArray>1</IsArray><MaxArrayIndex>{identityItems}</MaxArrayIndex><MinValue>-2147483648</MinValue><MaxValue>2147483647</MaxValue></Message>",
                 "<Message><CANCode>10</CANCode><Mnemonic>Pos</Mnemonic><AxisRelated>1</AxisRelated><MinValue>-1000000</MinValue><MaxValue>1000000</MaxValue></Message>",
             };
+            catalogue = catalogue.Concat(extraCatalogue ?? new string[0]).ToArray();
             var identity = Enumerable.Range(1, identityItems).Select(i => $"AIdentity[{i}]=" + (i switch
             {
                 1 => Type,

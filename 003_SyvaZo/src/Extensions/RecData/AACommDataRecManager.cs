@@ -77,7 +77,8 @@ namespace SyvaZo.Extensions.RecData
             {
                 // Validation sets _InProgress first, so any later throw inside this try reaches
                 // HandleError, which clears it again.
-                ValidatePreOperation(api, OnSendRecordingParams);
+                if (!ValidatePreOperation(api, OnSendRecordingParams))
+                    return;
 
                 if (recSetup == null)
                     throw new Exception("Invalid input argument: recSetup is null");
@@ -160,7 +161,8 @@ namespace SyvaZo.Extensions.RecData
         {
             try
             {
-                ValidatePreOperation(api, OnWaitForRecToEnd);
+                if (!ValidatePreOperation(api, OnWaitForRecToEnd))
+                    return;
 
                 _TimeoutMs = timeoutMs;
                 _ElapsedMs = 0;
@@ -182,7 +184,8 @@ namespace SyvaZo.Extensions.RecData
         {
             try
             {
-                ValidatePreOperation(api, null);
+                if (!ValidatePreOperation(api, null))
+                    return;
                 _Resolver = new RecParamsResolver(api);
                 api.Send(new SyvaZoMessage(RecUploadReplyReceived, $"A{_Resolver.RecUpload}"));
             }
@@ -196,7 +199,8 @@ namespace SyvaZo.Extensions.RecData
         {
             try
             {
-                ValidatePreOperation(api, invokeOnDone);
+                if (!ValidatePreOperation(api, invokeOnDone))
+                    return;
                 api.Send(new SyvaZoMessage(CommandReplyReceived, command));
             }
             catch (Exception exp)
@@ -301,19 +305,24 @@ namespace SyvaZo.Extensions.RecData
         }
 
         /// <summary>
-        /// Only one step may run at a time; a rejected call throws before _API and _InvokeOnDone
-        /// are replaced, so the running step keeps its own connection and callback.
+        /// Only one step may run at a time; a rejected call returns false before _API and
+        /// _InvokeOnDone are replaced, so the running step keeps its own connection and callback.
+        /// It reports through OnError alone, since HandleError would clear the running step's flag.
         /// </summary>
-        private void ValidatePreOperation(CommAPI api, Action invokeOnDone)
+        private bool ValidatePreOperation(CommAPI api, Action invokeOnDone)
         {
             if (_InProgress)
-                throw new Exception("Async operation in progress!");
+            {
+                new Task(() => OnError?.Invoke("Async operation in progress!")).Start();
+                return false;
+            }
 
             RecParamsResolver.ValidateAPI(api);
 
             _API = api;
             _InProgress = true;
             _InvokeOnDone = invokeOnDone;
+            return true;
         }
 
         /// <summary>

@@ -90,8 +90,9 @@ namespace SyvaZo.Extensions.RecData
         /// </summary>
         public Action<int> OnRecUploadNextProgress { get; set; }
         /// <summary>
-        /// Receives the text of every failure: an exception thrown during validation, an error
-        /// reported by the controller, or a status-wait timeout.
+        /// Receives the text of every failure: a call refused while another operation runs, an
+        /// exception thrown during validation, an error reported by the controller, or a
+        /// status-wait timeout.
         /// </summary>
         public Action<string> OnError { get; set; }
 
@@ -122,7 +123,8 @@ namespace SyvaZo.Extensions.RecData
                 // Must run first. It rejects a concurrent operation, stores the API used by the
                 // bulk send and the reply handlers, and marks the instance busy, so any later
                 // throw must clear the flag through HandleError.
-                ValidatePreOperation(api, OnSendRecordingParams);
+                if (!ValidatePreOperation(api, OnSendRecordingParams))
+                    return;
 
                 // Validate inputs
                 if (recSetup == null)
@@ -244,7 +246,8 @@ namespace SyvaZo.Extensions.RecData
         {
             try
             {
-                ValidatePreOperation(api, OnWaitForRecToEnd);
+                if (!ValidatePreOperation(api, OnWaitForRecToEnd))
+                    return;
 
                 // _ElapsedMs counts status replies in steps of IntervalMs, not wall-clock time.
                 // For example, timeoutMs 1000 makes the 20th reply report a timeout, and timeoutMs
@@ -277,7 +280,8 @@ namespace SyvaZo.Extensions.RecData
             {
                 // No completion action is stored, so success is signalled only through
                 // OnUploadRecData.
-                ValidatePreOperation(api, null);
+                if (!ValidatePreOperation(api, null))
+                    return;
 
                 _Resolver = new RecParamsResolver(api, _RecSysID);
 
@@ -304,7 +308,8 @@ namespace SyvaZo.Extensions.RecData
         {
             try
             {
-                ValidatePreOperation(api, null);
+                if (!ValidatePreOperation(api, null))
+                    return;
 
                 _Resolver = new RecParamsResolver(api, _RecSysID);
 
@@ -357,7 +362,8 @@ namespace SyvaZo.Extensions.RecData
             {
                 // Shared by start, force-trigger and stop. The stored action is raised when the
                 // single command's reply succeeds.
-                ValidatePreOperation(api, invokeOnDone);
+                if (!ValidatePreOperation(api, invokeOnDone))
+                    return;
 
                 api.Send(new SyvaZoMessage(CommandReplyReceived,
                                            command));
@@ -547,13 +553,15 @@ namespace SyvaZo.Extensions.RecData
         /// </summary>
         /// <param name="api">API instance</param>
         /// <param name="invokeOnDone">Action to invoke on complete</param>
-        private void ValidatePreOperation(CommAPI api, Action invokeOnDone)
+        private bool ValidatePreOperation(CommAPI api, Action invokeOnDone)
         {
             // Checked before anything is stored, so a rejected call leaves the running operation's
-            // API and callback in place.
+            // API and callback in place. It reports through OnError alone, from a thread pool task:
+            // HandleError would clear the running operation's busy flag.
             if (_InProgress)
             {
-                throw new Exception("Async operation in progress!");
+                Task.Run(() => OnError?.Invoke("Async operation in progress!"));
+                return false;
             }
 
             RecParamsResolver.ValidateAPI(api);
@@ -563,6 +571,7 @@ namespace SyvaZo.Extensions.RecData
             _API = api;
             _InProgress = true;
             _InvokeOnDone = invokeOnDone;
+            return true;
         }
 
         /// <summary>
