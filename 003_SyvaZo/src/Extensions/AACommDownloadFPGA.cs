@@ -72,6 +72,7 @@ namespace SyvaZo.Extensions
 
         public void StartDownloading(CommAPI api, ConnectionData connData, string fpgaDataFile, string verFile, string password)
         {
+            var connected = false;
             try
             {
                 // Runs before anything touches the connection, so a call made while a run is
@@ -89,6 +90,7 @@ namespace SyvaZo.Extensions
                 var res = api.Connect(connData, false);
                 if(res == ConnectResult.FailControllerInBootMode) throw new ArgumentException("FPGA download not supported in BOOT mode");
                 if (res != ConnectResult.Success) throw new ArgumentException(string.Format("Open connection failed: {0}", res));
+                connected = true;
 
                 var downFpga = api.MessagesContainer.GetDataFromMnemonic("DownloadFPGA");
                 if (downFpga == null || downFpga.Implemented == 0) throw new ArgumentException("FPGA download not supported by controller FW version " + api.IdentityContainer.Versions.FirmwareVersionStr);
@@ -119,6 +121,9 @@ namespace SyvaZo.Extensions
             }
             catch (Exception exc)
             {
+                // A start that fails after connecting closes the link again, so that the next
+                // start is not refused as connected.
+                if (connected) api.Disconnect();
                 // Start errors are reported on a separate task, so OnProcessEnded always fires
                 // asynchronously, even for argument errors.
                 var task = Task.Run(() => { OnProcessEnded?.Invoke(exc.Message); });
@@ -132,8 +137,9 @@ namespace SyvaZo.Extensions
 
         /// <summary>
         /// Shared with AACommDownloadFPGAEtherCat. Checks run in order and the first failure
-        /// throws; on Ethernet only the default IP is accepted, and the subnet check signals
-        /// failure by returning non-empty text.
+        /// throws; on Ethernet only the default IP is accepted, which the download reconnects to,
+        /// except for an EtherCAT product, whose download stays on its link; the subnet check
+        /// signals failure by returning non-empty text.
         /// </summary>
         internal static void Validate(bool inProcess, CommAPI api, ConnectionData connData, string password)
         {
@@ -161,7 +167,7 @@ namespace SyvaZo.Extensions
             {
                 throw new ArgumentException("FPGA download not supported for AGM800");
             }
-            if (connData.CommChannelType == ChannelType.Ethernet && connData.ET_IP_Str != ConnectionData.ET_IP_Default)
+            if (connData.CommChannelType == ChannelType.Ethernet && !connData.IsEC && connData.ET_IP_Str != ConnectionData.ET_IP_Default)
             {
                 throw new Exception("FPGA download is supported only over " + ConnectionData.ET_IP_Default + " IP address");
             }

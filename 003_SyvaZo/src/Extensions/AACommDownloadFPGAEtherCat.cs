@@ -30,6 +30,7 @@ namespace SyvaZo.Extensions
 
         public void StartDownloading(CommAPI api, ConnectionData connData, string password, byte[] binaryData)
         {
+            var connected = false;
             try
             {
                 AACommDownloadFPGA.Validate(_InProcess, api, connData, password);
@@ -53,6 +54,7 @@ namespace SyvaZo.Extensions
                 {
                     throw new ArgumentException(string.Format("Open connection failed: {0}", res));
                 }
+                connected = true;
 
                 _VerifySingleAACommClient.SendQuerySync(api);
                 _API = api;
@@ -68,6 +70,9 @@ namespace SyvaZo.Extensions
             }
             catch (Exception exc)
             {
+                // A start that fails after connecting closes the link again, so that the next
+                // start is not refused as connected.
+                if (connected) api.Disconnect();
                 // Start errors are reported on a separate task, so the caller always gets
                 // OnProcessEnded asynchronously.
                 var task = Task.Run(() => { OnProcessEnded?.Invoke(exc.Message); });

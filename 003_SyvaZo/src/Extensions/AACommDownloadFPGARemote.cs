@@ -4,7 +4,7 @@
  * a worker task. StartDownload reads the unit's device type and identity entries and compares them
  * with fpgaInfo; only when all match does it pass the image to DownloadFPGA in remote mode. Every
  * failure, start errors included, ends in EndProcess, which clears _InProgress, disconnects and
- * reports the text.
+ * reports the text; only a start refused while a download runs just reports.
  */
 using System;
 using System.Threading.Tasks;
@@ -68,6 +68,9 @@ namespace SyvaZo.Extensions
                     throw new ArgumentException(string.Format("Remote FPGA Download is not supported over selected connection type: {0}", connData.CommChannelType));
                 }
 
+                // Assigned before connecting, so that EndProcess closes the link of a start that
+                // fails after connecting.
+                _API = api;
                 var res = api.Connect(connData, false);
                 if (res == ConnectResult.FailControllerInBootMode)
                 {
@@ -79,15 +82,15 @@ namespace SyvaZo.Extensions
                 }
                 _VerifySingleAACommClient.SendQuerySync(api);
                 
-                _API = api;
                 _InProgress = true;
                 var task = Task.Run(() => StartDownload(fpgaInfo));
             }
             catch (Exception exc)
             {
                 // Unlike the other download classes, start errors here go through EndProcess, so
-                // any open connection is also closed.
-                var task = Task.Run(() => {EndProcess(exc.Message);});
+                // any open connection is also closed; a start refused while a download runs only
+                // reports, leaving that download alone.
+                var task = _InProgress ? Task.Run(() => { OnProcessEnded?.Invoke(exc.Message); }) : Task.Run(() => {EndProcess(exc.Message);});
             }
         }
 

@@ -175,7 +175,9 @@ namespace ZalmeVan.Comms
                 _bulkMessageFlag = true;
                 return false;
             }
-            if (message.StartsWith("@#EA:"))
+            // An internal (IA) body goes to the controller as ASCII too, as on the other
+            // channels; both prefixes are five characters long.
+            if (message.StartsWith("@#EA:") || message.StartsWith("@#IA:"))
             {
                 var realMessage = message.Substring("@#EA:".Length,
                     message.Length - "@#EA:".Length - 1);

@@ -221,8 +221,8 @@ namespace SyvaZo.InternalServices.RemoteDownloadFPGA
 
             for (var i = 0; i < _FileReader.FileSize; i += NumOfDataBytes)
             {
-                // Get returns 4 bytes, or fewer only for the last chunk of a file whose length is
-                // not a multiple of 4; such a chunk yields no words and an empty bulk string.
+                // Get returns 4 bytes, the last chunk of a file whose length is not a multiple of 4
+                // padded with zeros.
                 var original = _FileReader.Get(NumOfDataBytes, i);
 
                 var writeCommands = new byte[original.Length / 4][];

@@ -3,7 +3,7 @@
  */
 namespace SyvaZo.InternalServices.RemoteDownloadFPGA
 {
-    internal enum FlashSizes: int
+    public enum FlashSizes: int
     {
         Model4K = 1,
         Model8K = 2,
