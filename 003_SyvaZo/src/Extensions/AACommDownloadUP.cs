@@ -57,9 +57,9 @@ namespace SyvaZo.Extensions
             }
             catch(Exception ex)
             {
-                // Errors are reported on a pool thread; EndProcess also ends exclusive use, even
-                // when it was never started.
-                Task.Run(() => EndProcess(ex.Message));
+                // Errors are reported on a pool thread; exclusive use is not started yet, and a
+                // download already in process goes on.
+                Task.Run(() => OnProcessEnded?.Invoke(ex.Message));
             }
         }
 

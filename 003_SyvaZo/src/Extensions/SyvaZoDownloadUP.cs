@@ -3,8 +3,8 @@
  * checks the input and asks for exclusive communications; the callback waits for the send queue to
  * drain and then runs the transfer. The transfer uses binary mode when the controller lists
  * DownloadUPBin and text mode otherwise, sends the start command, then sends the prepared chunks
- * one by one. Every outcome passes through EndProcess, which releases exclusive comms and reports
- * an empty string on success.
+ * one by one. Every outcome of a started download passes through EndProcess, which releases
+ * exclusive comms and reports an empty string on success.
  */
 using System;
 using System.Collections.Generic;
@@ -47,8 +47,8 @@ public class SyvaZoDownloadUP {
         }
         catch (Exception e) {
             // Errors are reported on a separate task, so OnProcessEnded never runs inside this
-            // call.
-            new Task(() => { EndProcess(e.Message); }).Start();
+            // call; a download already in process goes on.
+            new Task(() => { OnProcessEnded?.Invoke(e.Message); }).Start();
         }
     }
 
