@@ -93,6 +93,29 @@ namespace Robotics.Tests
         }
 
         [Fact]
+        public void AnAllStatReplyIsParsedPerAxisAndGroup()
+        {
+            SimController.Write();
+            var api = new CommAPI();
+            Assert.Equal(ConnectResult.Success, api.Connect(new ConnectionData { Name = "Test", CommChannelType = ChannelType.Simulator }));
+            try
+            {
+                // Axes A and B, groups 0 (13 values) and 9 (2 values): 15 values an axis.
+                var reply = string.Join(",", Enumerable.Range(1, 30));
+                var all = new AllStatInterpreter(api).ParseAllStatData(3, 2, 1 | 1 << 9, reply);
+                Assert.True(all.IsParsedOK);
+                Assert.Equal((1, 3, 13, 15), (all.A.MotorOn, all.A.Pos, all.A.DInPort, all.A.BoardTemp));
+                Assert.Equal((16, 18, 30), (all.B.MotorOn, all.B.Pos, all.B.BoardTemp));
+
+                Assert.False(new AllStatInterpreter(api).ParseAllStatData(3, 2, 1 | 1 << 9, "1,2,3").IsParsedOK);
+            }
+            finally
+            {
+                SimController.AwaitChannelClosed(api.Disconnect);
+            }
+        }
+
+        [Fact]
         public void APushMessageIsParsed()
         {
             var raw = "1.1,1."u8.ToArray().Concat(new byte[] { 1, 0, 0, 0x10, 0, 5, 1, 0, 0, 0, 2, 0, 0, 0, 3, 2, 0, 0x68, 0x69 }).ToArray();
