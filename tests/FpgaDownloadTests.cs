@@ -266,12 +266,6 @@ namespace Robotics.Tests
     {
         public const string Identity = "<Message><CANCode>1</CANCode><Mnemonic>Identity</Mnemonic><ReadOnly>1</ReadOnly><IsArray>1</IsArray><MaxArrayIndex>22</MaxArrayIndex></Message>";
 
-        static Catalogue()
-        {
-            // SimController points HOME, and with it the Personal folder, at the tests' own.
-            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(SimController).TypeHandle);
-        }
-
         /// <summary>
         /// Writes Identity (22 items) and messages as the catalogue of the given type and legacy
         /// version; returns the identity items as Connect reads them: the type, the version, two
@@ -280,10 +274,7 @@ namespace Robotics.Tests
         public static Dictionary<string, string> Write(int type, int version, params string[] messages)
         {
             messages = messages.Prepend(Identity).ToArray();
-            var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "PCSuite", "ApplicationData", $"{type}", $"{version / 1000.0:F3}");
-            Directory.CreateDirectory(folder);
-            File.WriteAllText(Path.Combine(folder, "ControllerMessagesList.xml"),
-                              "<ControllerCommand><MessagesList>" + string.Concat(messages) + "</MessagesList></ControllerCommand>");
+            SimController.WriteAboutCache(type, $"{version / 1000.0:F3}", messages);
             return Enumerable.Range(1, 22).ToDictionary(i => $"AIdentity[{i}]", i => $"{i switch { 1 => type, 4 => version, 16 => 2, 21 => messages.Length, _ => 0 }}");
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -72,12 +73,20 @@ namespace Robotics.Tests
                 _ => 0
             }));
             File.WriteAllLines(Server.ParFile, identity.Concat(new[] { "APos=0" }).Concat(extraPar));
+            WriteAboutCache(Type, legacy ? "1.234" : "1.2.3", catalogue);
+        }
 
+        /// <summary>
+        /// Writes messages as the About cache that Connect loads for the controller type and
+        /// firmware version, under the tests' own Personal folder.
+        /// </summary>
+        public static void WriteAboutCache(int type, string version, IEnumerable<string> messages)
+        {
             var cacheFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "PCSuite", "ApplicationData",
-                                           $"{Type}", legacy ? "1.234" : "1.2.3");
+                                           $"{type}", version);
             Directory.CreateDirectory(cacheFolder);
             File.WriteAllText(Path.Combine(cacheFolder, "ControllerMessagesList.xml"),
-                              "<ControllerCommand><MessagesList>" + string.Concat(catalogue) + "</MessagesList></ControllerCommand>");
+                              "<ControllerCommand><MessagesList>" + string.Concat(messages) + "</MessagesList></ControllerCommand>");
         }
     }
 }

@@ -4,7 +4,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
 using SyvaZoLib::SyvaZo;
@@ -127,22 +126,12 @@ namespace Robotics.Tests
         public readonly ConcurrentDictionary<string, string> Table;
         public readonly CommAPI Api = new CommAPI();
 
-        static UserProgramController()
-        {
-            // SimController points HOME at the tests' own folder, where the About cache goes.
-            RuntimeHelpers.RunClassConstructor(typeof(SimController).TypeHandle);
-        }
-
         public UserProgramController(bool binary, Dictionary<string, string> table)
         {
             var catalogue = new List<string> { $"<Message><CANCode>1</CANCode><Mnemonic>Identity</Mnemonic><ReadOnly>1</ReadOnly><IsArray>1</IsArray><MaxArrayIndex>{IdentityItems}</MaxArrayIndex><MinValue>-2147483648</MinValue><MaxValue>2147483647</MaxValue></Message>" };
             if (binary)
                 catalogue.Add("<Message><CANCode>7</CANCode><Mnemonic>DownloadUPBin</Mnemonic><IsCommand>1</IsCommand></Message>");
-            var cache = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "PCSuite", "ApplicationData",
-                                     $"{SimController.Type}", $"{Firmware / 1000.0:F3}");
-            Directory.CreateDirectory(cache);
-            File.WriteAllText(Path.Combine(cache, "ControllerMessagesList.xml"),
-                              "<ControllerCommand><MessagesList>" + string.Concat(catalogue) + "</MessagesList></ControllerCommand>");
+            SimController.WriteAboutCache(SimController.Type, $"{Firmware / 1000.0:F3}", catalogue);
 
             Table = new ConcurrentDictionary<string, string>(table);
             Table["AProgStat[1]"] = "-1";
