@@ -159,6 +159,27 @@ namespace Robotics.Tests
         }
     
         /// <summary>
+        /// On Ethernet a bulk-ignore goes as one bulk, the unknown item as DoNothing, and the
+        /// item's reply slot holds its error. It used to go as a plain command of its first item.
+        /// </summary>
+        [Fact]
+        public void ABulkIgnoreOverEthernetGoesAsOneBulkWithTheBadItemsErrorInItsSlot()
+        {
+            var messages = new[] { Catalogue.Message(10, "Pos"), Catalogue.Message(11, "DoNothing", "<IsCommand>1</IsCommand>") };
+            var table = Catalogue.Write(SimController.Type, 1234, messages);
+            table["APos"] = "100";
+            using (var controller = new CanCodedController(messages, table, new Dictionary<int, int[]>()))
+            {
+                var api = new CommAPI();
+                Assert.Equal(ConnectResult.Success, api.Connect(controller.Data(SimController.Type)));
+                var reply = api.SendReceive(new SyvaZoMessage("BMI:APos;AFoo;AIdentity[1]"));
+                Assert.Equal("APos;ADoNothing;AIdentity[1]", controller.Log.Last());
+                Assert.Equal("100>PC Suite: ERR 13>10>", reply.MsgReceived);
+                SimController.AwaitChannelClosed(api.Disconnect);
+            }
+        }
+
+        /// <summary>
         /// ShutDownForce makes the window end its process, which closes every client's socket;
         /// the test, which can't end its process, closes them as the process would.
         /// </summary>

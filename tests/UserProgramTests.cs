@@ -59,6 +59,34 @@ namespace Robotics.Tests
             }
         }
 
+        /// <summary>
+        /// On Ethernet each line goes as its text. It used to be dropped by the server, whose
+        /// timeout closed the channel.
+        /// </summary>
+        [Fact]
+        public void ATextProgramGoesLineByLineOverEthernet()
+        {
+            var messages = new[] { Catalogue.Message(6, "DownloadUProg", "<IsCommand>1</IsCommand>") };
+            var table = Catalogue.Write(SimController.Type, 1234, messages);
+            foreach (var accepted in new[] { "StartExclusiveComms", "Main:", "XSP=1", "#123", "StopExclusiveComms" })
+                table[accepted] = "OK";
+            GC.KeepAlive(Server.Model);
+            using (var controller = new CanCodedController(messages, table, new Dictionary<int, int[]>()))
+            {
+                var api = new CommAPI();
+                Assert.Equal(ConnectResult.Success, api.Connect(controller.Data(SimController.Type)));
+                var download = new AACommDownloadUP();
+                var ended = Ends(e => download.OnProcessEnded = e);
+                download.DownloadUserProgram(api, ProgramFile("Main:\nXSP=1\n"));
+                Assert.True(ended.TryTake(out var status, 10000));
+                Assert.Equal("", status);
+                Assert.True(SpinWait.SpinUntil(() => api.IsQueueEmpty, 5000));
+                Assert.Equal(new[] { "StartExclusiveComms", "ADownloadUProg", "Main:", "XSP=1", "#123", "StopExclusiveComms" },
+                             controller.Log.SkipWhile(l => l != "StartExclusiveComms"));
+                SimController.AwaitChannelClosed(api.Disconnect);
+            }
+        }
+
         [Fact]
         public void ABinaryProgramForAnotherFirmwareIsRefused()
         {

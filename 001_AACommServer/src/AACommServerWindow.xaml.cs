@@ -227,11 +227,11 @@ public partial class AACommServerWnd : INotifyPropertyChanged
         entry.Index = NumOfLoggedMsgs+1;
         Dispatcher.Invoke(DispatcherPriority.Normal, (Action) (() => {
             LogEntries.Add(entry);
-            // The count reaches 100000, so entries 99000 to 99999 are kept and the count drops to
-            // 1000.
+            // The count (replies) reaches 100000, so the newest 1000 entries (requests and replies)
+            // are kept and the count drops to 1000.
             if (NumOfLoggedMsgs >= 100000) {
                 var newItems = new ObservableCollection<LogEntry>();
-                for (int i = NumOfLoggedMsgs - 1000; i < NumOfLoggedMsgs; i++) {
+                for (int i = LogEntries.Count - 1000; i < LogEntries.Count; i++) {
                     newItems.Add(LogEntries[i]);
                 }
 

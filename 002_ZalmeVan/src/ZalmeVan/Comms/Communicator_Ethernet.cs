@@ -54,8 +54,8 @@ namespace ZalmeVan.Comms
                 return;
             if (message.StartsWith("@#"))
             {
-                // Special commands are sent directly; "@#BM:" returns false so the text continues
-                // as a bulk message.
+                // Special commands are sent directly; "@#BM:" and "@#BMI:" return false so the text
+                // continues as a bulk message.
                 if (HandleSpecialMessages(message))
                     return;
                 if (message.StartsWith("@#CT:"))
@@ -135,10 +135,11 @@ namespace ZalmeVan.Comms
                     realMessage = realMessage.Remove(0, "@#".Length);
                 return _comm.Send(CommCommons.GetBytes(realMessage));
             }
-            if (message.StartsWith("@#BUP:"))
+            // A binary or text user program chunk goes as its payload.
+            if (message.StartsWith("@#BUP:") || message.StartsWith("@#UP:"))
             {
-                var realMessage = message.Substring("@#BUP:".Length,
-                    message.Length - "@#BUP:".Length - 1);
+                var prefixLength = message.IndexOf(':') + 1;
+                var realMessage = message.Substring(prefixLength, message.Length - prefixLength - 1);
                 return _comm.Send(CommCommons.GetBytes(realMessage));
             }
             if (message.StartsWith("@#SBC:"))
@@ -170,7 +171,7 @@ namespace ZalmeVan.Comms
                 }
                 return _comm.Send(allBytes);
             }
-            if (message.StartsWith("@#BM:"))
+            if (message.StartsWith("@#BM:") || message.StartsWith("@#BMI:"))
             {
                 _bulkMessageFlag = true;
                 return false;
