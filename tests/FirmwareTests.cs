@@ -106,6 +106,46 @@ namespace Robotics.Tests
             }
         }
 
+        /// <summary>
+        /// Over Ethernet, at the default address set here to this machine, the command and the
+        /// password are sent again after the reconnect in BOOT at port 50000, where the controller
+        /// listens too, and the lines follow, ten to a message; a controller outside the default
+        /// subnet is refused.
+        /// </summary>
+        [Fact]
+        public void AACommDownloadFWReconnectsOverEthernetAtTheDefaultAddress()
+        {
+            var messages = new[] { Catalogue.Message(4, "DownloadFW", "<IsCommand>1</IsCommand>") };
+            var table = Replies(new[] { string.Concat(LegacyLines) }, ("IsSingleChannelUser", "True"), ("secret", "OK"));
+            var (fwFile, _) = WriteFiles(LegacyLines);
+            var defaultIp = ConnectionData.ET_IP_Default;
+            ConnectionData.ET_IP_Default = "127.0.0.1";
+            try
+            {
+                using (var controller = new CanCodedController(messages, table, new Dictionary<int, int[]>()))
+                using (var boot = new CanCodedController(messages, table, new Dictionary<int, int[]>(), 50000))
+                {
+                    var download = new AACommDownloadFW { OnProcessEnded = _Ended.Add };
+                    SimController.AwaitChannelClosed(() =>
+                    {
+                        download.StartDownloading(new CommAPI(), controller.Data(Agd155), fwFile, "secret");
+                        Assert.Equal("", Ended());
+                    }, 2);
+                    Assert.Equal(new[] { "IsSingleChannelUser", "AIdentity[17]", "AIdentity[1]", "ADownloadFW", "secret" }, controller.Log);
+                    Assert.Equal(new[] { "ADownloadFW", "secret", string.Concat(LegacyLines) }, boot.Log);
+
+                    var outside = controller.Data(Agd155);
+                    outside.ET_IP_3 = 1;
+                    download.StartDownloading(new CommAPI(), outside, fwFile, "secret");
+                    Assert.StartsWith("FW Download is only allowed over '127.0.0' subnet.", Ended());
+                }
+            }
+            finally
+            {
+                ConnectionData.ET_IP_Default = defaultIp;
+            }
+        }
+
         [Fact]
         public void AFileForAnotherControllerTypeIsRefused()
         {

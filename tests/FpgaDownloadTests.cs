@@ -27,6 +27,7 @@ namespace Robotics.Tests
         private const string SingleUserRefused = "Other AAComm user(s) are connected to the Controller.\nOperation is not possible.\nPlease disconnect/close other AAComm users and retry.";
         private const string ArrayOf = "<IsArray>1</IsArray><MaxArrayIndex>{0}</MaxArrayIndex>";
         private const string Command = "<IsCommand>1</IsCommand>";
+        private static readonly string DownloadFpga = Catalogue.Message(20, "DownloadFPGA", Command + "<Implemented>1</Implemented>");
 
         /// <summary>
         /// The offline register access that the remote and the EtherCAT downloads share.
@@ -65,6 +66,35 @@ namespace Robotics.Tests
                 Assert.Equal("", RunToClose(() => job.StartDownloading(new CommAPI(), Rs232Data(controller), files.Data, files.Ver, "pwd")));
                 Assert.Equal(new[] { "@#IA:IsSingleChannelUser", "ADownloadFPGA", "pwd", "00000002", "00000004", "0010203040406", "1" },
                              controller.Requests.Select(r => Encoding.Latin1.GetString(r).TrimEnd('\r')).SkipWhile(r => !r.StartsWith("@#IA")));
+            }
+        }
+
+        /// <summary>
+        /// On Ethernet the download goes on at the default address, set here to this machine, at
+        /// port 50000, where the controller listens too.
+        /// </summary>
+        [Fact]
+        public void EthernetFpgaDownloadReconnectsAtTheDefaultAddress()
+        {
+            var files = FpgaFiles("");
+            var table = FpgaReplies();
+            table["IsSingleChannelUser"] = "True";
+            var defaultIp = ConnectionData.ET_IP_Default;
+            ConnectionData.ET_IP_Default = "127.0.0.1";
+            try
+            {
+                using (var controller = new CanCodedController(new[] { DownloadFpga }, table, new Dictionary<int, int[]>()))
+                using (var boot = new CanCodedController(new[] { DownloadFpga }, table, new Dictionary<int, int[]>(), 50000))
+                {
+                    var job = new AACommDownloadFPGA { OnProcessEnded = _Ended.Add };
+                    Assert.Equal("", RunToClose(() => job.StartDownloading(new CommAPI(), controller.Data(Rs232Type), files.Data, files.Ver, "pwd"), 2));
+                    Assert.Equal(new[] { "IsSingleChannelUser", "ADownloadFPGA", "pwd" }, controller.Log.SkipWhile(c => c != "IsSingleChannelUser"));
+                    Assert.Equal(new[] { "00000002", "00000004", "0010203040406", "1" }, boot.Log);
+                }
+            }
+            finally
+            {
+                ConnectionData.ET_IP_Default = defaultIp;
             }
         }
 
@@ -163,16 +193,16 @@ namespace Robotics.Tests
 
         /// <summary>
         /// Starts a job that connects and returns how it ended, once the server has also closed
-        /// its channel (a start may disconnect before it returns).
+        /// its channels (a start may disconnect before it returns).
         /// </summary>
-        private string RunToClose(Action start)
+        private string RunToClose(Action start, int channels = 1)
         {
             string status = null;
             SimController.AwaitChannelClosed(() =>
             {
                 start();
                 status = AwaitEnd();
-            });
+            }, channels);
             return status;
         }
 
@@ -240,19 +270,29 @@ namespace Robotics.Tests
             new ConnectionData { ControllerType = Rs232Type, CommChannelType = ChannelType.RS_232, Rs232_PortName = controller.PortName };
 
         /// <summary>
-        /// STAND-IN for a controller on RS-232 with boot firmware 1.013 whose catalogue has
-        /// DownloadFPGA; it answers each text from its table (ERR 99 for any other): the download's
-        /// password, sizes, the packet of the four data bytes and the end command are accepted.
+        /// The replies of a controller with boot firmware 1.013 whose catalogue has DownloadFPGA:
+        /// the download's password, sizes, the packet of the four data bytes and the end command
+        /// are accepted.
         /// </summary>
-        private static SerialController Rs232Controller()
+        private static Dictionary<string, string> FpgaReplies()
         {
-            var table = Catalogue.Write(Rs232Type, 1234, Catalogue.Message(20, "DownloadFPGA", Command + "<Implemented>1</Implemented>"));
+            var table = Catalogue.Write(Rs232Type, 1234, DownloadFpga);
             table["AIdentity[17]"] = "1013";
             foreach (var ok in new[] { "", "pwd", "00000002", "00000004", "0010203040406", "1" })
                 table[ok] = "OK";
-            table["@#IA:IsSingleChannelUser"] = "True";
             table["ADownloadFPGA"] = "PASSWORD:";
             table["AFwInfo"] = "ERR 13";
+            return table;
+        }
+
+        /// <summary>
+        /// STAND-IN for that controller on RS-232; it answers each text from its table (ERR 99 for
+        /// any other).
+        /// </summary>
+        private static SerialController Rs232Controller()
+        {
+            var table = FpgaReplies();
+            table["@#IA:IsSingleChannelUser"] = "True";
             return new SerialController(request =>
                 Encoding.Latin1.GetBytes((table.TryGetValue(Encoding.Latin1.GetString(request).TrimEnd('\r'), out var reply) ? reply : "ERR 99") + ">"));
         }
@@ -290,7 +330,7 @@ namespace Robotics.Tests
     /// command is 00 and its CAN bytes, a bulk 02 and per command its length and CAN bytes, an
     /// internal query its text and a NUL. Each command is decoded with the catalogue's codes back
     /// to its text, e.g. "BCIOfflineData[2]=776", and kept in Log (a bulk as one entry, its
-    /// commands joined by ';'). A read answers its value from the table, a read of
+    /// commands joined by ';'). A read answers its value (or text) from the table, a read of
     /// CIOfflineData[4] the next value of the register last addressed by CIOfflineData[2] (the
     /// last value repeats), a query its text from the table; anything else is answered OK.
     /// </summary>
@@ -303,13 +343,13 @@ namespace Robotics.Tests
         private readonly EthernetController _Controller;
         private int _Address;
 
-        public CanCodedController(IEnumerable<string> messages, Dictionary<string, string> table, Dictionary<int, int[]> registers)
+        public CanCodedController(IEnumerable<string> messages, Dictionary<string, string> table, Dictionary<int, int[]> registers, int port = 0)
         {
             _Codes = messages.Append(Catalogue.Identity).Select(XElement.Parse)
                              .ToDictionary(m => (int)m.Element("CANCode"), m => ((string)m.Element("Mnemonic"), m.Element("IsArray") != null));
             _Table = table;
             _Registers = registers.ToDictionary(r => r.Key, r => new Queue<int>(r.Value));
-            _Controller = new EthernetController(Answer);
+            _Controller = new EthernetController(Answer, port);
         }
 
         public ConnectionData Data(int type)
@@ -328,7 +368,7 @@ namespace Robotics.Tests
                 // Text replies of 8 bytes or more are read up to '>'.
                 var query = Encoding.Latin1.GetString(request).TrimEnd('\0');
                 Log.Enqueue(query);
-                return Encoding.Latin1.GetBytes((_Table[query] + ">").PadRight(8, '\0'));
+                return Text(_Table[query]);
             }
 
             var commands = new List<string>();
@@ -352,9 +392,11 @@ namespace Robotics.Tests
             if (command.EndsWith("CIOfflineData[4]") && _Registers.TryGetValue(_Address, out var values))
                 return Value(values.Count > 1 ? values.Dequeue() : values.Peek(), single);
             if (_Table.TryGetValue(command, out var value))
-                return Value(int.Parse(value), single);
+                return int.TryParse(value, out var number) ? Value(number, single) : Text(value);
             return single ? new byte[] { 0, (byte)'>' } : new byte[] { 2, 0 };
         }
+
+        private static byte[] Text(string reply) => Encoding.Latin1.GetBytes((reply + ">").PadRight(8, '\0'));
 
         private static byte[] Value(int value, bool single)
         {

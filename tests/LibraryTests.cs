@@ -2,6 +2,7 @@ extern alias SyvaZoLib;
 using System;
 using System.IO.Ports;
 using System.Linq;
+using System.Net;
 using SyvaZoLib::SyvaZo;
 using SyvaZoLib::SyvaZo.Services;
 using SyvaZoLib::SyvaZo.Services.ParamInfo;
@@ -167,12 +168,18 @@ namespace Robotics.Tests
             Assert.True(ProductTypes.IsEtherCAT(ProductTypes.AGD101_EC_ID));
         }
 
+        /// <summary>
+        /// A ping that fails (here, no route) used to throw: from a subnet scan's thread, which
+        /// ended the process.
+        /// </summary>
         [Fact]
         public void PortsAndAddressesAreLookedUpAsTheyRunHere()
         {
             Assert.Equal(SerialPort.GetPortNames().OrderBy(p => p), COMTools.GetFTDI_COMs(true).OrderBy(p => p));
             Assert.Empty(COMTools.GetFTDI_COMs());
             Assert.True(ARPTools.PingAddress("127.0.0.1"));
+            Assert.False(ARPTools.PingAddress(IPAddress.Parse("198.51.100.1")));
+            Assert.Contains(IPAddress.Loopback, ARPTools.GetSubnetActiveIPs("127.0.0"));
         }
     }
 }

@@ -200,16 +200,17 @@ namespace Robotics.Tests
     }
 
     /// <summary>
-    /// STAND-IN for a controller on Ethernet: a TcpListener on loopback that the ConnectionData
-    /// points at, taking the server's connection.
+    /// STAND-IN for a controller on Ethernet: a TcpListener on loopback, at a free port unless one
+    /// is given, that the ConnectionData points at, taking the server's connection.
     /// </summary>
     internal sealed class EthernetController : Controller
     {
-        private readonly TcpListener _Listener = new TcpListener(IPAddress.Loopback, 0);
+        private readonly TcpListener _Listener;
         private Socket _Socket;
 
-        public EthernetController(Func<byte[], byte[]> answer) : base(answer)
+        public EthernetController(Func<byte[], byte[]> answer, int port = 0) : base(answer)
         {
+            _Listener = new TcpListener(IPAddress.Loopback, port);
             _Listener.Start();
             Start();
         }

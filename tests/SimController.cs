@@ -28,19 +28,20 @@ namespace Robotics.Tests
 
         /// <summary>
         /// Runs act (a Disconnect, or a Connect that fails after the channel opened) and waits
-        /// until the server has closed the channel, which writes the .par back: the Close frame
-        /// may arrive after the next test's Open and .par otherwise.
+        /// until the server has closed the channel, or as many channels as act opens, which
+        /// writes the .par back: the Close frame may arrive after the next test's Open and .par
+        /// otherwise.
         /// </summary>
-        public static void AwaitChannelClosed(Action act)
+        public static void AwaitChannelClosed(Action act, int channels = 1)
         {
-            using (var closed = new ManualResetEventSlim())
+            using (var closed = new SemaphoreSlim(0))
             {
-                Action<SocketMessageData, int> onRemoved = (msg, users) => { if (users == 0) closed.Set(); };
+                Action<SocketMessageData, int> onRemoved = (msg, users) => { if (users == 0) closed.Release(); };
                 Server.Model.OnClientRemoved += onRemoved;
                 try
                 {
                     act();
-                    Assert.True(closed.Wait(5000));
+                    Assert.True(Enumerable.Range(0, channels).All(_ => closed.Wait(5000)));
                 }
                 finally
                 {

@@ -241,18 +241,15 @@ namespace SyvaZo.Extensions
                 if(res.IsError && !res.MsgReceived.Contains("!@#FATAL: "))
                     throw new Exception(ControllerErrorInterpreter.Instance.GetErrorDescriptionBySyvaZoEventArgs(res));
 
-                // After the start command on Ethernet, the link is rebuilt at a fixed address and
-                // port: disconnect, short pause, three pings, then a silent connect; a failed
+                // After the start command on Ethernet, the link is rebuilt at ET_IP_Default, port
+                // 50000: disconnect, short pause, three pings, then a silent connect; a failed
                 // connect aborts the run.
                 if (_ConnectionData.CommChannelType == ChannelType.Ethernet)
                 {
                     _API.Disconnect();
                     Thread.Sleep(100);
                     var dlIpConnData = _ConnectionData.Clone();
-                    dlIpConnData.ET_IP_1 = 172;
-                    dlIpConnData.ET_IP_2 = 1;
-                    dlIpConnData.ET_IP_3 = 1;
-                    dlIpConnData.ET_IP_4 = 101;
+                    dlIpConnData.SetET_IP_Default();
                     dlIpConnData.ET_Port = 50000;
                     var remoteIp = System.Net.IPAddress.Parse(dlIpConnData.ET_IP_Str);
                     ARPTools.PingAddress(remoteIp);

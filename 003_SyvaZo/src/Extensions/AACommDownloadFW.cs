@@ -477,17 +477,14 @@ namespace SyvaZo.Extensions
         }
 
         /// <summary>
-        /// Reconnects to the BOOT address 172.1.1.101:50000 after up to 19 pings, 100 ms apart (i
+        /// Reconnects to the BOOT address ET_IP_Default:50000 after up to 19 pings, 100 ms apart (i
         /// from 2 to 20); it connects whether or not a ping answered.
         /// </summary>
         private bool ReconnectEthernetInBoot()
         {
             _API.Disconnect();
             ConnectionData connectData = _ConnectionData.Clone();
-            connectData.ET_IP_1 = 172;
-            connectData.ET_IP_2 = 1;
-            connectData.ET_IP_3 = 1;
-            connectData.ET_IP_4 = 101;
+            connectData.SetET_IP_Default();
             connectData.ET_Port = 50000;
 
             int retry = 20;

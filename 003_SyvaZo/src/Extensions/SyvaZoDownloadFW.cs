@@ -365,10 +365,7 @@ public class SyvaZoDownloadFW {
         _API.Disconnect();
 
         var csData = _ConnectionData.Clone();
-        csData.ET_IP_1  = 172;
-        csData.ET_IP_2  = 1;
-        csData.ET_IP_3  = 1;
-        csData.ET_IP_4  = 101;
+        csData.SetET_IP_Default();
         csData.ET_Port  = 50000;
 
         var statusBase = "Reconnecting TCP/IP...";

@@ -166,15 +166,14 @@ namespace SyvaZo.InternalServices
         /// <summary>
         /// Returns an empty string when the download is allowed, otherwise the message to show.
         /// Only Ethernet connections to controllers that are neither AGM800 nor EC are checked.
-        /// Their first three IP fields must equal the fixed values.
+        /// Their first three IP fields must equal those of ET_IP_Default.
         /// </summary>
         internal static string IsSubnetValidForFwFpgaDL(ConnectionData cd)
         {
             // Download FW/FPGA to a controller may be very disruptive (due to broken FW) if Ethernet+very large timeout/Polling mode,
             // so only in the cases where we're sure it's a lower ETHERNET timeout - allow FW/FPGA download (otherwise - disallow!)
-            if (!cd.IsAGM800 && !cd.IsEC && cd.CommChannelType == ChannelType.Ethernet && (cd.ET_IP_1 != 172 ||
-                                                                                           cd.ET_IP_2 != 1 || 
-                                                                                           cd.ET_IP_3 != 1))
+            if (!cd.IsAGM800 && !cd.IsEC && cd.CommChannelType == ChannelType.Ethernet &&
+                !cd.ET_IP_Str.StartsWith(ConnectionData.ET_IP_DefaultSubnet + "."))
             {
                 return $"FW Download is only allowed over '{ConnectionData.ET_IP_DefaultSubnet}' subnet. " +
                         "Please modify the Ethernet adapter and controller settings accordingly, and retry the FW download.";

@@ -128,7 +128,8 @@ namespace SyvaZo.Services
         /// <summary>
         /// The four address bytes are packed into a UInt32 in the order GetAddressBytes returns
         /// them. Only DllNotFoundException switches to the ICMP fallback; any other exception
-        /// propagates to the caller.
+        /// propagates to the caller, but a fallback ping that fails (no route or no permission)
+        /// answers false, as one that is not answered.
         /// </summary>
         public static bool PingAddress(IPAddress deviceIP)
         {
@@ -143,7 +144,14 @@ namespace SyvaZo.Services
             catch(System.DllNotFoundException)
             {
                 Ping ping = new Ping();
-                return ping.Send(deviceIP).Status == IPStatus.Success; 
+                try
+                {
+                    return ping.Send(deviceIP).Status == IPStatus.Success;
+                }
+                catch (PingException)
+                {
+                    return false;
+                }
             }
         }
 

@@ -76,13 +76,29 @@ namespace SyvaZo.Services
         /// </summary>
         public string ET_IP_Str => $"{this.ET_IP_1}.{this.ET_IP_2}.{this.ET_IP_3}.{this.ET_IP_4}";
 
-        public static string ET_IP_Default => $"{172}.{1}.{1}.{101}";
+        /// <summary>
+        /// The address of a controller at delivery and in BOOT mode, which the firmware and FPGA
+        /// downloads reconnect to; a program may set another.
+        /// </summary>
+        public static string ET_IP_Default { get; set; } = "172.1.1.101";
 
         /// <summary>
         /// The default address without its last octet, in the same three-octet form that
         /// GetSubnetActiveIPs and the subnet prefix checks take.
         /// </summary>
-        public static string ET_IP_DefaultSubnet => $"{172}.{1}.{1}";
+        public static string ET_IP_DefaultSubnet => ET_IP_Default.Substring(0, ET_IP_Default.LastIndexOf('.'));
+
+        /// <summary>
+        /// Sets the four octet properties to ET_IP_Default.
+        /// </summary>
+        internal void SetET_IP_Default()
+        {
+            string[] ipar = ET_IP_Default.Split('.');
+            ET_IP_1 = int.Parse(ipar[0]);
+            ET_IP_2 = int.Parse(ipar[1]);
+            ET_IP_3 = int.Parse(ipar[2]);
+            ET_IP_4 = int.Parse(ipar[3]);
+        }
 
 
         #endregion
