@@ -10,6 +10,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using SyvaZoLib::SyvaZo;
 using SyvaZoLib::SyvaZo.Services;
+using SyvaZoLib::SyvaZo.Services.UserUnits;
 using SyvaZoLib::SyvaZo.Shared;
 using Xunit;
 using ZalmeVan;
@@ -112,7 +113,8 @@ namespace Robotics.Tests
     
         /// <summary>
         /// Over RS-232 the controller answers text: here the About reply, which becomes the
-        /// catalogue, and a user program's header, whose names the library then maps.
+        /// catalogue (OKMotorOn is read after the reserved field's bits), and a user program's
+        /// header, whose names the library then maps.
         /// </summary>
         [Fact]
         public void ConnectReadsTheAboutReplyAndTheUserProgramNames()
@@ -127,7 +129,7 @@ namespace Robotics.Tests
                 ["AFwInfo"] = "ERR 13",
                 ["AAbout"] = "About;CANCode,Mnemonic,MaxArrayIndex,MinValue,MaxValue,DefaultValue,ParamType,Attributes;x;" +
                              "bIsCommand,1,bReadOnly,1,bIsArray,1,bAxisRelated,1,bReserved,2,bOKMotorOn,1;Parameter Table;" +
-                             "1,Identity,80,-2147483648,2147483647,0,0,6;3,Pos,0,-1000000,1000000,0,0,8;Parameter Groups;Identification,1,Motion,3;end",
+                             "1,Identity,80,-2147483648,2147483647,0,0,6;3,Pos,0,-1000000,1000000,0,0,72;Parameter Groups;Identification,1,Motion,3;end",
                 ["AProgStat[1]"] = "1",
                 ["AProgInfo"] = "% 1234\r% 2024-01-01\r% prog.txt\r% 0\r% 56\r% 101\r% 149\r% 0\r" +
                                 "T001@000100N:Main$$\rF002@000200E#003N:OnEvt$\rVSpeed$$@UserVar[1]$\rVArr[2][3]$$@UserVar[10]$\r",
@@ -146,6 +148,7 @@ namespace Robotics.Tests
 
                 Assert.Equal(new[] { "Identity", "Pos" }, api.MessagesContainer.AllMnemonics);
                 Assert.True(api.MessagesContainer.GetDataFromMnemonic("Pos").IsAxisRelated);
+                Assert.False(api.MessagesContainer.GetDataFromMnemonic("Pos").OKMotorOn);
                 Assert.Equal(80, api.MessagesContainer.GetDataFromMnemonic("Identity").MaxArrayIndex);
                 Assert.True(File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal),
                                                      "PCSuite", "ApplicationData", "10", "1.234", "ControllerMessagesList.xml")));
@@ -177,6 +180,47 @@ namespace Robotics.Tests
                 Assert.Equal("100>PC Suite: ERR 13>10>", reply.MsgReceived);
                 SimController.AwaitChannelClosed(api.Disconnect);
             }
+        }
+
+        /// <summary>
+        /// Connect reads the Pos group's codes, then each motor axis's factor and unit text, over
+        /// Ethernet (type 5, whose motor axes are item 16); a write goes as one bulk. A factor the
+        /// library refuses (2.5 for an integer) sends nothing and keeps the stored units; it used
+        /// to count as written.
+        /// </summary>
+        [Fact]
+        public void UserUnitsAreReadAtConnectAndARefusedWriteKeepsThem()
+        {
+            var messages = new[]
+            {
+                Catalogue.Message(10, "Pos", "<AxisRelated>1</AxisRelated>"),
+                Catalogue.Message(20, "PosUnitGroup", "<IsArray>1</IsArray><MaxArrayIndex>2</MaxArrayIndex>"),
+                Catalogue.Message(21, "PosUnitFactor", "<AxisRelated>1</AxisRelated>"),
+                Catalogue.Message(22, "PosUnitUnits", "<IsArray>1</IsArray><MaxArrayIndex>2</MaxArrayIndex><AxisRelated>1</AxisRelated>"),
+            };
+            var table = Catalogue.Write(ProductTypes.AGD200_AGC300_ID, 1234, messages);
+            (table["APosUnitGroup[1]"], table["APosUnitGroup[2]"]) = ("10", "0");
+            foreach (var axis in "AB")
+                (table[$"{axis}PosUnitFactor"], table[$"{axis}PosUnitUnits[1]"], table[$"{axis}PosUnitUnits[2]"]) = ("1", "109", "0");
+            using (var controller = new CanCodedController(messages, table, new Dictionary<int, int[]>()))
+            {
+                var api = new CommAPI();
+                Assert.Equal(ConnectResult.Success, api.Connect(controller.Data(ProductTypes.AGD200_AGC300_ID)));
+                Assert.Equal((1.0, "m"), Units(api));
+
+                Assert.Equal(UUErrors.Success, api.MessagesContainer.TrySetUnitsSync(api, UUGroups.Pos, 'A', "cm", 2));
+                Assert.Equal("APosUnitFactor=2;APosUnitUnits[1]=99;APosUnitUnits[2]=109", controller.Log.Last());
+                Assert.Equal(UUErrors.ErrorWritingData, api.MessagesContainer.TrySetUnitsSync(api, UUGroups.Pos, 'A', "mm", 2.5));
+                Assert.Equal("APosUnitFactor=2;APosUnitUnits[1]=99;APosUnitUnits[2]=109", controller.Log.Last());
+                Assert.Equal((2.0, "cm"), Units(api));
+                SimController.AwaitChannelClosed(api.Disconnect);
+            }
+        }
+
+        private static (double, string) Units(CommAPI api)
+        {
+            var units = api.MessagesContainer.TryGetUserUnitsGroup(UUGroups.Pos).AxisUnits('A');
+            return (units.Factor, units.Units);
         }
 
         /// <summary>

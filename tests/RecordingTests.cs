@@ -33,22 +33,23 @@ namespace Robotics.Tests
                 _Controller.Table[command] = "OK";
             _Controller.Table["ARecStat"] = "4";
             _Controller.Table["ARecUpload"] = Upload;
-            Connect(new ConnectionData { Name = "Rec", CommChannelType = ChannelType.RS_232, Rs232_PortName = _Controller.PortName });
+            Connect(_Api, _Controller);
         }
 
         /// <summary>
         /// Connect's first probes wait 100 ms (ConnectHelper), which a loaded machine can miss: then
         /// the failed try's channel is closed and Connect is tried again.
         /// </summary>
-        private void Connect(ConnectionData conn)
+        private static void Connect(CommAPI api, RecController controller)
         {
+            var conn = new ConnectionData { Name = "Rec", CommChannelType = ChannelType.RS_232, Rs232_PortName = controller.PortName };
             using var closed = new SemaphoreSlim(0);
             Action<SocketMessageData, int> onRemoved = (_, users) => { if (users == 0) closed.Release(); };
             Server.Model.OnClientRemoved += onRemoved;
             try
             {
                 ConnectResult result;
-                for (int i = 0; (result = _Api.Connect(conn)) != ConnectResult.Success && i < 2; i++)
+                for (int i = 0; (result = api.Connect(conn)) != ConnectResult.Success && i < 2; i++)
                     Assert.True(closed.Wait(5000));
                 Assert.Equal(ConnectResult.Success, result);
             }
@@ -187,6 +188,30 @@ namespace Robotics.Tests
         }
 
         /// <summary>
+        /// Recording system 2 of a V3 recorder takes its own vectors, RecParamB; they used to go
+        /// to system 1's RecParamA beside system 2's length and gap.
+        /// </summary>
+        [Fact]
+        public void RecordingSystemTwoOfAV3RecorderGetsItsOwnVectors()
+        {
+            var api = new CommAPI();
+            using (var controller = new RecController(v3: true))
+            {
+                Connect(api, controller);
+                var manager = new SyvaZoDataRecManager(2);
+                var sent = new TaskCompletionSource<bool>();
+                manager.OnError = e => sent.TrySetException(new Exception(e));
+                manager.OnSendRecordingParams = () => sent.SetResult(true);
+                manager.SendRecordingParams(Setup(), api);
+                Assert.True(sent.Task.Wait(5000));
+                var commands = controller.Since("ARecParamB[1]=10").ToList();
+                Assert.Equal(new[] { "ARecParamB[1]=10", $"ARecParamB[2]={BPos}" }, commands.Take(2));
+                Assert.Equal(new[] { "ARecParamB[16]=0", "ARecLength[2]=200", "ARecGap[2]=8" }, commands.Skip(15).Take(3));
+                SimController.AwaitChannelClosed(api.Disconnect);
+            }
+        }
+
+        /// <summary>
         /// Two packets of a header and a value per parameter, then the reply's trailing token.
         /// </summary>
         [Fact]
@@ -223,18 +248,20 @@ namespace Robotics.Tests
         private string _Pending = "";
 
         /// <summary>
-        /// Two vectors (item 15, so the V1 layout) at 16000 samples a second (item 13).
+        /// Two vectors (item 15, so the V1 layout) at 16000 samples a second (item 13); with v3,
+        /// 16 vectors and RecDataB and RecTrigsLogic, the V3 layout of several recording systems.
         /// </summary>
-        public RecController()
+        public RecController(bool v3 = false)
         {
             SimController.Write(extraCatalogue: new[]
             {
                 "<Message><CANCode>20</CANCode><Mnemonic>RecTrigTyp</Mnemonic><MinValue>0</MinValue><MaxValue>5</MaxValue></Message>",
                 "<Message><CANCode>21</CANCode><Mnemonic>RecUploadNext</Mnemonic><IsArray>1</IsArray><MaxArrayIndex>2</MaxArrayIndex></Message>",
-            });
+            }.Concat(v3 ? new[] { "<Message><CANCode>22</CANCode><Mnemonic>RecDataB</Mnemonic></Message>",
+                                  "<Message><CANCode>23</CANCode><Mnemonic>RecTrigsLogic</Mnemonic></Message>" } : new string[0]).ToArray());
             foreach (var item in File.ReadAllLines(Server.ParFile).Select(line => line.Split('=')))
                 Table[item[0]] = item[1];
-            (Table["AIdentity[13]"], Table["AIdentity[15]"]) = ("16000", "2");
+            (Table["AIdentity[13]"], Table["AIdentity[15]"]) = ("16000", v3 ? "16" : "2");
             _Port = new SerialController(Answer);
         }
 

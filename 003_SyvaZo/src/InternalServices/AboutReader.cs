@@ -270,7 +270,9 @@ namespace SyvaZo.InternalServices
 
             byte startBit = 0;
             foreach(AttributeData attr in attributesHeader) {
+                // A reserved field writes no element but still takes its bits.
                 if (attr.Name.ToUpper().Contains("RESERVED")) {
+                    startBit += attr.NumberOfBits;
                     continue;
                 }
                 string name = attr.Name.TrimStart(new[] {'b'});

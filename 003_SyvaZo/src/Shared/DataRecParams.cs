@@ -32,7 +32,7 @@ namespace SyvaZo.Shared
         public const string RecStartS = "RecStart";
         public const string RecStopS = "RecStop";
 
-        public static List<string> ParamsToRecParamArray(List<string> recParams, CommAPI api)
+        public static List<string> ParamsToRecParamArray(List<string> recParams, CommAPI api, int recSysID = 1)
         {
             RecParamsResolver.ValidateAPI(api);
             if (recParams == null)
@@ -40,7 +40,8 @@ namespace SyvaZo.Shared
                 throw new Exception("Recording parameters container is null");
             }
 
-            var prm = new RecParamsResolver(api, 1);
+            // The given recording system's vectors: RecParamB for system 2 on an advanced header.
+            var prm = new RecParamsResolver(api, recSysID);
             var result = new List<string>();
 
             // One command is made per slot up to MaxNumOfRecVectors. Slots beyond the supplied

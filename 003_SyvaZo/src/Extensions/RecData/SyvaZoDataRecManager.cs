@@ -168,7 +168,7 @@ namespace SyvaZo.Extensions.RecData
                 _CommandsIndex = 0;
 
                 // Prepare the recording command list
-                _RecParams = DataRecParams.ParamsToRecParamArray(recSetup.ParamsToRecord, api);
+                _RecParams = DataRecParams.ParamsToRecParamArray(recSetup.ParamsToRecord, api, _RecSysID);
                 // The list order is: parameter commands, then length, then gap, then trigger
                 // commands. Length and gap entries are built as "A", the resolver's command name,
                 // "=" and the calculated value.

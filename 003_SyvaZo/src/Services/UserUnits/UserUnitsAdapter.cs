@@ -187,8 +187,9 @@ namespace SyvaZo.Services.UserUnits
             }
 
             var replies = api.SendReceive(new SyvaZoMessage(bulkMsg.ToString(), MessageType.BulkMessage, 2000)).MsgReceived.Split(CommCommons.BulkRxSplit, System.StringSplitOptions.RemoveEmptyEntries);
-            // If any reply is an error, the stored group keeps its old values.
-            if (replies.Any(p => p.StartsWith("ERR")))
+            // If any reply is an error, the controller's or the library's refusal of the bulk, the
+            // stored group keeps its old values.
+            if (replies.Any(p => p.StartsWith("ERR") || p.StartsWith("PC Suite: ERR")))
             {
                 return UUErrors.ErrorWritingData;
             }
