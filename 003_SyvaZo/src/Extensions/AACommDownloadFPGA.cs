@@ -249,7 +249,7 @@ namespace SyvaZo.Extensions
                     _API.Disconnect();
                     Thread.Sleep(100);
                     var dlIpConnData = _ConnectionData.Clone();
-                    dlIpConnData.SetET_IP_Default();
+                    dlIpConnData.SetET_IP(ConnectionData.ET_IP_Default);
                     dlIpConnData.ET_Port = 50000;
                     var remoteIp = System.Net.IPAddress.Parse(dlIpConnData.ET_IP_Str);
                     ARPTools.PingAddress(remoteIp);

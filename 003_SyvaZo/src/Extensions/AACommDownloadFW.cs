@@ -484,7 +484,7 @@ namespace SyvaZo.Extensions
         {
             _API.Disconnect();
             ConnectionData connectData = _ConnectionData.Clone();
-            connectData.SetET_IP_Default();
+            connectData.SetET_IP(ConnectionData.ET_IP_Default);
             connectData.ET_Port = 50000;
 
             int retry = 20;

@@ -365,7 +365,7 @@ public class SyvaZoDownloadFW {
         _API.Disconnect();
 
         var csData = _ConnectionData.Clone();
-        csData.SetET_IP_Default();
+        csData.SetET_IP(ConnectionData.ET_IP_Default);
         csData.ET_Port  = 50000;
 
         var statusBase = "Reconnecting TCP/IP...";

@@ -89,11 +89,12 @@ namespace SyvaZo.Services
         public static string ET_IP_DefaultSubnet => ET_IP_Default.Substring(0, ET_IP_Default.LastIndexOf('.'));
 
         /// <summary>
-        /// Sets the four octet properties to ET_IP_Default.
+        /// Sets the four octet properties from a dotted address; fewer than four parts makes the
+        /// indexing throw.
         /// </summary>
-        internal void SetET_IP_Default()
+        internal void SetET_IP(string ip)
         {
-            string[] ipar = ET_IP_Default.Split('.');
+            string[] ipar = ip.Split('.');
             ET_IP_1 = int.Parse(ipar[0]);
             ET_IP_2 = int.Parse(ipar[1]);
             ET_IP_3 = int.Parse(ipar[2]);
@@ -205,13 +206,7 @@ namespace SyvaZo.Services
                         //EthernetMessages
                         output.CommChannelType = ChannelType.Ethernet;
                         output.ET_Port = int.Parse(ar[2]);
-                        // The address field is split on dots into four octets; fewer than four
-                        // parts makes the indexing throw.
-                        string[] ipar = ar[3].Split('.');
-                        output.ET_IP_1 = int.Parse(ipar[0]);
-                        output.ET_IP_2 = int.Parse(ipar[1]);
-                        output.ET_IP_3 = int.Parse(ipar[2]);
-                        output.ET_IP_4 = int.Parse(ipar[3]);
+                        output.SetET_IP(ar[3]);
                     }
                     break;
                 default:
