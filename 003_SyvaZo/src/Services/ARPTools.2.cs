@@ -155,9 +155,10 @@ namespace SyvaZo.Services {
 
                 // This branch runs only when iphlpapi.dll cannot be loaded, and any other
                 // exception propagates to the caller.
-                Ping sender = new Ping();
-                PingReply reply = sender.Send(deviceIP);
-                return reply.Status == IPStatus.Success;
+                using (Ping sender = new Ping()) {
+                    PingReply reply = sender.Send(deviceIP);
+                    return reply.Status == IPStatus.Success;
+                }
             }
         }
     }

@@ -216,8 +216,8 @@ namespace SyvaZo.Services
             }
             catch (DllNotFoundException)
             {
-                Ping ping = new Ping();
-                return ping.Send(deviceIP).Status == IPStatus.Success;
+                using (Ping ping = new Ping())
+                    return ping.Send(deviceIP).Status == IPStatus.Success;
             }
         }
     }

@@ -143,7 +143,7 @@ namespace SyvaZo.Services
             }
             catch(System.DllNotFoundException)
             {
-                Ping ping = new Ping();
+                using (Ping ping = new Ping())
                 try
                 {
                     return ping.Send(deviceIP).Status == IPStatus.Success;

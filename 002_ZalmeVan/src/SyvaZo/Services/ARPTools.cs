@@ -171,9 +171,11 @@ namespace SyvaZo.Services
             }
             catch (DllNotFoundException )
             {
-                Ping ping = new Ping();
-                var reply = ping.Send(deviceIP);
-                return reply.Status == IPStatus.Success;
+                using (Ping ping = new Ping())
+                {
+                    var reply = ping.Send(deviceIP);
+                    return reply.Status == IPStatus.Success;
+                }
             }
         }
 
