@@ -349,7 +349,7 @@ namespace ZalmeVan
                     for (var i = UserProgramBinStr.Length; i < requestStr.Length; i++)
                         byteSubStr += $"{(byte)(requestStr[i])},";
 
-                    requestStr += " (BINARY: " + byteSubStr.TrimEnd(splitter) + ")";
+                    requestStr = UserProgramBinStr + " (BINARY: " + byteSubStr.TrimEnd(splitter) + ")";
                 }
             }
             else if (requestStr.StartsWith(CR_Char.ToString()))
