@@ -147,6 +147,11 @@ namespace ZalmeVan
                     return;
                 }
 
+                // The timer was restarted for a newer request, so this elapse belongs to an
+                // earlier one.
+                if (_Timer.Enabled)
+                    return;
+
                 OnFatalError($"Timeout ({_CurrentMessage.TimeoutMs} ms); Sent: {_CurrentMessage.RequestForLog}; To HW: {_ChannelKey}");
             }
         }
@@ -234,6 +239,14 @@ namespace ZalmeVan
                 {
                     // After the pause, an Ethernet channel gets a fresh communicator opened with
                     // the stored Open message.
+                    try
+                    {
+                        _Communicator.Close();
+                    }
+                    catch (Exception ex)
+                    {
+                        LogDebug("Error closing Communicator: " + ex.Message);
+                    }
                     _Communicator = new Communicator_Ethernet(OnMsgFromHW);
                     _Communicator.Open(_OpenMessage);
                 }
