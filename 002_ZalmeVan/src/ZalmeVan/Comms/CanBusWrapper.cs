@@ -100,6 +100,7 @@ namespace ZalmeVan.Comms
                 // only the message text is kept.
                 if (_CanHandle >= 0)
                     canlibCLSNET.Canlib.canClose(_CanHandle);
+                _CanHandle = -1;
                 throw new Exception(e.Message);
             }
         }
@@ -128,6 +129,7 @@ namespace ZalmeVan.Comms
             catch (Exception)
             {
             }
+            _CanHandle = -1;
         }
 
         /// <summary>
@@ -197,7 +199,7 @@ namespace ZalmeVan.Comms
             canlibCLSNET.Canlib.canGetErrorText(status, out tempString);
             return String.Format("{0}; Error code = {1}", tempString, status);
         }
-        private int _CanHandle;
+        private int _CanHandle = -1;
         private int _SendPortId;
 
     }
