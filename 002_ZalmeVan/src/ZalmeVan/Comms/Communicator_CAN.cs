@@ -24,6 +24,7 @@ namespace ZalmeVan.Comms
         private string _ContinuousReply; //only used for reference TC
 
         private bool _ApplyFWDelay;
+        private bool _ReceiverSubscribed;
         /// <summary>
         /// One 8-byte frame whose first byte becomes a carriage return in the constructor; it is
         /// sent with length 1 to end an upload.
@@ -84,11 +85,15 @@ namespace ZalmeVan.Comms
             }
 
 
-            // Subscribed on every Open, so opening twice delivers each frame batch to two readers.
-            _CanBusWrapper.MessageReceivedEvent += () =>
-                                                       {
-                                                           _CommunicatorCanReceiver.ReadOnce(_CanBusWrapper, ref _ContinuousReply);
-                                                       };
+            // Subscribed once per instance, so opening again keeps a single reader.
+            if (!_ReceiverSubscribed)
+            {
+                _ReceiverSubscribed = true;
+                _CanBusWrapper.MessageReceivedEvent += () =>
+                                                           {
+                                                               _CommunicatorCanReceiver.ReadOnce(_CanBusWrapper, ref _ContinuousReply);
+                                                           };
+            }
             _CanBusWrapper.InitCanChannel(connData.Data.CAN_Channel, baud, connData.Data.CAN_SendAddress);
         }
 
