@@ -70,11 +70,14 @@ namespace ZalmeVan.Comms
             // Every packet starts with a one-byte type: 0x00 for a normal command, 2 for a bulk
             // message.
             var preFixBytes = CommCommons.Combine(_bulkMessageFlag ? MsgTypeBM : MsgTypeNormal);
+            // Bulk mode lasts for one Send only, also one that returns early.
+            var isBulk = _bulkMessageFlag;
+            _bulkMessageFlag = false;
             var splittedMessage = message.Split(CommCommons.splitter, StringSplitOptions.RemoveEmptyEntries);
             var messageSplittedList = splittedMessage.ToList();
             if (messageSplittedList.Count < 3)
                 return;
-            if (!_bulkMessageFlag)
+            if (!isBulk)
             {
                 if (messageSplittedList.Count == 4)
                     messageSplittedList.RemoveAt(0);
@@ -120,8 +123,6 @@ namespace ZalmeVan.Comms
                     splittedMessage = splittedMessage.Skip(3).ToArray();
                 }
             }
-            // Bulk mode lasts for one Send only.
-            _bulkMessageFlag = false;
             _comm.Send(preFixBytes);
         }
 
