@@ -22,7 +22,15 @@ namespace ZalmeVan.Comms
 
             Socket sock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             // Connect the socket
-            sock.Connect(this.Server, port);
+            try
+            {
+                sock.Connect(this.Server, port);
+            }
+            catch
+            {
+                sock.Close();
+                throw;
+            }
 
             SetCommSocket(sock);
             sock.BeginReceive(_recvBuffer, 0, _recvBuffer.Length, SocketFlags.None, DoReceive, this);
