@@ -36,8 +36,14 @@ namespace ZalmeVan.Comms
 
             // Replies are expected back on the same port number the requests go to.
             IPEndPoint ep = new IPEndPoint(IPAddress.Parse(_IP), _Port);
-            txClient.Send(bytes, bytes.Length, ep);
-            txClient.Close();
+            try
+            {
+                txClient.Send(bytes, bytes.Length, ep);
+            }
+            finally
+            {
+                txClient.Close();
+            }
         }
 
         public void Stop()
