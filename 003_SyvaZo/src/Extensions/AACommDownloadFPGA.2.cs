@@ -62,6 +62,7 @@ namespace SyvaZo.Extensions
 		/// <param name="password">The FPGA download command password.</param>
 		public void StartDownloading(CommAPI api, ConnectionData connData, string fpgaDataFile, string verFile, string password)
 		{
+			bool connected = false;
 			try
 			{
 				// Any rejected input throws, so control goes to the catch and _InProcess stays
@@ -85,6 +86,7 @@ namespace SyvaZo.Extensions
 					throw new ArgumentException($"FPGA download not supported in BOOT mode");
 				if (res != ConnectResult.Success)
 					throw new ArgumentException($"Open connection failed: {res}");
+				connected = true;
 
 				SyvaZo.Services.MessageData md = api.MessagesContainer.GetDataFromMnemonic("DownloadFPGA");
 				if (md == null || md.Implemented == 0)
@@ -115,6 +117,8 @@ namespace SyvaZo.Extensions
 			}
 			catch (Exception exc)
 			{
+				if (connected)
+					api.Disconnect();
 				// Start-up errors are also delivered on a task, so callers see OnProcessEnded
 				// asynchronously on both paths.
 				Task tsk = new Task(() => OnProcessEnded?.Invoke(exc.Message));
