@@ -50,6 +50,7 @@ namespace SyvaZo.Extensions
         public void StartDownloading(CommAPI api, ConnectionData connData, string fpgaDataFile, string verFile, string password)
         {
 
+            bool connectedHere = false;
             try
             {
                 // _InProcess is cleared only by EndProcess, so a second call is rejected until the
@@ -89,6 +90,7 @@ namespace SyvaZo.Extensions
                     throw new ArgumentException("FPGA download not supported in BOOT mode");
                 if (connRes != ConnectResult.SUCCESS_Connected)
                     throw new ArgumentException($"Open connection failed: {connRes}");
+                connectedHere = true;
                 
                 //Verify that the mnemonic is implemented
                 var msgData = api.MessagesContainer.GetDataFromMnemonic("DownloadFPGA");
@@ -129,6 +131,8 @@ namespace SyvaZo.Extensions
             }
             catch (Exception ex)
             {
+                if (connectedHere && !_InProcess)
+                    api.Disconnect();
                 // Errors are reported on a separate task, so the callback fires after
                 // StartDownloading returns, just as it does for the success path.
                 Task task = new Task(() => (OnProcessEnded)?.Invoke(ex.Message) );
