@@ -3,7 +3,8 @@
  * connects on the caller's thread. A background task then reads the unit's device type and
  * identity values on the chosen port and compares them with fpgaInfo. Only after that does it pass
  * the image to DownloadFPGA in remote mode. Every outcome, including start-up failures, ends in
- * EndProcess, which clears the busy flag, disconnects and raises OnProcessEnded.
+ * EndProcess, which clears the busy flag, disconnects and raises OnProcessEnded. A call made while
+ * busy only raises OnProcessEnded.
  */
 using System;
 using SyvaZo.InternalServices.RemoteDownloadFPGA;
@@ -27,7 +28,12 @@ namespace SyvaZo.Extensions
 			try
 			{
 				if (_InProgress)
-					throw new ArgumentException("Remote FPGA Download is already in progress!");
+				{
+					string busy = "Remote FPGA Download is already in progress!";
+					new System.Threading.Tasks.Task(() => OnProcessEnded?.Invoke(busy)).Start();
+					return;
+				}
+				_API = null;
 				if (api == null)
 					throw new ArgumentException("Invalid input argument: CommAPI");
 				if (connData == null)
@@ -50,9 +56,9 @@ namespace SyvaZo.Extensions
 				if (res != ConnectResult.Success)
 					throw new ArgumentException($"Open connection failed: {res}");
 
+				_API = api;
 				_VerifySingleAACommClient.SendQuerySync(api);
 
-				_API = api;
 				_InProgress = true;
 				System.Threading.Tasks.Task tsk = new System.Threading.Tasks.Task(() => StartDownload(fpgaInfo));
 				tsk.Start();
