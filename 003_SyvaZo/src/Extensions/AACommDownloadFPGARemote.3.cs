@@ -27,7 +27,12 @@ namespace SyvaZo.Extensions
             try
             {
                 if (_InProgress)
-                    throw new ArgumentException("Remote FPGA Download is already in progress!");
+                {
+                    // Report without ending the running download.
+                    System.Threading.Tasks.Task.Run(() => OnProcessEnded?.Invoke("Remote FPGA Download is already in progress!"));
+                    return;
+                }
+                _API = null;
                 if (api == null)
                     throw new ArgumentException("Invalid input argument: CommAPI");
                 if (connData == null)
@@ -53,11 +58,12 @@ namespace SyvaZo.Extensions
                 if (connRes != ConnectResult.SUCCESS_Connected)
                     throw new ArgumentException($"Open connection failed: {connRes}");
 
+                _API = api;
+
                 //Double check that it's a single controller we are about to connect:
                 _VerifySingleAACommClient.SendQuerySync(api);
 
                 //Ready to download
-                _API = api;
                 _InProgress = true;
 
                 //Start a parallel thread to do the actual download and return to avoid blocking the calling thread (GUI)
