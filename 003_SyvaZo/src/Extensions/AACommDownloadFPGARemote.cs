@@ -38,6 +38,7 @@ namespace SyvaZo.Extensions
                 {
                     throw new ArgumentException("Remote FPGA Download is already in progress!");
                 }
+                _API = null;
                 if(api == null)
                 {
                     throw new ArgumentException("Invalid input argument: CommAPI");
