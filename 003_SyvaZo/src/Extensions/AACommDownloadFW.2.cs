@@ -270,7 +270,7 @@ namespace SyvaZo.Extensions
 				var sb = new StringBuilder();
 
 				//set flags
-				if (fileIndex + MAS02PacketSize > _MAS02FileData.Length)
+				if (fileIndex + MAS02PacketSize >= _MAS02FileData.Length)
 				{
 					//if it's the last packet we expect to have different flags
 					sb.Append(MAS02EOF);
@@ -600,6 +600,7 @@ namespace SyvaZo.Extensions
 		//return true if we can continue, or false if send/receive returned error
 		private bool ValidateDataAndConnect()
 		{
+			var connectedHere = false;
 			try
 			{
 				// The download opens its own connection, so an already open connection is refused.
@@ -641,6 +642,7 @@ namespace SyvaZo.Extensions
 					//Exceptions are not thrown in case of connection failure. Will return the status to the OnProcessEnded callback.
 					throw new Exception(string.Format("Open connection failed: {0}", connectResult));
 				}
+				connectedHere = true;
 
 				//verify if no other user connected to controller
 				_VerifySingleAACommClient.SendQuerySync(_API);
@@ -653,8 +655,12 @@ namespace SyvaZo.Extensions
 			}
 			catch (Exception ex)
 			{
-				// This ends without disconnecting, so a failure after ConnectSilent leaves the
-				// connection open.
+				// A connection opened here is closed again; a connection that was already open
+				// before this call is left untouched.
+				if (connectedHere)
+				{
+					_API.Disconnect();
+				}
 				EndProcess(ex.Message);
 				return false;
 			}
@@ -668,7 +674,7 @@ namespace SyvaZo.Extensions
 				{
 					_MAS02FileData = File.ReadAllBytes(_FilePath);
 				}
-				else if (_FwInfo.Target == AACommFwInfo.Targets.EC_ESI)
+				else if (_FwInfo != null && _FwInfo.Target == AACommFwInfo.Targets.EC_ESI)
 				{
 					// ESI firmware is binary and is turned into hex lines, so it goes through the
 					// line loop like other files.
