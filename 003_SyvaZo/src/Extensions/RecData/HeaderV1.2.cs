@@ -27,9 +27,9 @@ namespace SyvaZo.Extensions.RecData
         public override int RecTrigPosIdx => 25;
 
         /// <summary>
-        /// Slots 0 to 3 map to positions 19 to 22, and later slots jump ahead, e.g. slot 5 maps to
-        /// 31.
+        /// Slots 0 to 3 map to positions 19 to 22, and later slots skip 23 to 25, e.g. slot 4 maps
+        /// to 26.
         /// </summary>
-        public override int GetUserUnitsIndex(int i) => i < 4 ? 19 + i : 26 + i;
+        public override int GetUserUnitsIndex(int i) => i < 4 ? 19 + i : 22 + i;
     }
 }

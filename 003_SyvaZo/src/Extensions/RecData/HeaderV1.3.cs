@@ -37,13 +37,13 @@ namespace SyvaZo.Extensions.RecData
         public override int RecTrigPosIdx => 25;
 
         /// <summary>
-        /// User-unit slots are not contiguous here: for example i=3 maps to 22 and i=4 maps to 30.
+        /// User-unit slots are not contiguous here: for example i=3 maps to 22 and i=4 maps to 26.
         /// </summary>
         public override int GetUserUnitsIndex(int i)
         {
             if (i >= 4)
             {
-                return 26 + i;
+                return 22 + i;
             }
 
             return 19 + i;
