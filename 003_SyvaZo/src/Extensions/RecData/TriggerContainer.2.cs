@@ -6,6 +6,7 @@
 using SyvaZo.Services;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace SyvaZo.Extensions.RecData
 {
@@ -64,13 +65,13 @@ namespace SyvaZo.Extensions.RecData
             {
                 $"ARecTrigTyp{indexer}={Type}",
                 $"ARecTrigSrc{indexer}={SrcCCC}",
-                $"ARecTrigVal{indexer}={(resolver.DoubleSupported ? Value : (int)Value)}",
+                $"ARecTrigVal{indexer}={(resolver.DoubleSupported ? Value : (int)Value).ToString(CultureInfo.InvariantCulture)}",
                 $"ARecTrigMask{indexer}={Mask}"
             };
 
             // The upper value is sent only when the controller knows RecTrigsLogic.
             if (resolver.RecTrigValMaxSupported)
-                params2Send.Add($"ARecTrigValMax{indexer}={(resolver.DoubleSupported ? MaxValue : (int)MaxValue)}");
+                params2Send.Add($"ARecTrigValMax{indexer}={(resolver.DoubleSupported ? MaxValue : (int)MaxValue).ToString(CultureInfo.InvariantCulture)}");
 
             return params2Send;
         }

@@ -7,6 +7,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using SyvaZo.Services;
 using SyvaZo.Shared;
 
@@ -62,13 +63,13 @@ namespace SyvaZo.Extensions.RecData
             {
                 $"A{DataRecParams.RecTrigTypS}{idxStr}={Type}",
                 $"A{DataRecParams.RecTrigSrcS}{idxStr}={SrcCCC}",
-                $"A{DataRecParams.RecTrigValS}{idxStr}={(resolver.DoubleSupported ? Value : (int)Value)}",
+                $"A{DataRecParams.RecTrigValS}{idxStr}={(resolver.DoubleSupported ? Value : (int)Value).ToString(CultureInfo.InvariantCulture)}",
                 $"A{DataRecParams.RecTrigMaskS}{idxStr}={Mask}"
             };
             // The maximum value is sent only when the controller has the trigger-logic mnemonic;
             // otherwise MaxValue is dropped.
             if (resolver.RecTrigValMaxSupported)
-                returnList.Add($"A{DataRecParams.RecTrigValMaxS}{idxStr}={(resolver.DoubleSupported ? MaxValue : (int)MaxValue)}");
+                returnList.Add($"A{DataRecParams.RecTrigValMaxS}{idxStr}={(resolver.DoubleSupported ? MaxValue : (int)MaxValue).ToString(CultureInfo.InvariantCulture)}");
             return returnList;
         }
     }
