@@ -200,7 +200,7 @@ namespace SyvaZo.Extensions
 				throw new FormatException(string.Format("{0} Incompatible File Version {1} (expecting {2})", "Invalid binary User Program file format:", ver, _MinFileVersion));
 			}
 
-			if (_API.IdentityContainer.FirmwareVersionStr != fileVersion[1]) //not allow different FW Freezes per product compilation against a device running a different setting
+			if (_API.IdentityContainer.FirmwareVersionStr != fileVersion[1].Trim()) //not allow different FW Freezes per product compilation against a device running a different setting
 			{
 				throw new FormatException("Incompatible target firmware version:\nUser Program was compiled for FW v." + fileVersion[1] + "\nConnected controller is running FW v." + _API.IdentityContainer.FirmwareVersionStr + "\nPlease recompile the project to match the controller FW version.");
 			}

@@ -177,7 +177,7 @@ namespace SyvaZo.Extensions
                 throw new FormatException($"{"Invalid binary User Program file format:"} Incompatible File Version {fileVer} (expecting {_MinFileVersion})");
 
             // 2) Validate target FW version
-            if (_API.IdentityContainer.Versions.FirmwareVersionStr != lineFwVer[1])
+            if (_API.IdentityContainer.Versions.FirmwareVersionStr != lineFwVer[1].Trim())
                 throw new FormatException($"Incompatible target firmware version:\n" +
                     $"User Program was compiled for FW v.{lineFwVer[1]}\n" +
                     $"Connected controller is running FW v.{_API.IdentityContainer.Versions.FirmwareVersionStr}\n" +

@@ -131,8 +131,8 @@ public class SyvaZoDownloadUP {
         if (fileVersion < _MinFileVersion)
             throw new FormatException($"{ErrFrmtText}: Incompatible File Version {fileVersion} (expecting {_MinFileVersion})");
 
-        // The firmware string from the header must equal the controller's exactly.
-        if (_API.IdentityContainer.Versions.FirmwareVersionStr != strSplits2[1])
+        // The firmware string from the header, trimmed, must equal the controller's exactly.
+        if (_API.IdentityContainer.Versions.FirmwareVersionStr != strSplits2[1].Trim())
             throw new FormatException($"Incompatible target firmware version:" +
                 $"\nUser Program was compiled for FW v.{strSplits2[1]}" +
                 $"\nConnected controller is running FW v.{_API.IdentityContainer.Versions.FirmwareVersionStr}" +
