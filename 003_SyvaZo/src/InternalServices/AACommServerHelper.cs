@@ -76,11 +76,12 @@ namespace SyvaZo.InternalServices
         private static ConnectResult LocateAACommServer(out string aacsName)
         {
             aacsName = "AACommServer.exe";
-            RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\PCSuite");
-            if (key == null) {
-                return ConnectResult.AACS_ResolvePCSuiteDirMissing;
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\PCSuite")) {
+                if (key == null) {
+                    return ConnectResult.AACS_ResolvePCSuiteDirMissing;
+                }
+                aacsName = Path.Combine(key.GetValue("InstallPath").ToString(), aacsName);
             }
-            aacsName = Path.Combine(key.GetValue("InstallPath").ToString(), aacsName);
             if (!File.Exists(aacsName)) {
                 return ConnectResult.AACS_ResolveFileMissing;
             }
@@ -111,7 +112,7 @@ namespace SyvaZo.InternalServices
                 else {
                     prcInfo = new ProcessStartInfo {
                         FileName = "dotnet",
-                        Arguments = aaCommServerFile,
+                        Arguments = "\"" + aaCommServerFile + "\"",
                         UseShellExecute = false,
                         WorkingDirectory = Path.GetDirectoryName(aaCommServerFile),
                         CreateNoWindow = isMono

@@ -92,7 +92,7 @@ namespace SyvaZo.InternalServices
                     psi = new ProcessStartInfo
                     {
                         FileName = "dotnet",
-                        Arguments = aaCommServerFile,
+                        Arguments = "\"" + aaCommServerFile + "\"",
                         UseShellExecute = false,
                         WorkingDirectory = Path.GetDirectoryName(aaCommServerFile),
                         CreateNoWindow = !isWinPlatform,

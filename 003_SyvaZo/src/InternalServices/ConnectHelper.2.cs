@@ -291,7 +291,7 @@ namespace SyvaZo.InternalServices
 				processStartInfo = new System.Diagnostics.ProcessStartInfo
 				{
 					FileName = "dotnet",
-					Arguments = aaCommServerFile,
+					Arguments = "\"" + aaCommServerFile + "\"",
 					UseShellExecute = false,
 					WorkingDirectory = Path.GetDirectoryName(aaCommServerFile),
 					CreateNoWindow = true
