@@ -204,8 +204,8 @@ namespace SyvaZo.InternalServices
 			byte bitIndex = 0;
 			foreach (var atribute in _AttributesHeader)
 			{
-				// Reserved fields are skipped without advancing bitIndex, so they must hold no
-				// bits. Otherwise later fields would read shifted bits.
+				// Reserved fields are not written, but bitIndex still advances past their bits so
+				// later fields read the right bits.
 				if (!atribute.Name.ToUpper().Contains(@"RESERVED"))
 				{
 					// Leading 'b' characters are stripped from the name to form the element name.
@@ -220,6 +220,8 @@ namespace SyvaZo.InternalServices
 					bitIndex += atribute.NumberOfBits;
 					_MessagesFile.WriteEndElement();
 				}
+				else
+					bitIndex += atribute.NumberOfBits;
 			}
 		}
 
