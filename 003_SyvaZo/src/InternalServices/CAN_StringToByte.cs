@@ -236,7 +236,7 @@ namespace SyvaZo.InternalServices
                 // no value bytes.
                 if (msgData.IsFloat)
                 {
-                    if (val < float.MinValue || val > float.MaxValue)
+                    if (double.IsNaN(val) || val < float.MinValue || val > float.MaxValue)
                         throw new CanMessageHandler_Exception(ASSIGNED_VALUE_OUT_OF_32BIT);
 
                     ValidateMinMax(msgData, val);

@@ -228,7 +228,7 @@ namespace SyvaZo.InternalServices
                     // Floating point parameter should be converted to binary (32-bit int)
                     if (data.IsFloat) {
                         // Value out of range check as C# "lets you" assign any double value to float field?!? (it won't fit...)
-                        if (cVal < float.MinValue || cVal > float.MaxValue) {
+                        if (double.IsNaN(cVal) || cVal < float.MinValue || cVal > float.MaxValue) {
                             return new TokenResult(CanParseError.AssignedValueOutOfRange);
                         }
 
