@@ -146,9 +146,9 @@ namespace SyvaZo.InternalServices
 		{
 			canCode = ccc & 0x3FF;
 			axisIdx = (ccc & 0x7c00)>>10;
-			// The masked value is cast to int and then shifted arithmetically, so an index with
-			// bit 15 set comes out negative.
-			arrayIndex = (Int32)(ccc & 0xffff0000) >> 16;
+			// The masked value is shifted before the cast to int, so the index keeps its
+			// unsigned 16-bit value.
+			arrayIndex = (Int32)((ccc & 0xffff0000) >> 16);
 		}
 	}
 }
