@@ -245,7 +245,7 @@ namespace SyvaZo.InternalServices
         {
             canCode = ccc & 0x3FF;
             axisIdx = (ccc & 0x7C00) >> 10;
-            arrayIndex = (int)(ccc & 0xffff0000) >> 16;
+            arrayIndex = (int)((ccc & 0xffff0000) >> 16);
         }
     }
 }

@@ -173,7 +173,7 @@ namespace SyvaZo.InternalServices
             // Mask axis index (5 bits)
             axisIdx = (ccc & Convert.ToInt32("0111110000000000", 2)) >> 10;
             // Mask array index (16 bits)
-            arrayIndex = (int)(ccc & Convert.ToInt64("11111111111111110000000000000000", 2)) >> 16;
+            arrayIndex = (int)((ccc & Convert.ToInt64("11111111111111110000000000000000", 2)) >> 16);
         }
 
         internal static readonly char[] BulkTxSplit = new[] { ';' };
