@@ -414,7 +414,7 @@ namespace SyvaZo.InternalServices
             {
                 // The reply is split on '>', and each answer whose position has a recorded error
                 // is replaced by that error text.
-                var t = rx.TrimEnd(CommCommons.CR_Char).Split(CommCommons.RS232ReplyEndChar);
+                var t = rx.TrimEnd(CommCommons.CR_Char).TrimEnd(CommCommons.RS232ReplyEndChar).Split(CommCommons.RS232ReplyEndChar);
 
                 var sb = new StringBuilder();
 
