@@ -375,7 +375,7 @@ namespace SyvaZo.InternalServices
 			{
 				// Reply parts split on '>' map to bulk indexes, and the part for each ignored
 				// command is replaced with its conversion error.
-				string[] splitRx = rx.TrimEnd('\r').Split('>');
+				string[] splitRx = (rx.EndsWith(">\r") ? rx.Substring(0, rx.Length - 2) : rx.TrimEnd('\r')).Split('>');
 				StringBuilder rebuildRx = new StringBuilder();
 				for (int i = 0; i < splitRx.Length; i++)
 				{
