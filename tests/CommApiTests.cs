@@ -177,7 +177,7 @@ namespace Robotics.Tests
                 Assert.Equal(ConnectResult.Success, api.Connect(controller.Data(SimController.Type)));
                 var reply = api.SendReceive(new SyvaZoMessage("BMI:APos;AFoo;AIdentity[1]"));
                 Assert.Equal("APos;ADoNothing;AIdentity[1]", controller.Log.Last());
-                Assert.Equal("100>PC Suite: ERR 13>10>", reply.MsgReceived);
+                Assert.Equal("100>PC Suite: ERR 13>10", reply.MsgReceived);
                 SimController.AwaitChannelClosed(api.Disconnect);
             }
         }

@@ -443,7 +443,7 @@ namespace SyvaZo.InternalServices
                 // For a bulk-ignore, the reply is split into one segment per '>'. Segment i is
                 // replaced by the stored error when command i was a dummy, so for errors {1:"ERR
                 // 5"} the second segment becomes "ERR 5".
-                string[] rxs = rx.TrimEnd('\r').Split('>'); // eol is ">\r"
+                string[] rxs = (rx.EndsWith(">\r") ? rx.Substring(0, rx.Length - 2) : rx.TrimEnd('\r')).Split('>'); // eol is ">\r"
                 StringBuilder sb = new StringBuilder();
                 for (int i = 0; i < rxs.Length; i++)
                     sb.Append(_BulkIgnoreErrors.ContainsKey(i) ? _BulkIgnoreErrors[i] : rxs[i]).Append('>');
