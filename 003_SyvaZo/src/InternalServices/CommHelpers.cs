@@ -369,9 +369,9 @@ namespace SyvaZo.InternalServices
                 throw new Exception("Invalid 'attribute' data");
             }
 
-            // Reserved fields are skipped without advancing startBit, so the next named field
-            // begins where the last named one ended. With RW at 2 bits, Reserved at 3, Type at 4
-            // and a value of 13: RW = 13 & 3 = 1, then Type = (13 & 60) >> 2 = 3.
+            // Reserved fields are not written, but startBit still advances past their bits. With
+            // RW at 2 bits, Reserved at 3, Type at 4 and a value of 133: RW = 133 & 3 = 1, then
+            // Type = (133 & 480) >> 5 = 4.
             byte startBit = 0;
             foreach (var attributeHeader in attributesHeader)
             {
@@ -388,6 +388,8 @@ namespace SyvaZo.InternalServices
                     startBit += attributeHeader.NumberOfBits;
                     _MessagesFile.WriteEndElement();
                 }
+                else
+                    startBit += attributeHeader.NumberOfBits;
             }
         }
 

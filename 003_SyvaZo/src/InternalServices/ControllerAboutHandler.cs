@@ -262,10 +262,11 @@ namespace SyvaZo.InternalServices
 
             foreach (var ad in _AtributesHeader)
             {
-                // Reserved fields are skipped without adding their bits to the offset, so the
-                // later fields are read from lower bits.
+                // Reserved fields are not written, but their bits still count toward the
+                // offset of the later fields.
                 if (ad.Name.ToUpper().Contains("RESERVED"))
                 {
+                    atrAccumulatedBits += ad.NumberOfBits;
                     continue;
                 }
 
