@@ -29,6 +29,7 @@ namespace SyvaZo.InternalServices
 			}
 			catch (Exception)
 			{
+				_Socket.Close();
 				InitializeState = ConnectResult.FailSocketConnect;
 			}
 		}

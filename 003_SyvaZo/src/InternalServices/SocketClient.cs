@@ -55,6 +55,7 @@ namespace SyvaZo.InternalServices
             }
             catch (Exception)
             {
+                _Socket.Close();
                 InitializeState = ConnectResult.FailSocketConnect;
             }
         }
