@@ -31,7 +31,7 @@ public class AACommMessage
         MessageType = MessageType.Regular;
         TimeoutMs = 2000;
 
-        if (Message.Length == 0)
+        if (Message.Replace(" ", "").Length == 0)
             return;
 
         var msgUpper = Message.ToUpper()
@@ -79,7 +79,13 @@ public class AACommMessage
         {
             // For "ea:XYZ", Message becomes "XYZ" with type EthernetASCII and the default timeout,
             // and the table lookup is skipped.
-            Message = Message.Substring(msgPrefSize);
+            var cut = 0;
+            for (var seen = 0; seen < msgPrefSize; cut++)
+            {
+                if (Message[cut] != ' ')
+                    seen++;
+            }
+            Message = Message.Substring(cut);
             return;
         }
 
@@ -135,6 +141,7 @@ public class AACommMessage
             msgUpper.StartsWith("BM:") ||
             msgUpper.StartsWith("BMI:") ||
             msgUpper.StartsWith("SBC:") ||
+            msgUpper.StartsWith("SBCB:") ||
             msgUpper.StartsWith("BMC:") ||
             msgUpper.StartsWith("BMCB:");
     }
