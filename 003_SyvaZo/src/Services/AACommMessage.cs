@@ -22,8 +22,8 @@ namespace SyvaZo.Services
             Message = message;
             MessageType = Shared.MessageType.Regular;
             TimeoutMs = 2000; // Regular timeout
-            // An empty message stays Regular with the 2000 ms timeout.
-            if (0 == Message.Length)
+            // An empty or all-space message stays Regular with the 2000 ms timeout.
+            if (0 == Message.Replace(" ", "").Length)
             {
                 return;
             }
@@ -78,7 +78,15 @@ namespace SyvaZo.Services
             // sent as "Pos" with type BulkMessage.
             if (skipLength > 0)
             {
-                Message = Message.Substring(skipLength);
+                var cut = 0;
+                for (var seen = 0; seen < skipLength; cut++)
+                {
+                    if (Message[cut] != ' ')
+                    {
+                        seen++;
+                    }
+                }
+                Message = Message.Substring(cut);
                 return;
             }
 
@@ -158,6 +166,7 @@ namespace SyvaZo.Services
                 msg.StartsWith("BM:") ||
                 msg.StartsWith("BMI:") ||
                 msg.StartsWith("SBC:") ||
+                msg.StartsWith("SBCB:") ||
                 msg.StartsWith("BMC:") ||
                 msg.StartsWith("BMCB:");
         }
