@@ -2,7 +2,7 @@
  * Finds local IPv4 network adapters and probes which addresses on a subnet answer.
  * GetInterNetworkEthernetInterfaces collects wired and wireless adapters with their IPv4 addresses
  * into an EthernetLookupResults. Its helpers compare those addresses against a required subnet
- * prefix and build a prompt text when none matches. GetSubnetActiveIPs probes all 256 last-octet
+ * prefix and build a prompt text when none matches. GetSubnetActiveIPs probes all 254 host
  * addresses of a subnet on separate threads through PingAddress. PingAddress asks the Windows IP
  * Helper SendARP call for a hardware address and falls back to an ICMP ping when that library
  * cannot be loaded.
@@ -62,7 +62,7 @@ namespace SyvaZo.Services {
         public static List<IPAddress> GetSubnetActiveIPs(string DeviceSubnet) {
             List<IPAddress> foundAddresses = new List<IPAddress>();
             List<Thread> searchThreads = new List<Thread>();
-            for (int i = 0; i <= 255; i++) {
+            for (int i = 1; i <= 254; i++) {
                 searchThreads.Add(new Thread(delegate (object o) {
                         IPAddress addr = IPAddress.Parse($"{DeviceSubnet}.{o}");
                         if (PingAddress(addr)) {
@@ -75,10 +75,10 @@ namespace SyvaZo.Services {
                     }
                 ));
             }
-            int ipSuffix = 0;
+            int ipSuffix = 1;
             foreach (Thread searchThread in searchThreads) {
                 searchThread.Start(ipSuffix++);
-                // Starts are staggered 50 ms apart, so launching alone takes about 12.8 s (256 ×
+                // Starts are staggered 50 ms apart, so launching alone takes about 12.7 s (254 ×
                 // 50 ms) before the joins begin.
                 Thread.Sleep(50);
             }
@@ -102,7 +102,7 @@ namespace SyvaZo.Services {
                 try {
                     // This is a text prefix comparison on the dotted address, so subnet "172.1.1"
                     // matches 172.1.1.20.
-                    return Ipv4IPs.Any(d => d.ToString().StartsWith(subnet));
+                    return Ipv4IPs.Any(d => d.ToString().StartsWith(subnet + "."));
                 } catch {
                     return false;
                 }
@@ -116,7 +116,7 @@ namespace SyvaZo.Services {
 
             public bool IsSubnetSetOnAny(string subnet) {
                 try {
-                    return Results.Any(d => d.Ipv4IPs.Any(ip => ip.ToString().StartsWith(subnet)));
+                    return Results.Any(d => d.Ipv4IPs.Any(ip => ip.ToString().StartsWith(subnet + ".")));
                 } catch (Exception) {
                     return false;
                 }
