@@ -106,7 +106,7 @@ namespace SyvaZo.Services
             {
                 try
                 {
-                    return Ipv4IPs.Any(d => d.ToString().StartsWith(subnet));
+                    return Ipv4IPs.Any(d => d.ToString().StartsWith(subnet + "."));
                 }
                 catch
                 {
@@ -121,7 +121,7 @@ namespace SyvaZo.Services
             {
                 try
                 {
-                    return Results.Any(d => d.Ipv4IPs.Any(ip => ip.ToString().StartsWith(subnet)));
+                    return Results.Any(d => d.Ipv4IPs.Any(ip => ip.ToString().StartsWith(subnet + ".")));
                 }
                 catch (Exception)
                 {
