@@ -2,7 +2,7 @@
  * Discovers local wired IPv4 adapters and live hosts on a subnet, so a controller can be reached
  * over Ethernet. GetInterNetworkEthernetInterfaces groups each adapter's IPv4 addresses into a
  * LookupResult inside an EthernetLookupResults. That container's helpers then test a subnet prefix
- * against the addresses or build prompt text. GetSubnetActiveIPs probes every last octet of a
+ * against the addresses or build prompt text. GetSubnetActiveIPs probes every host, 1 to 254, of a
  * three-octet subnet on its own thread. Each thread calls PingAddress, which asks the Windows IP
  * helper for an ARP reply and falls back to an ICMP ping only when that library cannot be loaded.
  */
@@ -86,7 +86,7 @@ namespace SyvaZo.Services
             List<IPAddress> foundAddresses = new List<IPAddress>();
             List<Thread> threads = new List<Thread>();
 
-            for (int i = 0; i <= 255; i++)
+            for (int i = 1; i <= 254; i++)
             {
                 threads.Add(new Thread(new ParameterizedThreadStart((object idx) =>
                 {
@@ -103,7 +103,7 @@ namespace SyvaZo.Services
                 })));
             }
 
-            int start = 0;
+            int start = 1;
             foreach (var thread in threads)
             {
                 // Each thread receives its own octet as its start argument, so no thread depends
@@ -167,14 +167,14 @@ namespace SyvaZo.Services
             }
 
             /// <summary>
-            /// Compares each address's dotted text against the subnet as a plain string prefix; any
+            /// Compares each address's dotted text against the subnet followed by a dot; any
             /// exception yields false.
             /// </summary>
             public bool DoesIpv4SubnetMatch(string subnet)
             {
                 try
                 {
-                    return Ipv4IPs.Any(d => d.ToString().StartsWith(subnet));
+                    return Ipv4IPs.Any(d => d.ToString().StartsWith(subnet + "."));
                 }
                 catch
                 {
@@ -186,14 +186,14 @@ namespace SyvaZo.Services
         public class EthernetLookupResults
         {
             /// <summary>
-            /// Runs the same prefix test as DoesIpv4SubnetMatch across every adapter found; any
+            /// Tests whether any address on any adapter found lies in the three-octet subnet; any
             /// exception yields false.
             /// </summary>
             public bool IsSubnetSetOnAny(string subnet)
             {
                 try
                 {
-                    return Results.Any(d => d.Ipv4IPs.Any(ip => ip.ToString().StartsWith(subnet)));
+                    return Results.Any(d => d.Ipv4IPs.Any(ip => ip.ToString().StartsWith(subnet + ".")));
                 }
                 catch(Exception)
                 {

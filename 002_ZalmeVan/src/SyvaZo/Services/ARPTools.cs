@@ -28,7 +28,7 @@ namespace SyvaZo.Services
             {
                 try
                 {
-                    return Ipv4IPs[0].ToString().StartsWith(subnet);
+                    return Ipv4IPs[0].ToString().StartsWith(subnet + ".");
                 }
                 catch (Exception )
                 {
@@ -48,7 +48,7 @@ namespace SyvaZo.Services
             {
                 try
                 {
-                    return Results.Any(r => r.Ipv4IPs.Any(ip => ip.ToString().StartsWith(subnet)));
+                    return Results.Any(r => r.Ipv4IPs.Any(ip => ip.ToString().StartsWith(subnet + ".")));
                 }
                 catch (Exception )
                 {
