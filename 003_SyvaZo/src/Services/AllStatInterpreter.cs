@@ -461,7 +461,7 @@ namespace SyvaZo.Services
         /// </summary>
         private void AppendResolved(System.Text.StringBuilder sb, string mnemonic, long rawVal)
         {
-            sb.Append(Resolve(mnemonic, rawVal));
+            sb.Append(Resolve(mnemonic, rawVal).ToString(System.Globalization.CultureInfo.InvariantCulture));
             sb.Append(',');
         }
 
