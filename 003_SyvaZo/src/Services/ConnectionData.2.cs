@@ -69,7 +69,7 @@ namespace SyvaZo.Services {
         public static ConnectionData Deserialize(string serialized) {
             // Empty entries are dropped, so Name must be non-empty and free of the separator.
             // Otherwise the field count, and so the branch chosen below, changes.
-            string[] sarray = serialized.Split(_ConnDataSeparatorArr, StringSplitOptions.RemoveEmptyEntries);
+            string[] sarray = serialized.Split(_ConnDataSeparatorArr, StringSplitOptions.None);
 
             ConnectionData cd = new ConnectionData() { Name = sarray[0], ControllerType = int.Parse(sarray[1]) };
 
@@ -88,9 +88,8 @@ namespace SyvaZo.Services {
                 cd.CommChannelType = ChannelType.RS_232;
                 cd.Rs232_PortName = sarray[2];
                 cd.Rs232_BaudRate = int.Parse(sarray[3]);
-                // The serialized parity field is not read. Parity, data bits and stop bits are set
-                // to these fixed values instead.
-                cd.Rs232_Parity = Parity.None;
+                // Data bits and stop bits are set to fixed values.
+                cd.Rs232_Parity = (Parity)Enum.Parse(typeof(Parity), sarray[4]);
                 cd.Rs232_DataBits = 8;
                 cd.Rs232_StopBit = StopBits.One;
             } else {
@@ -149,7 +148,8 @@ namespace SyvaZo.Services {
                 Rs232_DataBits = Rs232_DataBits,
                 Rs232_PortName = Rs232_PortName,
                 Rs232_Parity = Rs232_Parity,
-                Rs232_StopBit = Rs232_StopBit
+                Rs232_StopBit = Rs232_StopBit,
+                Rs232_CableType = Rs232_CableType
             };
         }
 
