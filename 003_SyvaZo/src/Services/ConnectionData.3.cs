@@ -89,9 +89,8 @@ namespace SyvaZo.Services
 
         public static ConnectionData Deserialize(string serialized)
         {
-            // RemoveEmptyEntries drops an empty Name or port name, which lowers the count and
-            // misassigns every later field, or throws on int.Parse.
-            var arr = serialized.Split(_ConnDataSeparatorArr, StringSplitOptions.RemoveEmptyEntries);
+            // Empty fields are kept, so an empty Name or port name keeps every field in its place.
+            var arr = serialized.Split(_ConnDataSeparatorArr, StringSplitOptions.None);
 
             var res = new ConnectionData
             {
@@ -133,8 +132,8 @@ namespace SyvaZo.Services
                     res.CommChannelType = ChannelType.RS_232;
                     res.Rs232_PortName = arr[2];
                     res.Rs232_BaudRate = int.Parse(arr[3]);
-                    // Stored parity is discarded here and the serial framing is reset to 8-N-1.
-                    res.Rs232_Parity = Parity.None;
+                    // Stored parity is read back; data bits and stop bits are reset to 8 and 1.
+                    res.Rs232_Parity = (Parity)Enum.Parse(typeof(Parity), arr[4]);
                     res.Rs232_DataBits = 8;
                     res.Rs232_StopBit = StopBits.One;
                     break;
@@ -143,7 +142,7 @@ namespace SyvaZo.Services
                     res.CommChannelType = ChannelType.User1RS232;
                     res.Rs232_PortName = arr[2];
                     res.Rs232_BaudRate = int.Parse(arr[3]);
-                    res.Rs232_Parity = Parity.None;
+                    res.Rs232_Parity = (Parity)Enum.Parse(typeof(Parity), arr[4]);
                     res.Rs232_DataBits = 8;
                     res.Rs232_StopBit = StopBits.One;
                     break;
@@ -237,6 +236,7 @@ namespace SyvaZo.Services
                 Rs232_PortName = Rs232_PortName,
                 Rs232_Parity = Rs232_Parity,
                 Rs232_StopBit = Rs232_StopBit,
+                Rs232_CableType = Rs232_CableType,
             };
         }
     }
