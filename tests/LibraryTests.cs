@@ -181,5 +181,20 @@ namespace Robotics.Tests
             Assert.False(ARPTools.PingAddress(IPAddress.Parse("198.51.100.1")));
             Assert.Contains(IPAddress.Loopback, ARPTools.GetSubnetActiveIPs("127.0.0"));
         }
+
+        /// <summary>
+        /// Every frame carries the connection as text, which the server reads back to open its
+        /// channel: an RS-232 parity used to come back None, and an empty name made an Ethernet
+        /// connection a Simulator one.
+        /// </summary>
+        [Fact]
+        public void TheServerReadsTheConnectionAsTheLibraryWroteIt()
+        {
+            var serial = new ConnectionData { Name = "", CommChannelType = ChannelType.RS_232, Rs232_PortName = "ttyS0", Rs232_Parity = Parity.Even }.Serialize();
+            Assert.Equal(Parity.Even, global::SyvaZo.Services.ConnectionData.Deserialize(serial).Rs232_Parity);
+            Assert.Equal(Parity.Even, ConnectionData.Deserialize(serial).Rs232_Parity);
+            var ethernet = new ConnectionData { Name = "", CommChannelType = ChannelType.Ethernet }.Serialize();
+            Assert.Equal("Ethernet", global::SyvaZo.Services.ConnectionData.Deserialize(ethernet).CommChannelType.ToString());
+        }
     }
 }

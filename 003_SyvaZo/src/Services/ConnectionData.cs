@@ -155,13 +155,13 @@ namespace SyvaZo.Services
         }
 
         /// <summary>
-        /// Empty entries are removed before the fields are counted, and int.Parse throws
+        /// Empty entries are kept so every field stays in its position, and int.Parse throws
         /// FormatException on non-numeric fields. Any field count other than 3, 4, 5 or 7 throws
         /// FormatException.
         /// </summary>
         public static ConnectionData Deserialize(string serialized)
         {
-            var ar = serialized.Split(_ConnDataSeparatorArr, StringSplitOptions.RemoveEmptyEntries);
+            var ar = serialized.Split(_ConnDataSeparatorArr, StringSplitOptions.None);
 
             var output = new ConnectionData()
             {
@@ -188,15 +188,15 @@ namespace SyvaZo.Services
                         output.CAN_Delay = int.Parse(ar[6]);
                     }
                     break;
-                // Only the port name and baud rate are read back. Parity, data bits and stop bits
-                // are set to fixed values whatever the fifth field holds.
+                // The port name, baud rate and parity are read back. Data bits and stop bits
+                // are set to fixed values.
                 case 5:
                     {
                         //RS232
                         output.CommChannelType = ChannelType.RS_232;
                         output.Rs232_PortName = ar[2];
                         output.Rs232_BaudRate = int.Parse(ar[3]);
-                        output.Rs232_Parity = Parity.None;
+                        output.Rs232_Parity = (Parity)Enum.Parse(typeof(Parity), ar[4]);
                         output.Rs232_DataBits = 8;
                         output.Rs232_StopBit = StopBits.One;
                     }
@@ -297,6 +297,7 @@ namespace SyvaZo.Services
                 ET_Port = this.ET_Port,
                 Name = this.Name,
                 Rs232_BaudRate = this.Rs232_BaudRate,
+                Rs232_CableType = this.Rs232_CableType,
                 Rs232_DataBits = this.Rs232_DataBits,
                 Rs232_PortName = this.Rs232_PortName,
                 Rs232_Parity = this.Rs232_Parity,

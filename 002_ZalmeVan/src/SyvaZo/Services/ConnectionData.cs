@@ -49,7 +49,7 @@ namespace SyvaZo.Services
             string dataStr = $"{this.Name}{ConnDataSeparator}{this.ControllerType}{ConnDataSeparator}";
             switch (this.CommChannelType)
             {
-                // Parity is written as its enum name, but Deserialize does not read it back.
+                // Parity is written as its enum name, which Deserialize reads back.
                 case ChannelType.RS_232:
                     return dataStr + $"{this.Rs232_PortName}{ConnDataSeparator}" +
                            $"{this.Rs232_BaudRate}{ConnDataSeparator}" +
@@ -94,9 +94,8 @@ namespace SyvaZo.Services
 
         public static ConnectionData Deserialize(string serialized)
         {
-            // Empty fields are dropped, so an empty Name or port name shifts the count and picks
-            // the wrong channel type or fails.
-            var tokens = serialized.Split(_ConnDataSeparatorArr, StringSplitOptions.RemoveEmptyEntries);
+            // Empty fields are kept, so an empty Name or port name keeps every field in its place.
+            var tokens = serialized.Split(_ConnDataSeparatorArr, StringSplitOptions.None);
 
             // Name and ControllerType come first for every channel type; fewer than two fields
             // throws an index error before the type check.
@@ -108,13 +107,13 @@ namespace SyvaZo.Services
 
             switch (tokens.Length)
             {
-                // Serial settings other than port and baud are reset to 8 data bits, no parity,
+                // Serial settings other than port, baud and parity are reset to 8 data bits and
                 // one stop bit, whatever was saved.
                 case 5: // RS_232
                     ret.CommChannelType = ChannelType.RS_232;
                     ret.Rs232_PortName = tokens[2];
                     ret.Rs232_BaudRate = int.Parse(tokens[3]);
-                    ret.Rs232_Parity = Parity.None;
+                    ret.Rs232_Parity = (Parity)Enum.Parse(typeof(Parity), tokens[4]);
                     ret.Rs232_DataBits = 8;
                     ret.Rs232_StopBit = StopBits.One;
                     break;
@@ -138,7 +137,7 @@ namespace SyvaZo.Services
                     ret.CommChannelType = ChannelType.User1RS232;
                     ret.Rs232_PortName = tokens[2];
                     ret.Rs232_BaudRate = int.Parse(tokens[3]);
-                    ret.Rs232_Parity = Parity.None;
+                    ret.Rs232_Parity = (Parity)Enum.Parse(typeof(Parity), tokens[4]);
                     ret.Rs232_DataBits = 8;
                     ret.Rs232_StopBit = StopBits.One;
                     break;
@@ -212,7 +211,7 @@ namespace SyvaZo.Services
         }
 
 			/// <summary>
-			/// Rs232_CableType is not copied, so a clone always has its default.
+			/// Every setting is copied, Rs232_CableType included.
 			/// </summary>
 			public ConnectionData Clone()
 			{
@@ -235,7 +234,8 @@ namespace SyvaZo.Services
                     Rs232_DataBits = this.Rs232_DataBits,
                     Rs232_PortName = this.Rs232_PortName,
                     Rs232_Parity = this.Rs232_Parity,
-                    Rs232_StopBit = this.Rs232_StopBit
+                    Rs232_StopBit = this.Rs232_StopBit,
+                    Rs232_CableType = this.Rs232_CableType
                 };
 			}
 
