@@ -182,10 +182,10 @@ namespace SyvaZo.Services
                 {
                     var v = FirmwareVersion / 1000d;
 
-                    // 2345 gives major 2 and minor 345. The double product can fall just below a
-                    // whole number and truncate to one less.
+                    // 2345 gives major 2 and minor 345. The double product is rounded to the
+                    // nearest whole number.
                     int major = (int)v;
-                    int minor = (int)((v - major) * 1000);
+                    int minor = (int)Math.Round((v - major) * 1000);
 
                     return new Version(major, minor);
                 }
