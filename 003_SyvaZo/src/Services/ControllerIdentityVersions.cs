@@ -126,7 +126,7 @@ namespace SyvaZo.Services
         {
             // Compares only the first three parts in order and ignores the alpha parts. FPGA 1.4.0
             // against {1, 3, 9} returns true at the minor step.
-            if (FPGAVersion < NewVersioningNumber || version == null || version.Length < 3)
+            if (_InBootMode || FirmwareVersion < NewVersioningNumber || FPGAVersion < NewVersioningNumber || version == null || version.Length < 3)
                 return false;
 
             var fpgaver = FPGAVerExt;
