@@ -195,7 +195,8 @@ namespace SyvaZo.Services
 			long maxVal;
 			long defaultVal;
 			// Replies with a type outside 0..2 or a non-numeric field are returned raw.
-			if (!long.TryParse(splitted[0], out type) || type < 0 || type > 2 ||
+			if (splitted.Length < 4 ||
+				!long.TryParse(splitted[0], out type) || type < 0 || type > 2 ||
 				!long.TryParse(splitted[1], out minVal) ||
 				!long.TryParse(splitted[2], out maxVal) ||
 				!long.TryParse(splitted[3], out defaultVal))
@@ -212,7 +213,7 @@ namespace SyvaZo.Services
 			// Floating-point limits are divided without rounding; integer types are rounded back
 			// to whole numbers below.
 			if (msgData.IsFloatingPoint)
-				return string.Format("{0},{1},{2},{3}", type, min/factor, max/factor, def/factor);
+				return string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0},{1},{2},{3}", type, min/factor, max/factor, def/factor);
 			
 			if (msgData.IsInt)
 				return string.Format("{0},{1},{2},{3}",
