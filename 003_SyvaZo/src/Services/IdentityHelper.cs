@@ -18,7 +18,7 @@ namespace SyvaZo.Services {
         /// For example, with 5 items, oneIdx 2 and count 3 return items 2 to 4.
         /// </summary>
         public static int[] SubArray(this List<int> list, int oneIdx, int count) {
-            if (oneIdx < 1 || (oneIdx + count) > list.Count) {
+            if (oneIdx < 1 || (oneIdx - 1 + count) > list.Count) {
                 return null;
             }
 
