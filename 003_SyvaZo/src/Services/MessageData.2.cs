@@ -107,8 +107,7 @@ namespace SyvaZo.Services {
                     OKInMotion = node.NodeText != "0";
                     break;
                 case "OKMotorOn":
-                    // Unlike the other flags, OKMotorOn is true only when the text is exactly "0".
-                    OKMotorOn = node.NodeText == "0";
+                    OKMotorOn = node.NodeText != "0";
                     break;
                 case "IsArray":
                     IsArray = node.NodeText != "0";
@@ -123,13 +122,13 @@ namespace SyvaZo.Services {
                     MaxArrayIndex = int.Parse(node.NodeText);
                     break;
                 case "MinValue":
-                    MinValue = double.Parse(node.NodeText, System.Globalization.NumberStyles.Float);
+                    MinValue = double.Parse(node.NodeText, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture);
                     break;
                 case "MaxValue":
-                    MaxValue = double.Parse(node.NodeText, System.Globalization.NumberStyles.Float);
+                    MaxValue = double.Parse(node.NodeText, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture);
                     break;
                 case "DefaultValue":
-                    DefaultValue = double.Parse(node.NodeText, System.Globalization.NumberStyles.Float);
+                    DefaultValue = double.Parse(node.NodeText, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture);
                     break;
                 case "InUserUnits":
                     InUserUnits = int.Parse(node.NodeText);
@@ -159,7 +158,7 @@ namespace SyvaZo.Services {
             if (InUserUnits == 4 && ScalingFact != 0) {
                 var factor = CommCommons.IntToFloat(ScalingFact);
                 // Float and double limits are divided exactly. Int and long limits go through
-                // ScaleAndRound, so they stay whole numbers. Example: 100 with a factor of 0.5
+                // ScaleAndRoundLong, so they stay whole numbers. Example: 100 with a factor of 0.5
                 // becomes 200.
                 if (ParamType is 1 or 2) { // float / double
                     MinValue /= factor;
@@ -168,9 +167,9 @@ namespace SyvaZo.Services {
                 }
                 else
                 {
-                    MinValue = ScaleAndRound(MinValue, factor);
-                    MaxValue = ScaleAndRound(MaxValue, factor);
-                    DefaultValue = ScaleAndRound(DefaultValue, factor);
+                    MinValue = ScaleAndRoundLong(MinValue, factor);
+                    MaxValue = ScaleAndRoundLong(MaxValue, factor);
+                    DefaultValue = ScaleAndRoundLong(DefaultValue, factor);
                 }
             }
             // Runs after the loop so that Mnemonic is already set.
@@ -249,9 +248,13 @@ namespace SyvaZo.Services {
         static int ScaleAndRound(double val, double factor) {
             // The value is nudged 0.0001 away from zero and then truncated toward zero. Example:
             // 3999999.744 becomes 3999999, and -3.99995 becomes Ceiling(-4.00005), which is -4.
+            return (int)ScaleAndRoundLong(val, factor);
+        }
+
+        static long ScaleAndRoundLong(double val, double factor) {
             var d = val / factor;
-            if (d >= 0) return (int)Math.Floor(d + 0.0001); // 0.0001: adjust too small epsilon inflicted by double operations
-            return (int)Math.Ceiling(d - 0.0001);
+            if (d >= 0) return (long)Math.Floor(d + 0.0001); // 0.0001: adjust too small epsilon inflicted by double operations
+            return (long)Math.Ceiling(d - 0.0001);
         }
     }
 }
