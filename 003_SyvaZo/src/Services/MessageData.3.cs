@@ -144,7 +144,7 @@ namespace SyvaZo.Services
                         this.OKInMotion = t.NodeText != "0";
                         break;
                     case "OKMotorOn":
-                        this.OKMotorOn = t.NodeText == "0";
+                        this.OKMotorOn = t.NodeText != "0";
                         break;
                     case "IsArray":
                         this.IsArray = t.NodeText != "0";
@@ -159,10 +159,10 @@ namespace SyvaZo.Services
                         this.MaxArrayIndex = int.Parse(t.NodeText);
                         break;
                     case "MinValue":
-                        this.MinValue = (int)Double.Parse(t.NodeText);
+                        this.MinValue = (int)Double.Parse(t.NodeText, CultureInfo.InvariantCulture);
                         break;
                     case "MaxValue":
-                        this.MaxValue = (int)Double.Parse(t.NodeText);
+                        this.MaxValue = (int)Double.Parse(t.NodeText, CultureInfo.InvariantCulture);
                         break;
                     case "InUserUnits":
                         this.InUserUnits = int.Parse(t.NodeText);
@@ -171,7 +171,7 @@ namespace SyvaZo.Services
                         this.Implemented = int.Parse(t.NodeText);
                         break;
                     case "DefaultValue":
-                        this.DefaultValue = (int)Double.Parse(t.NodeText);
+                        this.DefaultValue = (int)Double.Parse(t.NodeText, CultureInfo.InvariantCulture);
                         break;
                     case "ScalingFact":
                         this.ScalingFact = int.Parse(t.NodeText);
