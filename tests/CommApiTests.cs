@@ -148,7 +148,7 @@ namespace Robotics.Tests
 
                 Assert.Equal(new[] { "Identity", "Pos" }, api.MessagesContainer.AllMnemonics);
                 Assert.True(api.MessagesContainer.GetDataFromMnemonic("Pos").IsAxisRelated);
-                Assert.False(api.MessagesContainer.GetDataFromMnemonic("Pos").OKMotorOn);
+                Assert.True(api.MessagesContainer.GetDataFromMnemonic("Pos").OKMotorOn);
                 Assert.Equal(80, api.MessagesContainer.GetDataFromMnemonic("Identity").MaxArrayIndex);
                 Assert.True(File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal),
                                                      "PCSuite", "ApplicationData", "10", "1.234", "ControllerMessagesList.xml")));

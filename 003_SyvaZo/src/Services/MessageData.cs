@@ -197,7 +197,7 @@ namespace SyvaZo.Services
 						break;
 
 					case "OKMotorOn":
-						OKMotorOn = data.NodeText == "0";
+						OKMotorOn = data.NodeText != "0";
 						break;
 
 					case "IsArray":
@@ -217,17 +217,16 @@ namespace SyvaZo.Services
 						break;
 
 					case "MinValue":
-						// No culture is passed, so the decimal separator follows the current
-						// culture.
-						MinValue = double.Parse(data.NodeText, System.Globalization.NumberStyles.Float);
+						// The invariant culture is passed, so the decimal separator is always a dot.
+						MinValue = double.Parse(data.NodeText, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture);
 						break;
 
 					case "MaxValue":
-						MaxValue = double.Parse(data.NodeText, System.Globalization.NumberStyles.Float);
+						MaxValue = double.Parse(data.NodeText, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture);
 						break;
 
 					case "DefaultValue":
-						DefaultValue = double.Parse(data.NodeText, System.Globalization.NumberStyles.Float);
+						DefaultValue = double.Parse(data.NodeText, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture);
 						break;
 
 					case "InUserUnits":
@@ -383,16 +382,16 @@ namespace SyvaZo.Services
 			return (long)Math.Round(val);
 		}
 
-		private static int ScaleAndRound(double val, double factor)
+		private static double ScaleAndRound(double val, double factor)
 		{
 			var scaled = val / factor;
 			if (scaled >= 0.0)
 			{  //Round half down for positive numbers as required by ICD
-				return (int)Math.Floor(scaled + 0.0001);
+				return Math.Floor(scaled + 0.0001);
 			}
 			else
 			{ //Round half up for negative numbers as required by ICD
-				return (int)Math.Ceiling(scaled - 0.0001);
+				return Math.Ceiling(scaled - 0.0001);
 			}
 		}
 
