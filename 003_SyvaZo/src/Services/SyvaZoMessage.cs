@@ -33,16 +33,16 @@ namespace SyvaZo.Services
 
             // An empty message stays Regular with the 2000 ms default timeout, and the prefix
             // parsing below never indexes into an empty string.
-            if (Message.Length ==0)
+            if (Message.Replace(" ", "").Length ==0)
             {
                 return;
             }
 
             //Update message type and cut the prefix from the message string
             string srcMsg = Message.ToUpper().Replace(" ", "");
-            // Prefixes are checked against the upper-cased, space-free copy, but the cut is made
-            // on the original Message. A prefix with inner spaces, such as "EA :", is detected but
-            // cut at the wrong length.
+            // Prefixes are checked against the upper-cased, space-free copy, and the cut is mapped
+            // back onto the original Message. A prefix with inner spaces, such as "EA :", is
+            // removed whole.
             int idxToCut = 0;
             if (srcMsg.StartsWith("EA:"))
             {
@@ -86,7 +86,7 @@ namespace SyvaZo.Services
             }
             if (idxToCut > 0)
             {
-                Message = Message.Substring(idxToCut);
+                Message = Message.Substring(OriginalCutIndex(Message, idxToCut));
             }
             else
             {
@@ -113,6 +113,21 @@ namespace SyvaZo.Services
 
         public SyvaZoMessage(string message) : this(null, message)
         {
+        }
+
+        private static int OriginalCutIndex(string original, int normalizedLength)
+        {
+            int count = 0;
+            int i = 0;
+            while (i < original.Length && count < normalizedLength)
+            {
+                if (original[i] != ' ')
+                {
+                    count++;
+                }
+                i++;
+            }
+            return i;
         }
 
 
@@ -149,9 +164,8 @@ namespace SyvaZo.Services
         }
 
         /// <summary>
-        /// "BMI:", "SBCB:" and "BMCB:" are not all in this list, even though the constructor
-        /// recognises them. So this set is not the same as the constructor's prefix set. A null
-        /// message throws.
+        /// "BMI:" is not in this list, even though the constructor recognises it. So this set is
+        /// not the same as the constructor's prefix set. A null message throws.
         /// </summary>
         public static bool IsSpecialEthernetOnly(string message)
         {
@@ -159,6 +173,7 @@ namespace SyvaZo.Services
             return (tmpMsg.StartsWith("EA:")
                     || tmpMsg.StartsWith("BM:")
                     || tmpMsg.StartsWith("SBC:")
+                    || tmpMsg.StartsWith("SBCB:")
                     || tmpMsg.StartsWith("BMC:")
                     || tmpMsg.StartsWith("BMCB:"));
         }
