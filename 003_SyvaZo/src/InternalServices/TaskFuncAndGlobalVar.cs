@@ -45,8 +45,8 @@ namespace SyvaZo.InternalServices
                 : HeaderParser.GetInt(headerLine.Substring(headerLine.IndexOf(EventStart, System.StringComparison.InvariantCulture) + EventStart.Length, 3));
             Name = headerLine.Substring(headerLine.IndexOf(NameStart, System.StringComparison.InvariantCulture) + NameStart.Length);
             var i = Name.IndexOf('$');
-            // Padding from the first '$' onward is removed; a '$' at position 0 is left alone.
-            if (i > 0)
+            // Padding from the first '$' onward is removed, also from position 0.
+            if (i >= 0)
             {
                 Name = Name.Remove(i);
             }

@@ -39,9 +39,8 @@ namespace SyvaZo.Services
             this.Address = HeaderParser.GetInt(headerLine.Substring(headerLine.IndexOf(HeaderParser.AddressChar) + 1, 6));
             this.Event = this.IsTask ? 0 : HeaderParser.GetInt(headerLine.Substring(headerLine.IndexOf(EventStart, StringComparison.InvariantCulture) + EventStart.Length, 3));
             this.Name = headerLine.Substring(headerLine.IndexOf(NameStart, StringComparison.InvariantCulture) + NameStart.Length);
-            // A '$' at position 0 is not trimmed, because the check is strictly greater than zero.
             var trm = this.Name.IndexOf(HeaderParser.NamePadChar);
-            if (trm > 0)
+            if (trm >= 0)
                 this.Name = this.Name.Remove(trm);
         }
 

@@ -69,7 +69,7 @@ namespace SyvaZo.Services
 
 			// The name is padded with '$', and everything from the first pad character on is cut.
 			int nameEnd = Name.IndexOf(HeaderParser.NamePadChar);
-			if (nameEnd > 0)
+			if (nameEnd >= 0)
 				Name = Name.Remove(nameEnd);
 		}
 
