@@ -191,14 +191,18 @@ namespace SyvaZo.Services.UserUnits
 
                 results = api.SendReceive(new SyvaZoMessage(bulkMsgString.ToString(), MessageType.BulkMessage, 2000)).MsgReceived.Split(CommCommons.BulkRxSplit, System.StringSplitOptions.RemoveEmptyEntries);
 
-                // The factor reply is parsed with the current thread culture.
-                var factor = double.Parse(results[0]);
+                if (results[0].StartsWith("ERR"))
+                {
+                    throw new Exception($"Error reading {axisChar}{unitsFactorCommand}: {ControllerErrorInterpreter.Instance.GetErrorCodeFromErrorString(results[0])}");
+                }
+                // The factor reply is parsed with the invariant culture.
+                var factor = double.Parse(results[0], System.Globalization.CultureInfo.InvariantCulture);
                 var unitsStr = new StringBuilder();
                 for (int i = 1; i < results.Length; i++)
                 {
                     if (results[i].StartsWith("ERR"))
                     {
-                        throw new Exception($"Error reading {axisChar}{unitCharCommand}[{i - groupIndex.MaxArrayIndex}]: {ControllerErrorInterpreter.Instance.GetErrorCodeFromErrorString(results[i])}");
+                        throw new Exception($"Error reading {axisChar}{unitCharCommand}[{i}]: {ControllerErrorInterpreter.Instance.GetErrorCodeFromErrorString(results[i])}");
                     }
                     // A "0" ends the unit text. For example, "109", "109", "0" yields "mm".
                     if (results[i] == "0")
