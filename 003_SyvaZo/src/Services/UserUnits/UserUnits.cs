@@ -7,6 +7,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using SyvaZo.InternalServices;
@@ -106,11 +107,12 @@ namespace SyvaZo.Services.UserUnits
                     bulk.Append(axis).Append(unitsStr).Append('[').Append(j).Append(']').Append(CommCommons.BulkTxSplit);
                 var resp = api.SendReceive(new AACommMessage(bulk.ToString(), Shared.MessageType.BulkMessage, 2000)).MsgReceived;
                 var unitsResp = resp.Split(CommCommons.BulkRxSplit, StringSplitOptions.RemoveEmptyEntries);
-                var fact = double.Parse(unitsResp[0]);
+                if (unitsResp[0].StartsWith("ERR")) throw new Exception($"Error reading {axis}{factorStr}: {ControllerErrorInterpreter.Instance.GetErrorCodeFromErrorString(unitsResp[0])}");
+                var fact = double.Parse(unitsResp[0], CultureInfo.InvariantCulture);
                 var utf8 = new StringBuilder();
                 for (int c = 1; c < unitsResp.Length; c++)
                 {
-                    if(unitsResp[c].StartsWith("ERR")) throw new Exception($"Error reading {axis}{unitsStr}[{c - groupData.MaxArrayIndex}]: {ControllerErrorInterpreter.Instance.GetErrorCodeFromErrorString(unitsResp[c])}");
+                    if(unitsResp[c].StartsWith("ERR")) throw new Exception($"Error reading {axis}{unitsStr}[{c}]: {ControllerErrorInterpreter.Instance.GetErrorCodeFromErrorString(unitsResp[c])}");
                     if (unitsResp[c] == "0") break;
                     // Each reply is one byte value turned into a character until "0". Example:
                     // "109", "109", "0" gives "mm".
