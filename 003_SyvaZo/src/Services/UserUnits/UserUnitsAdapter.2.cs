@@ -109,12 +109,12 @@ namespace SyvaZo.Services.UserUnits
             // parameter's type, followed by one assignment per units array element; each
             // assignment ends with BulkTxSplit.
             bulkSb.Append(axis).Append(factMnemonic).Append('=').Append(fMsgData.IsDouble ? uuFactor : (float)uuFactor).Append(CommCommons.BulkTxSplit);
-            // Elements 1 through MaxArrayIndex are all written, and an element whose index is at
-            // or past the name length gets 0, so a shorter name also clears what a longer one left
+            // Elements 1 through MaxArrayIndex are all written, and an element whose index is
+            // past the name length gets 0, so a shorter name also clears what a longer one left
             // there.
             for (var uuIdx = 1; uuIdx <= uMsgData.MaxArrayIndex; uuIdx++)
                 bulkSb.Append(axis).Append(unitsMnemonic).Append('[').Append(uuIdx).Append(']').Append('=').
-                    Append((int)(uuIdx >= uuName.Length ? 0 : (byte)uuName[uuIdx])).Append(CommCommons.BulkTxSplit);
+                    Append((int)(uuIdx > uuName.Length ? 0 : (byte)uuName[uuIdx - 1])).Append(CommCommons.BulkTxSplit);
 
             var rxMsg = api.SendReceive(new AACommMessage(bulkSb.ToString(), Shared.MessageType.BulkMessage, 2000));
             var replySegments = rxMsg.MsgReceived.Split(CommCommons.BulkRxSplit, StringSplitOptions.RemoveEmptyEntries);
