@@ -160,7 +160,7 @@ namespace SyvaZo.Services
         public void SaveXml()
         {
             // Up to 10 attempts with a 100 ms pause after each failure. After the tenth failure
-            // the method returns without throwing, so the change can be lost silently.
+            // the last exception is rethrown to the caller.
             for (int i = 0; i < 10; i++)
             {
                 try
@@ -169,6 +169,7 @@ namespace SyvaZo.Services
                 }
                 catch (Exception) // Access denied by anti-virus
                 {
+                    if (i == 9) throw;
                     Thread.Sleep(100);
                     continue;
                 }
@@ -198,13 +199,10 @@ namespace SyvaZo.Services
             _toAdd.InnerText = nodeText;
 
             XmlNode where;
-            // The new element goes under the document's first child, or under the second when the
-            // first is the XML declaration. An empty document gets it as its root.
+            // The new element goes under the root element. An empty document gets it as its root.
             if (_XmlDocument.ChildNodes.Count > 0)
             {
-                where = _XmlDocument.ChildNodes[0].GetType().Name == "XmlDeclaration" ?
-                    _XmlDocument.ChildNodes[1] :
-                    _XmlDocument.ChildNodes[0];
+                where = (XmlNode)_XmlDocument.DocumentElement ?? _XmlDocument;
             }
             else
             {
