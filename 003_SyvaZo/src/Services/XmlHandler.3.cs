@@ -151,7 +151,7 @@ namespace SyvaZo.Services
 		/// </summary>
 		public void SaveXml() {
 			// The save is tried up to 10 times with a 100 ms pause between tries, so it can block
-			// for about one second. If every try fails, the failure is swallowed and the file
+			// for about one second. If every try fails, the last error is thrown and the file
 			// stays unchanged.
 			for (int i = 0; i < 10; i++) {
 				try {
@@ -159,6 +159,8 @@ namespace SyvaZo.Services
 					break;
 				}
 				catch (Exception ex) {
+					if (i == 9)
+						throw;
 					Thread.Sleep(100);
 					continue;
 				}
@@ -171,21 +173,18 @@ namespace SyvaZo.Services
 		/// <param name="nodeName">Name of the node.</param>
 		/// <param name="nodeText">The node text.</param>
 		private void CreateNewNode(string nodeName, string nodeText) {
-			// Only the part after the first slash is kept, so "Root/Item" becomes "Item". A deeper
-			// path such as "a/b/c" leaves "b/c", which is not a valid element name.
-			int index = nodeName.IndexOf('/');
+			// Only the part after the last slash is kept, so "Root/Item" becomes "Item". A deeper
+			// path such as "a/b/c" leaves "c".
+			int index = nodeName.LastIndexOf('/');
 			if(index >= 0)
 				nodeName = nodeName.Substring(index + 1);
 
 			XmlNode xnChild = _XmlDocument.CreateElement(nodeName);
 			xnChild.InnerText = nodeText;
 			XmlNode xnBase;
-			// The new element is appended under the first node that is not the XML declaration,
-			// which is normally the root element.
+			// The new element is appended under the root element.
 			if (_XmlDocument.ChildNodes.Count > 0)
-				xnBase = _XmlDocument.ChildNodes[0].GetType().Name == "XmlDeclaration"
-					? _XmlDocument.ChildNodes[1]
-					: _XmlDocument.ChildNodes[0];
+				xnBase = (XmlNode)_XmlDocument.DocumentElement ?? _XmlDocument;
 			else
 				xnBase = _XmlDocument;
 
