@@ -132,7 +132,7 @@ namespace SyvaZo.Services
 
         /// <summary>
         /// Makes at most ten attempts with a 100 ms pause after each failure, and stops at the
-        /// first success. No exception leaves this method.
+        /// first success. The tenth failure is thrown to the caller.
         /// </summary>
         public void SaveXml()
         {
@@ -146,6 +146,8 @@ namespace SyvaZo.Services
                 }
                 catch (Exception)
                 {
+                    if (i == retryCount - 1)
+                        throw;
                     System.Threading.Thread.Sleep(100);
                     continue;
                 }
@@ -155,13 +157,13 @@ namespace SyvaZo.Services
         }
 
         /// <summary>
-        /// Uses only the text after the first '/' as the element name, so "Root/Item" becomes
+        /// Uses only the text after the last '/' as the element name, so "Root/Item" becomes
         /// "Item". The new element is appended to the root element, or to the document itself when
         /// the document is empty.
         /// </summary>
         private void CreateNewNode(string nodeName, string nodeText)
         {
-            int p = nodeName.IndexOf('/');
+            int p = nodeName.LastIndexOf('/');
             if (p >= 0)
             {
                 nodeName = nodeName.Substring(p + 1);
@@ -171,9 +173,9 @@ namespace SyvaZo.Services
             XmlNode xmlNode;
             if (_XmlDocument.ChildNodes.Count > 0)
             {
-                // Skips a leading XML declaration so the element is added under the root element
-                // rather than after the declaration.
-                xmlNode = (_XmlDocument.ChildNodes[0].GetType().Name == "XmlDeclaration") ? _XmlDocument.ChildNodes[1] : _XmlDocument.ChildNodes[0];
+                // Skips any declaration, comment or doctype so the element is added under the root
+                // element rather than after them.
+                xmlNode = (XmlNode)_XmlDocument.DocumentElement ?? _XmlDocument;
             }
             else
             {
