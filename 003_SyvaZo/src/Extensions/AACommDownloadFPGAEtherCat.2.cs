@@ -43,7 +43,15 @@ namespace SyvaZo.Extensions
 				if (res != ConnectResult.Success)
 					throw new ArgumentException($"Open connection failed: {res}");
 
-				_VerifySingleAACommClient.SendQuerySync(api);
+				try
+				{
+					_VerifySingleAACommClient.SendQuerySync(api);
+				}
+				catch
+				{
+					api.Disconnect();
+					throw;
+				}
 
 				_API = api;
 				_InProcess = true;
