@@ -46,7 +46,7 @@ namespace Robotics.Tests
     }
 
     /// <summary>
-    /// Firmware downloads over RS-232 (job J1). Each successful download waits 3 s before it ends
+    /// Firmware downloads over RS-232. Each successful download waits 3 s before it ends
     /// ("Restarting controller...").
     /// </summary>
     public class FirmwareTests

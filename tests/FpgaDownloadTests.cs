@@ -18,8 +18,8 @@ namespace Robotics.Tests
 {
     /// <summary>
     /// The FPGA downloads from their entry points, through the server to a controller stand-in:
-    /// over RS-232 the controller's own (J3), over Ethernet a remote unit's behind an AGM800 (J4)
-    /// and an EtherCAT product's (J5).
+    /// over RS-232 the controller's own, over Ethernet a remote unit's behind an AGM800 and an
+    /// EtherCAT product's.
     /// </summary>
     public class FpgaDownloadTests
     {

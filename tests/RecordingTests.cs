@@ -17,7 +17,7 @@ using ZalmeVan;
 namespace Robotics.Tests
 {
     /// <summary>
-    /// The recording managers and the logger and scope parsers (issue 7, J6 and J7), over RS-232
+    /// The recording managers and the logger and scope parsers, over RS-232
     /// through the server to RecController.
     /// </summary>
     public class RecordingTests : IDisposable

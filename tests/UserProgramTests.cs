@@ -15,7 +15,7 @@ using Xunit;
 namespace Robotics.Tests
 {
     /// <summary>
-    /// The user program download (job J2) from both entry points, through the server to a
+    /// The user program download from both entry points, through the server to a
     /// controller on RS-232.
     /// </summary>
     public class UserProgramTests : IDisposable
