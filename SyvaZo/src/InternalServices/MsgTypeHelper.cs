@@ -69,6 +69,25 @@ namespace SyvaZo.InternalServices
             return msg.Substring(0, iPar);
         }
 
+        /// <summary>
+        /// The index in original just past its first normalizedLength characters that are not
+        /// spaces, so a prefix found in the space-free copy is cut whole from the original.
+        /// </summary>
+        public static int OriginalCutIndex(string original, int normalizedLength)
+        {
+            int count = 0;
+            int i = 0;
+            while (i < original.Length && count < normalizedLength)
+            {
+                if (original[i] != ' ')
+                {
+                    count++;
+                }
+                i++;
+            }
+            return i;
+        }
+
         static string U(string s) => s.ToUpper();
     }
 }

@@ -22,15 +22,15 @@ namespace SyvaZo.Services
             Message = message;
             MessageType = Shared.MessageType.Regular;
             TimeoutMs = 2000; // Regular timeout
-            // An empty or all-space message stays Regular with the 2000 ms timeout.
-            if (0 == Message.Replace(" ", "").Length)
-            {
-                return;
-            }
 
             // Prefix matching uses an upper-cased copy with spaces removed, so "bm:x" is treated
             // like "BM:x".
             var msg = Message.ToUpper().Replace(" ", ""); // No space allowed for special message types
+            // An empty or all-space message stays Regular with the 2000 ms timeout.
+            if (0 == msg.Length)
+            {
+                return;
+            }
 
             var skipLength = 0;
 
@@ -78,15 +78,7 @@ namespace SyvaZo.Services
             // sent as "Pos" with type BulkMessage.
             if (skipLength > 0)
             {
-                var cut = 0;
-                for (var seen = 0; seen < skipLength; cut++)
-                {
-                    if (Message[cut] != ' ')
-                    {
-                        seen++;
-                    }
-                }
-                Message = Message.Substring(cut);
+                Message = Message.Substring(MsgTypeHelper.OriginalCutIndex(Message, skipLength));
                 return;
             }
 

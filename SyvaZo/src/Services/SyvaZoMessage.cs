@@ -31,15 +31,15 @@ namespace SyvaZo.Services
             Message = message;
             MessageType = MessageType.Regular;
 
-            // An empty message stays Regular with the 2000 ms default timeout, and the prefix
-            // parsing below never indexes into an empty string.
-            if (Message.Replace(" ", "").Length ==0)
+            //Update message type and cut the prefix from the message string
+            string srcMsg = Message.ToUpper().Replace(" ", "");
+            // An empty or all-space message stays Regular with the 2000 ms default timeout, and
+            // the prefix parsing below never indexes into an empty string.
+            if (srcMsg.Length ==0)
             {
                 return;
             }
 
-            //Update message type and cut the prefix from the message string
-            string srcMsg = Message.ToUpper().Replace(" ", "");
             // Prefixes are checked against the upper-cased, space-free copy, and the cut is mapped
             // back onto the original Message. A prefix with inner spaces, such as "EA :", is
             // removed whole.
@@ -86,7 +86,7 @@ namespace SyvaZo.Services
             }
             if (idxToCut > 0)
             {
-                Message = Message.Substring(OriginalCutIndex(Message, idxToCut));
+                Message = Message.Substring(MsgTypeHelper.OriginalCutIndex(Message, idxToCut));
             }
             else
             {
@@ -113,21 +113,6 @@ namespace SyvaZo.Services
 
         public SyvaZoMessage(string message) : this(null, message)
         {
-        }
-
-        private static int OriginalCutIndex(string original, int normalizedLength)
-        {
-            int count = 0;
-            int i = 0;
-            while (i < original.Length && count < normalizedLength)
-            {
-                if (original[i] != ' ')
-                {
-                    count++;
-                }
-                i++;
-            }
-            return i;
         }
 
 
