@@ -186,14 +186,14 @@ namespace SyvaZo.Services
         public class EthernetLookupResults
         {
             /// <summary>
-            /// Tests whether any address on any adapter found lies in the three-octet subnet; any
+            /// Runs the same subnet test as DoesIpv4SubnetMatch across every adapter found; any
             /// exception yields false.
             /// </summary>
             public bool IsSubnetSetOnAny(string subnet)
             {
                 try
                 {
-                    return Results.Any(d => d.Ipv4IPs.Any(ip => ip.ToString().StartsWith(subnet + ".")));
+                    return Results.Any(d => d.DoesIpv4SubnetMatch(subnet));
                 }
                 catch(Exception)
                 {
