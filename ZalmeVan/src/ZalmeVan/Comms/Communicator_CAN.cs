@@ -24,7 +24,6 @@ namespace ZalmeVan.Comms
         private string _ContinuousReply; //only used for reference TC
 
         private bool _ApplyFWDelay;
-        private bool _ReceiverSubscribed;
         /// <summary>
         /// One 8-byte frame whose first byte becomes a carriage return in the constructor; it is
         /// sent with length 1 to end an upload.
@@ -51,6 +50,11 @@ namespace ZalmeVan.Comms
         {
             OnMsgReceived = onMsgReceived;
             _CommunicatorCanReceiver = new Communicator_CAN_Receiver(onMsgReceived);
+            // Subscribed once, here, so opening again keeps a single reader.
+            _CanBusWrapper.MessageReceivedEvent += () =>
+                                                       {
+                                                           _CommunicatorCanReceiver.ReadOnce(_CanBusWrapper, ref _ContinuousReply);
+                                                       };
             // The array is static, so every instance writes the same byte into the shared
             // terminator.
             _CANTerminator[0] = Convert.ToByte('\r');
@@ -85,15 +89,6 @@ namespace ZalmeVan.Comms
             }
 
 
-            // Subscribed once per instance, so opening again keeps a single reader.
-            if (!_ReceiverSubscribed)
-            {
-                _ReceiverSubscribed = true;
-                _CanBusWrapper.MessageReceivedEvent += () =>
-                                                           {
-                                                               _CommunicatorCanReceiver.ReadOnce(_CanBusWrapper, ref _ContinuousReply);
-                                                           };
-            }
             _CanBusWrapper.InitCanChannel(connData.Data.CAN_Channel, baud, connData.Data.CAN_SendAddress);
         }
 
