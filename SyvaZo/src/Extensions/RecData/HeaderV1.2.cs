@@ -15,8 +15,8 @@ namespace SyvaZo.Extensions.RecData
         public override int RecGapIdx => 10;
         public override int RecTrigTypBeginIdx => 13;
         public override int RecTrigSrcBeginIdx => 11;
-        public override int RecTrigValBeginIdx => 12;
-        public override int RecTrigMaskBeginIdx => 13;
+        public override int RecTrigValBeginIdx => 14;
+        public override int RecTrigMaskBeginIdx => 12;
         public override int RecTrigValMaxBeginIdx => 30;
         /// <summary>
         /// Both are -1; the only code that reads them runs when RecTrigsLogicSupported is true,

@@ -24,9 +24,9 @@ namespace SyvaZo.Extensions.RecData
 
         public override int RecTrigSrcBeginIdx => 11;
 
-        public override int RecTrigValBeginIdx => 12;
+        public override int RecTrigValBeginIdx => 14;
 
-        public override int RecTrigMaskBeginIdx => 13;
+        public override int RecTrigMaskBeginIdx => 12;
 
         public override int RecTrigValMaxBeginIdx => 30;
 

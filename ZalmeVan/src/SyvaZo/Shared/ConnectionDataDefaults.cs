@@ -8,7 +8,7 @@ namespace SyvaZo.Shared
         public const int DCD_ControllerType = -1;
 
         /// <summary>
-        /// Indicates the ChannelType of the USB-to-CAN object by index.
+        /// Indicates the default ChannelType by index: 2 is Ethernet.
         /// </summary>
         public const int DCD_ChannelType = 2;
         #region RS-232
